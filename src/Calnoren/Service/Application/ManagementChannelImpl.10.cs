@@ -1,0 +1,307 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.ServiceModel;
+using System.ServiceProcess;
+using System.Net.NetworkInformation;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Calnoren.Common.Installation;
+using Calnoren.Common.Rpc;
+using Calnoren.Common.Support;
+using Calnoren.Common.Wcf;
+using Calnoren.Security.Authorization;
+using Calnoren.Service.Common;
+using NLog;
+using Foundation.Analytics;
+using Foundation.Analytics.Events;
+using Foundation.Common;
+using Foundation.Common.Diagnostics;
+using Foundation.Common.Errors;
+using Foundation.Common.Installation;
+using Foundation.Common.NotificationChannel;
+using Foundation.Common.Networking;
+using Foundation.Common.Rpc;
+using Foundation.Common.Rpc.Subscription;
+using Foundation.Common.Security;
+using Foundation.Common.Threading;
+using Foundation.Premium;
+using Foundation.Update;
+using Foundation.Vpn;
+using Foundation.Vpn.Sdk;
+
+using ServiceResult = Calnoren.Common.Rpc.ServiceResult;
+
+namespace Calnoren.Service.Application
+{
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single,
+        ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ErrorHandlerBehavior]
+    public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable, IDisposable
+    {
+        #region Private Methods
+
+        /// <summary>
+        /// Builds one entry per key, in the same order as the keys. A key whose state lookup fails
+        /// gets a null Value rather than failing the whole batch. An empty key array yields an
+        /// empty array.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private KeyedValueMetadata[] GetServiceStateMetadata(Guid[] keys)
+        {
+            var metadata = new KeyedValueMetadata[keys.Length];
+           
+            for (var i = 0; i < keys.Length; i++)
+            {
+                var key = keys[i];
+                var item = GetServiceState(key);
+                var value = new KeyedValueMetadata
+                {
+                    Key = key, Value = item
+                };
+                
+                metadata[i] = value;
+            }
+            
+            return metadata;
+        }
+        
+        /// <summary>
+        /// Never throws. A failure from the aggregator is logged and turned into null, so one bad
+        /// key cannot break GetServiceStateMetadata.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private object GetServiceState(Guid guid)
+        {
+            try
+            {
+                return _serviceStateAggregator.GetState(guid);
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e, "failed to get service state {0}", guid);
+            }
+            
+            return null;
+        }
+
+        #endregion
+        
+        /// <summary>
+        /// Logs the full exception, then rethrows it as a fault for the client. The fault carries
+        /// the innermost exception's message, because GetBaseException unwraps the inner-exception
+        /// chain. Overloads below cover zero and two arguments.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static async Task<TResult> SafeInvokeAsync<TParam, TResult>(Func<TParam, Task<TResult>> func, TParam param, 
+            string failureMessage)
+        {
+            try
+            {
+                return await func(param);
+            }
+            catch (Exception error)
+            {
+                Logger.Error(error, failureMessage);
+                // The innermost message is usually the meaningful one when the failure arrives
+                // wrapped, for example in an AggregateException.
+                string message = error.GetBaseException().Message;
+                throw CreateFaultException(failureMessage, message);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static async Task SafeInvokeAsync(Func<Task> func, string failureMessage)
+        {
+            try
+            {
+                await func();
+            }
+            catch (Exception error)
+            {
+                Logger.Error(error, failureMessage);
+                string message = error.GetBaseException().Message;
+                throw CreateFaultException(failureMessage, message);
+            }
+        }
+
+        /// <summary>
+        /// Same log-and-fault behaviour as the one-argument overload, for delegates taking two
+        /// arguments.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static async Task<TResult> SafeInvokeAsync<TParam1, TParam2, TResult>(Func<TParam1, TParam2, Task<TResult>> func, 
+            TParam1 param1, TParam2 param2, string failureMessage)
+        {
+            try
+            {
+                return await func(param1, param2);
+            }
+            catch (Exception error)
+            {
+                Logger.Error(error, failureMessage);
+                string message = error.GetBaseException().Message;
+                throw CreateFaultException(failureMessage, message);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public async Task<FirstRunState> GetFirstRunState()
+        {
+            try
+            {
+                // The first-run state is always reported as not completed.
+                var isFirstRunFinished = await Task.FromResult(false);
+
+                return new FirstRunState
+                {
+                    IsCompleted = isFirstRunFinished
+                };
+            }
+            catch (Exception error)
+            {
+                Logger.Error(error, "failed to query first run state");
+                throw CreateFaultException("Failed to check first run state");
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public async Task CompleteFirstRun()
+        {
+            try
+            {
+                // Completes at once and has no effect. The catch keeps the fault contract the same
+                // as the other endpoints.
+                await TaskServices.CompletedTask;
+            }
+            catch (Exception error)
+            {
+                Logger.Error(error, "{0}", "an exception occurred while completing first run");
+                var message = error.GetBaseException().Message;
+                throw CreateFaultException("an exception occurred while completing first run", message);
+            }
+        }
+
+        /// <summary>
+        /// Returns an empty string when no matching netstat line is found or anything fails. Errors
+        /// are logged and reported here, not thrown to the caller.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private async Task<string> GetClientPort()
+        {
+            // Moves onto the thread pool because starting netstat and reading its whole output
+            // blocks.
+            await ContextEx.SwitchToThreadPool(true);
+            var port = string.Empty;
+
+            try
+            {
+                var startInfo = new ProcessStartInfo
+                {
+                    FileName = "netstat",
+                    Arguments = "-ano",
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    CreateNoWindow = true,
+                };
+
+                using (var p = new Process {StartInfo = startInfo })
+                {
+                    p.Start();
+
+                    // All of stdout is read before the process is disposed, so a full output pipe
+                    // cannot stall netstat.
+                    var items = p.StandardOutput
+                        .ReadToEnd()
+                        .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                    // Takes the first line whose text contains the management channel port number
+                    // anywhere in it.
+                    var line = items.FirstOrDefault(t => t.Contains(PublicPorts.ManagementChannel.ToString()));
+
+                    if (line != null)
+                    {
+                        // Keeps the text between the first and second colon of that line, with
+                        // leading spaces removed.
+                        port = line.Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].TrimStart();
+                    }
+                }
+            }
+            catch (Exception error)
+            {
+                Logger.Error(error, "Failed to determine quick protect pipe");
+                ExceptionPolicy.ReportException(error);
+            }
+
+            return port;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public async Task<bool> StartQuickProtect(string quickLocation)
+        {
+            try
+            {
+                // Always reports that quick protect was not started. quickLocation is used only in
+                // the failure log.
+                return await Task.FromResult(false);
+            }
+            catch (Exception error)
+            {
+                Logger.Error(error, "a failure occurred while starting quick protect at {0}", quickLocation);
+                string message = error.GetBaseException()
+                    .Message;
+                // The base exception message serves as both the fault reason and its detail.
+                throw CreateFaultException(message, message);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public async Task<UserTrafficStatistics[]> GetUserBandwidthUsage()
+        {
+            // Callers always receive null here, not an empty array.
+            return await Task.FromResult<UserTrafficStatistics[]>(null);
+        }
+        
+        #region Subscription
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public async Task<TrialwareStatus> GetTrialwareStatus()
+        {
+            // Returns a default-constructed status with no values filled in.
+            return await Task.FromResult(new TrialwareStatus());
+        }
+        
+        public async Task<SubscriptionConfiguration> GetSubscriptionConfiguration(bool invalidate)
+        {
+            // The invalidate flag is passed straight through to the purchase facade.
+            return await SafeInvokeAsync(_purchaseFacade.QuerySubscriptionConfiguration, invalidate, "Failed to invoke GetSubscriptionConfiguration");
+        }
+
+        public async Task<PurchaseReceipt> SubmitPayment(string plan, PaymentDetails details)
+        {
+            return await SafeInvokeAsync(_purchaseFacade.SubmitPayment, plan, details, "Failed to invoke SubmitPayment");
+        }
+
+        public async Task<PurchaseReceipt> SubmitUpsellDecision(UpsellProduct product, bool accept)
+        {
+            return await SafeInvokeAsync(_purchaseFacade.SubmitUpsellDecision, product, accept, "Failed to invoke SubmitUpsellDecision");
+        }
+
+        /// <summary>
+        /// Any failure from the facade reaches the client as a fault, not as false.
+        /// </summary>
+        public async Task<bool> TryDowngradeSubscription()
+        {
+            return await SafeInvokeAsync(_purchaseFacade.TryDowngrade, "Failed to invoke TryDowngradeSubscription");
+        }
+
+        public async Task CloseSubscriptionNotification()
+        {
+            // The logged name differs from the method name, so search logs for
+            // SubscriptionNotificationClosed.
+            await SafeInvokeAsync(_purchaseFacade.Abandon, "Failed to invoke SubscriptionNotificationClosed");
+        }
+
+        #endregion
+    }
+}

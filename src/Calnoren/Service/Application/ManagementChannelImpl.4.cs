@@ -1,0 +1,567 @@
+using System;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Foundation.Common;
+using Foundation.Common.Configuration;
+using Foundation.Common.Converter;
+using Foundation.Common.Data;
+using Foundation.Common.IO;
+using Foundation.Common.Logging;
+using Foundation.Common.Networking;
+using Foundation.Common.Publishing;
+using Foundation.Common.Rpc;
+using Foundation.Common.Rpc.Subscription;
+using Foundation.Common.Serialization;
+using Foundation.Common.Services;
+using Foundation.Common.Threading;
+using Foundation.Premium;
+using Calnoren.Common.Rpc;
+using Calnoren.Common.Support.Review;
+using Calnoren.Common.Wcf;
+using Calnoren.Service.Common;
+using Calnoren.Service.Configuration;
+using Calnoren.Service.Management;
+using NLog;
+
+namespace Calnoren.Service.Application
+{
+	/// <summary>
+	/// Implements <see cref="IManagementChannel"/> service contract as a WCF service.
+	/// </summary>
+	public partial class ManagementChannelImpl : IManagementChannel
+	{
+		#region IManagementChannel Members
+
+		/// <summary>
+		///  Submits a client's vote up/down against an article.
+		/// </summary>
+		/// <param name="vote">The vote to submit. Cannot be null.</param>
+		/// <returns>An object encapsulating details of the recorded vote.</returns>
+		public async Task<Calnoren.Common.Support.Zendesk.Vote> CreateVote( Calnoren.Common.Support.Zendesk.Vote vote )
+		{
+			return await Task.Factory.StartNew(
+				() =>
+				{
+					// StartNew is given a lambda that returns a Task, so the outer task yields a
+					// Task<Vote> and awaiting it once hands that inner task back as the result;
+					// the vote call itself runs on the thread pool.
+					return ApplicationCore.Instance.SupportManager.VoteAsync( vote );
+				} );
+		}
+
+		/// <summary>
+		///  Retrieve's all articles associated with the provided section.
+		/// </summary>
+		/// <param name="sectionId">Id of the section to retrieve article info for. Cannot be null.</param>
+		/// <param name="locale">The client's locale. Cannot be null.</param>
+		/// <returns>An array of <see cref="Calnoren.Common.Support.Zendesk.Article"/> instances containing article info.</returns>
+		public async Task<Calnoren.Common.Support.Zendesk.Article[]> GetArticles( long sectionId, string locale )
+		{
+			return await Task.Factory.StartNew(
+				() =>
+				{
+					// The locale argument is not passed on; articles are fetched by section id
+					// alone, so every client locale receives the same list.
+					return ApplicationCore.Instance.SupportManager.GetArticlesAsync( sectionId );
+				} );
+		}
+
+		/// <summary>
+		///  Submits a client review.
+		/// </summary>
+		/// <param name="review">Constructed <see cref="SubmitReviewRequest"/>. Cannot be null.</param>
+		/// <returns>An object encapsulating rating validation details.</returns>
+		public async Task<Calnoren.Common.Support.Review.SubmitReviewResponse> SubmitRating(
+			Calnoren.Common.Support.Review.Review review
+			)
+		{
+			return await Task.Factory.StartNew(
+				() =>
+				{
+					return ApplicationCore.Instance.SupportManager.SubmitReview( review );
+				}
+				);
+		}
+
+		/// <summary>
+		/// Create a Support ticket request.
+		/// </summary>
+		/// <param name="ticketRequest">The details of the ticket request.</param>
+		/// <returns>A recognition that the ticket has been received.</returns>
+		public async Task<Calnoren.Common.Support.Zendesk.TicketRequest> CreateTicketRequest(
+			Calnoren.Common.Support.Zendesk.TicketRequest ticketRequest
+			)
+		{
+			return await Task.Factory.StartNew(
+				() =>
+				{
+					return ApplicationCore.Instance.CreateSupportTicketRequest( ticketRequest );
+				}
+			);
+		}
+
+		/// <summary>
+		/// Submit a comment against an article.
+		/// </summary>
+		/// <param name="articleComment">The article comment details.</param>
+		/// <returns>A recognition that the article comment has been received.</returns>
+		public Task<Calnoren.Common.Support.Zendesk.ArticleComment> CreateComment( Calnoren.Common.Support.Zendesk.ArticleComment articleComment )
+		{
+			throw CreateFaultException( "CreateComment", "Not implemented for this platform." );
+		}
+
+		/// <summary>
+		/// Returns all at least partially available virtual locations.
+		/// </summary>
+		public async Task<string[]> GetAvailableVirtualLocations()
+		{
+			return await Task.Factory.StartNew(
+				() =>
+				{
+
+					KeyedValueMetadata md;
+
+					// When the selector carries a list under VirtualLocationListMetadataKey that
+					// list is returned; otherwise the result is a one-element array holding the
+					// current location, so callers never receive an empty array from this branch.
+					string[] locations = _virtualLocation.TryGetMetadata( VirtualLocationSelector.VirtualLocationListMetadataKey, out md )
+												? md.ToCollectionList()
+												: new[] { _virtualLocation.Value };
+
+					return locations;
+				}
+				);
+		}
+
+		/// <summary>
+		/// Gets the current virtual location.
+		/// </summary>
+		public Task<string> GetVirtualLocation()
+		{
+			return Task.FromResult( _virtualLocation.Value );
+		}
+
+		/// <summary>
+		/// Sets new location in the case of available server service and leaves optimal location in the other case.
+		/// </summary>
+		public async Task SetVirtualLocation( string location )
+		{
+			// Trace to log
+			Logger.Trace<string, object, string>(
+				"EPFHOCLCPPBKCAOHDLMNMBHBCLNFLGCKEBPD",
+				"CLNJJAOPANKNABHJMNIIFMBFCBBGHCNKJAAE",
+				location
+			);
+
+			await Task.Factory.StartNew(
+				() =>
+				{
+					// Set virtual location
+					_virtualLocation.Value = location ?? _preselectedVirtualLocation ?? _virtualLocation.Value;
+				}
+			);
+		}
+
+		/// <summary>
+		/// Immediately sets new location and leaves optimal location in the next attempt to connect.
+		/// </summary>
+		public Task PreselectVirtualLocation( string location )
+		{
+			// Only the field is stored here; the virtual location itself is not changed until
+			// SetVirtualLocation is called with null.
+			_preselectedVirtualLocation = location;
+
+			return TaskServices.CompletedTask;
+		}
+
+		/// <summary>
+		/// Subscribes to management events.
+		/// </summary>
+		public void SubscribeToEvents()
+		{
+			try
+			{
+				// GetCallbackChannel needs an operation context, so this works only while a duplex
+				// client call is in progress; outside one, OperationContext.Current is null and
+				// the failure reaches the catch below.
+				IManagementEvents channel = OperationContext.Current.GetCallbackChannel<IManagementEvents>();
+
+				AddCallbackChannel( channel );
+			}
+			catch( Exception ex )
+			{
+				Logger.Error(
+					ex,
+					"Could not subscribe to management events: {0}.",
+					"NHFASCHKBGPIMAHNACJLFPAJAKKLGDHCKJES"
+				);
+				// The innermost exception's message is sent to the client as the fault reason, so
+				// the detail a caller sees comes from the root cause rather than from any wrapper.
+				String reason = ex.GetBaseException().Message;
+				throw CreateFaultException( "NHFASCHKBGPIMAHNACJLFPAJAKKLGDHCKJES", reason );
+			}
+		}
+
+		/// <summary>
+		/// Unsubscribes from management events.
+		/// </summary>
+		public void UnsubscribeFromEvents()
+		{
+			try
+			{
+				// The callback channel of the calling session is looked up again, so the channel
+				// removed is the one that session added.
+				IManagementEvents channel = OperationContext.Current.GetCallbackChannel<IManagementEvents>();
+
+				RemoveCallbackChannel( channel );
+			}
+			catch( Exception ex )
+			{
+				// The log text and fault code are the same ones the subscribe path uses, so a
+				// failure here cannot be told apart from a subscribe failure by message or code.
+				Logger.Error(
+					ex,
+					"Could not subscribe to management events: {0}.",
+					"NHFASCHKBGPIMAHNACJLFPAJAKKLGDHCKJES"
+				);
+				String reason = ex.GetBaseException().Message;
+				throw CreateFaultException( "NHFASCHKBGPIMAHNACJLFPAJAKKLGDHCKJES", reason );
+			}
+		}
+
+		/// <summary>
+		/// Checks availability of the service host.
+		/// </summary>
+		public Task<bool> CheckHeartbeat( bool communicationLayerOnly )
+		{
+			try
+			{
+				// The host never checks anything beyond replying; true means only that the call
+				// arrived, and asking for more than the communication layer always yields false.
+				return communicationLayerOnly
+							? TaskServices.TrueTask
+							: TaskServices.FalseTask;
+
+			}
+			catch( Exception ex )
+			{
+				Logger.Error(
+					ex,
+					"Inside heartbeat function : {0}.",
+					"GLAFNDAMCMJLCOBNPDBIGLGOEMBCBCCFBDBK"
+				);
+				String reason = ex.GetBaseException().Message;
+				throw CreateFaultException( "GLAFNDAMCMJLCOBNPDBIGLGOEMBCBCCFBDBK", reason );
+			}
+		}
+
+		/// <summary>
+		/// Returns the latest update status.
+		/// </summary>
+		public Task<ApplicationUpdateStatus> GetUpdateStatus()
+		{
+			try
+			{
+				return Task.FromResult(
+					new ApplicationUpdateStatus
+					{
+						IsAvailable = false,
+					}
+				);
+			}
+			catch( Exception ex )
+			{
+				Logger.Error(
+					ex,
+					"Exception while getting the Update Status : {0}.",
+					"DJKELKBNLKGMLJOENOGNFHJDMNLNIENGMGBN"
+				);
+				String reason = ex.GetBaseException().Message;
+				throw CreateFaultException( "DJKELKBNLKGMLJOENOGNFHJDMNLNIENGMGBN", reason );
+			}
+		}
+
+		/// <summary>
+		/// Returns user traffic statistics.
+		/// </summary>
+		public async Task<UserTrafficStatistics[]> GetUserTrafficStatistics()
+		{
+			return await Task.Factory.StartNew( () => new[] { new UserTrafficStatistics() } );
+		}
+
+		/// <summary>
+		/// Not Implemented
+		/// </summary>
+		public async Task<bool> UpdateQuickLocations( string quickLocation )
+		{
+			return await Task.Factory.StartNew( () => true );
+		}
+
+		/// <summary>
+		/// Returns the active adapter ssid.
+		/// </summary>
+		public async Task<string> GetActiveAdapterSSID()
+		{
+			return await Task.Factory.StartNew( () => String.Empty );
+		}
+
+		/// <summary>
+		/// Returns current state of First Run logic.
+		/// </summary>
+		public async Task<FirstRunState> GetFirstRunState()
+		{
+			return await Task.Factory.StartNew(
+				() =>
+				{
+					// Every call holds a thread-pool thread for one second before answering, and
+					// the reply always reports a first run with no required actions.
+					Thread.Sleep( 1000 );
+					return new FirstRunState
+					{
+						FirstRunFlag = FirstRunFlag.AppRunStateFirst,
+						RequiredActions = null,
+					};
+				} );
+		}
+
+		/// <summary>
+		/// Retrieves the quick locations from advice.
+		/// </summary>
+		public async Task<string[]> GetQuickLocations()
+		{
+			return await Task.Factory.StartNew(
+				() =>
+				{
+					// The array is not empty: it holds one empty string, so callers that count
+					// entries see one location.
+					var location = new[] { String.Empty };
+					return location;
+				}
+			);
+		}
+
+		/// <summary>
+		/// Checks to see if the service needs to be updated or not.
+		/// </summary>
+		public async Task<bool> Update()
+		{
+			return await Task.Factory.StartNew( () => false );
+		}
+
+		/// <summary>
+		/// Pauses the Ad Rotation.
+		/// </summary>
+		public async Task PauseAdvertisements()
+		{
+			await Task.Factory.StartNew(
+				() =>
+				{
+				}
+			);
+		}
+
+		/// <summary>
+		/// Resumes the Ad Rotation.
+		/// </summary>
+		public async Task ResumeAdvertisements()
+		{
+			await Task.Factory.StartNew(
+				() =>
+				{
+				}
+				);
+		}
+
+		/// <summary>
+		/// Returns trialware status information.
+		/// </summary>
+		public async Task<TrialwareStatus> GetTrialwareStatus()
+		{
+			return await Task.Factory.StartNew(
+				() => new TrialwareStatus()
+				);
+		}
+
+		/// <summary>
+		/// Updates the SurveyMonkey status.
+		/// </summary>
+		public async Task<bool> UpdateSurveyMonkeyStatus()
+		{
+			return await Task.Factory.StartNew( () => false );
+		}
+
+		/// <summary>
+		/// Gets the flag showing whether the GDPR privacy policy has been accepted.
+		/// </summary>
+		public Task<bool> GetGdprPolicyAccepted()
+		{
+			try
+			{
+				// The cast throws if the holder's value is not a boxed bool, and that exception is
+				// turned into a fault below.
+				return Task.FromResult( (bool)_gdprPolicyAcceptedHolder.Value );
+			}
+			catch( Exception ex )
+			{
+				Logger.Error( ex, "Exception while getting GDPR Policy Acceptance Flag: {0}.", "AAABBADEEAACBKQPPPQDDAODQDEBLEEEKDEKKPED" );
+				String reason = ex.GetBaseException().Message;
+				throw CreateFaultException( "AAABBADEEAACBKQPPPQDDAODQDEBLEEEKDEKKPED", reason );
+			}
+		}
+
+		/// <summary>
+		/// Updates the flag indicating whether the GDPR privacy policy has been accepted.
+		/// </summary>
+		public Task AcceptGdprPolicy( bool accept )
+		{
+			try
+			{
+				// Whatever the client passes is stored, so a false call withdraws consent that was
+				// given earlier.
+				_gdprPolicyAcceptedHolder.Value = accept;
+				return TaskServices.CompletedTask;
+			}
+			catch( Exception ex )
+			{
+				Logger.Error( ex, "Exception while updating GDPR Policy Acceptance Flag: {0}.", "BBMFPKNHLFAHFEIFGABCABPKHLKMPLBHPCBNIK" );
+				String reason = ex.GetBaseException().Message;
+				throw CreateFaultException( "BBMFPKNHLFAHFEIFGABCABPKHLKMPLBHPCBNIK", reason );
+			}
+		}
+
+		/// <summary>
+		/// Gets the latest pending upsell request, if any.
+		/// </summary>
+		public Task<UpsellRequest> GetUpsellRequest()
+		{
+			try
+			{
+				// The request may be null when nothing is pending; null is logged and returned to
+				// the client as is.
+				UpsellRequest request = _upsellRequestsManager.TryGetRequest();
+
+				Logger.Trace( "{0}: {1}.", "AMEPPFFAEAGKHHCFACGECAGJJCBMJKJAFCFE", request );
+
+				return Task.FromResult( request );
+			}
+			catch( Exception ex )
+			{
+				Logger.Error( ex, "Error while retrieving upsell request: {0}.", "DAAHCPPGEAEEFBACNDDHOGJMCADGADGCCLJM" );
+				String reason = ex.GetBaseException().Message;
+				throw CreateFaultException( "DAAHCPPGEAEEFBACNDDHOGJMCADGADGCCLJM", reason );
+			}
+		}
+
+		/// <summary>
+		/// Confirms the specified upsell request.
+		/// </summary>
+		public Task ConfirmUpsellRequest( UpsellRequest request )
+		{
+			// This is logged before the try block so the request shows in the trace even when
+			// confirmation fails.
+			Logger.Trace( "{0}: {1}.", "CEMPACMHAGHODAHOBHGEMNGAAIHFKEFPHKHM", request );
+
+			try
+			{
+				_upsellRequestsManager.ConfirmRequest( request );
+
+				return TaskServices.CompletedTask;
+			}
+			catch( Exception ex )
+			{
+				// The fault code is the same one the retrieval path uses, so a failure to confirm
+				// and a failure to retrieve produce the same code.
+				Logger.Error( ex, "Error while confirming upsell request: {0}.", "DAAHCPPGEAEEFBACNDDHOGJMCADGADGCCLJM" );
+				String reason = ex.GetBaseException().Message;
+				throw CreateFaultException( "DAAHCPPGEAEEFBACNDDHOGJMCADGADGCCLJM", reason );
+			}
+		}
+
+		/// <summary>
+		/// Returns current subscription configuration.
+		/// </summary>
+		public async Task<SubscriptionConfiguration> QuerySubscriptionConfiguration( bool invalidate )
+		{
+			return await Task.Factory.StartNew(
+				() => new SubscriptionConfiguration()
+				);
+		}
+
+		/// <summary>
+		/// Notifies the service about the payment or upsell event.
+		/// </summary>
+		/// <param name="plan">The name of the selected plan (if applicable).</param>
+		/// <param name="details">Selected payment details (if applicable).</param>
+		public async Task<PurchaseReceipt> SubmitPayment( String plan, PaymentDetails details )
+		{
+			return await Task.Factory.StartNew(
+				() => new PurchaseReceipt()
+				);
+		}
+
+		/// <summary>
+		/// Notifies the service about the payment or upsell event.
+		/// </summary>
+		/// <param name="product">The upsell product for this notification.</param>
+		/// <param name="accept">If true, the user accepted the offer. Otherwise, the user did not accept the offer.</param>
+		public async Task<PurchaseReceipt> SubmitUpsellDecision( UpsellProduct product, bool accept )
+		{
+			return await Task.Factory.StartNew(
+				() => new PurchaseReceipt()
+				);
+		}
+
+		/// <summary>
+		/// Queries service state by KeyValueMetadata.
+		/// </summary>
+		public KeyedValueMetadata[] QueryServiceState( Guid[] keys )
+		{
+			// Keys without metadata are dropped instead of being returned as null, so the result
+			// can be shorter than the keys array and its positions may not line up with the keys.
+			return SafeInvoke(
+				() => keys
+							.Select(
+								key =>
+								{
+									KeyedValueMetadata metadata;
+
+									return _virtualLocation.TryGetMetadata( key, out metadata )
+													? metadata
+													: null;
+								}
+							).Where( m => m != null )
+							.ToArray(),
+				"JFECBALGGKKHBJNKDAJLCCJEOOCE"
+			);
+		}
+
+		#endregion
+
+		#region Private Methods
+
+		/// <summary>
+		/// Handles Virtual Location changed Event.
+		/// </summary>
+		private void HandleVirtualLocationChanged( object sender, ValueEventArgs<String> args )
+		{
+			// The new location is forwarded to the event broadcaster unchanged, which is how a
+			// change made through SetVirtualLocation reaches the clients that subscribed.
+			_eventsBroadcaster.OnVirtualLocationChanged( args.Value );
+		}
+
+		internal IFirstRunService FirstRunService
+		{
+			get
+			{
+				return dv;
+			}
+		}
+
+		#endregion
+	}
+}
