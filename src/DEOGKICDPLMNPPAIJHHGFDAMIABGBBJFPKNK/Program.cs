@@ -73,7 +73,7 @@ namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK {
 
             // One application instance is shared by both modes; in service mode it is passed to
             // the service and only bootstrapped in OnStart.
-            var application = new BHHBNMEPECEAGBBCNHPGADJPJFAFGOFOGLCD();
+            var application = new ServiceCore.ServiceApp();
 
             if (runAsConsole) {
                 Console.WriteLine(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(12010));
@@ -119,14 +119,14 @@ namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK {
         }
 
         private sealed class WindowsService : ServiceBase {
-            private readonly BHHBNMEPECEAGBBCNHPGADJPJFAFGOFOGLCD application;
+            private readonly ServiceCore.ServiceApp application;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public WindowsService(BHHBNMEPECEAGBBCNHPGADJPJFAFGOFOGLCD application) {
+            public WindowsService(ServiceCore.ServiceApp application) {
                 KAMMKGDFPEKDGJOAIPMAODLCCDHFLNIJGEOJ.INCOHFKBFJJCCCJDAHALGLACNPNFBIDJCIDJ.EIPKPIACGKODADBAJADKAGAFENDGMFFOHGLD();
                 // The application is passed through this call with a fixed name string before it
                 // is stored.
-                this.application = PNGGACGHMLCJJDCEILGAOMAIKCLOLCBLHDFF.JAHMFCBCGAMDLCNANBNMKCPFBGBNFHNKEJLI.LHPGIMFIOKCHCNMICGNGMBJGLFNAGINEJFIG<BHHBNMEPECEAGBBCNHPGADJPJFAFGOFOGLCD>(application, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(11534));
+                this.application = PNGGACGHMLCJJDCEILGAOMAIKCLOLCBLHDFF.JAHMFCBCGAMDLCNANBNMKCPFBGBNFHNKEJLI.LHPGIMFIOKCHCNMICGNGMBJGLFNAGINEJFIG<ServiceCore.ServiceApp>(application, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(11534));
                 // These flags make the service control manager send shutdown, power and session
                 // change events to the overrides below.
                 CanShutdown = true;
@@ -134,7 +134,7 @@ namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK {
                 CanHandleSessionChangeEvent = true;
             }
 
-            private BHHBNMEPECEAGBBCNHPGADJPJFAFGOFOGLCD Application {
+            private ServiceCore.ServiceApp Application {
                 [MethodImpl(MethodImplOptions.NoInlining)] get {
                     return application;
                 }

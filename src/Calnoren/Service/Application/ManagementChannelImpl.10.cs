@@ -35,9 +35,6 @@ using ServiceResult = Calnoren.Common.Rpc.ServiceResult;
 
 namespace Calnoren.Service.Application
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single,
-        ConcurrencyMode = ConcurrencyMode.Multiple)]
-    [ErrorHandlerBehavior]
     public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable, IDisposable
     {
         #region Private Methods
@@ -88,84 +85,6 @@ namespace Calnoren.Service.Application
 
         #endregion
         
-        /// <summary>
-        /// Logs the full exception, then rethrows it as a fault for the client. The fault carries
-        /// the innermost exception's message, because GetBaseException unwraps the inner-exception
-        /// chain. Overloads below cover zero and two arguments.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static async Task<TResult> SafeInvokeAsync<TParam, TResult>(Func<TParam, Task<TResult>> func, TParam param, 
-            string failureMessage)
-        {
-            try
-            {
-                return await func(param);
-            }
-            catch (Exception error)
-            {
-                Logger.Error(error, failureMessage);
-                // The innermost message is usually the meaningful one when the failure arrives
-                // wrapped, for example in an AggregateException.
-                string message = error.GetBaseException().Message;
-                throw CreateFaultException(failureMessage, message);
-            }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static async Task SafeInvokeAsync(Func<Task> func, string failureMessage)
-        {
-            try
-            {
-                await func();
-            }
-            catch (Exception error)
-            {
-                Logger.Error(error, failureMessage);
-                string message = error.GetBaseException().Message;
-                throw CreateFaultException(failureMessage, message);
-            }
-        }
-
-        /// <summary>
-        /// Same log-and-fault behaviour as the one-argument overload, for delegates taking two
-        /// arguments.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static async Task<TResult> SafeInvokeAsync<TParam1, TParam2, TResult>(Func<TParam1, TParam2, Task<TResult>> func, 
-            TParam1 param1, TParam2 param2, string failureMessage)
-        {
-            try
-            {
-                return await func(param1, param2);
-            }
-            catch (Exception error)
-            {
-                Logger.Error(error, failureMessage);
-                string message = error.GetBaseException().Message;
-                throw CreateFaultException(failureMessage, message);
-            }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public async Task<FirstRunState> GetFirstRunState()
-        {
-            try
-            {
-                // The first-run state is always reported as not completed.
-                var isFirstRunFinished = await Task.FromResult(false);
-
-                return new FirstRunState
-                {
-                    IsCompleted = isFirstRunFinished
-                };
-            }
-            catch (Exception error)
-            {
-                Logger.Error(error, "failed to query first run state");
-                throw CreateFaultException("Failed to check first run state");
-            }
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public async Task CompleteFirstRun()
         {
@@ -264,13 +183,6 @@ namespace Calnoren.Service.Application
         
         #region Subscription
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public async Task<TrialwareStatus> GetTrialwareStatus()
-        {
-            // Returns a default-constructed status with no values filled in.
-            return await Task.FromResult(new TrialwareStatus());
-        }
-        
         public async Task<SubscriptionConfiguration> GetSubscriptionConfiguration(bool invalidate)
         {
             // The invalidate flag is passed straight through to the purchase facade.

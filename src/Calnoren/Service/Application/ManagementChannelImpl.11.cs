@@ -218,7 +218,7 @@ namespace Calnoren.Service.Application
         {
           ProtocolState = _protocol.Value,
           AccountState = _signInInfo.Value.SignInState,
-          SubscriptionStatus = _subscriptionStatus.Value,
+          SubscriptionStatus = _subscriptionProvider.Value,
           VpnState = _vpnConnectionService.CurrentState.VpnState,
           VpnError = _vpnConnectionService.CurrentState.VpnError,
           ServerInfo = _vpnConnectionService.CurrentState.ServerInfo,

@@ -50,24 +50,7 @@ namespace Calnoren.Service.Application
 					// StartNew is given a lambda that returns a Task, so the outer task yields a
 					// Task<Vote> and awaiting it once hands that inner task back as the result;
 					// the vote call itself runs on the thread pool.
-					return ApplicationCore.Instance.SupportManager.VoteAsync( vote );
-				} );
-		}
-
-		/// <summary>
-		///  Retrieve's all articles associated with the provided section.
-		/// </summary>
-		/// <param name="sectionId">Id of the section to retrieve article info for. Cannot be null.</param>
-		/// <param name="locale">The client's locale. Cannot be null.</param>
-		/// <returns>An array of <see cref="Calnoren.Common.Support.Zendesk.Article"/> instances containing article info.</returns>
-		public async Task<Calnoren.Common.Support.Zendesk.Article[]> GetArticles( long sectionId, string locale )
-		{
-			return await Task.Factory.StartNew(
-				() =>
-				{
-					// The locale argument is not passed on; articles are fetched by section id
-					// alone, so every client locale receives the same list.
-					return ApplicationCore.Instance.SupportManager.GetArticlesAsync( sectionId );
+					return _helpService.VoteAsync( vote );
 				} );
 		}
 
@@ -83,7 +66,7 @@ namespace Calnoren.Service.Application
 			return await Task.Factory.StartNew(
 				() =>
 				{
-					return ApplicationCore.Instance.SupportManager.SubmitReview( review );
+					return _reviewService.SubmitReview( review );
 				}
 				);
 		}
@@ -100,7 +83,7 @@ namespace Calnoren.Service.Application
 			return await Task.Factory.StartNew(
 				() =>
 				{
-					return ApplicationCore.Instance.CreateSupportTicketRequest( ticketRequest );
+					return _ticketService.CreateSupportTicketRequest( ticketRequest );
 				}
 			);
 		}
@@ -144,27 +127,6 @@ namespace Calnoren.Service.Application
 		public Task<string> GetVirtualLocation()
 		{
 			return Task.FromResult( _virtualLocation.Value );
-		}
-
-		/// <summary>
-		/// Sets new location in the case of available server service and leaves optimal location in the other case.
-		/// </summary>
-		public async Task SetVirtualLocation( string location )
-		{
-			// Trace to log
-			Logger.Trace<string, object, string>(
-				"EPFHOCLCPPBKCAOHDLMNMBHBCLNFLGCKEBPD",
-				"CLNJJAOPANKNABHJMNIIFMBFCBBGHCNKJAAE",
-				location
-			);
-
-			await Task.Factory.StartNew(
-				() =>
-				{
-					// Set virtual location
-					_virtualLocation.Value = location ?? _preselectedVirtualLocation ?? _virtualLocation.Value;
-				}
-			);
 		}
 
 		/// <summary>
@@ -493,30 +455,6 @@ namespace Calnoren.Service.Application
 		}
 
 		/// <summary>
-		/// Notifies the service about the payment or upsell event.
-		/// </summary>
-		/// <param name="plan">The name of the selected plan (if applicable).</param>
-		/// <param name="details">Selected payment details (if applicable).</param>
-		public async Task<PurchaseReceipt> SubmitPayment( String plan, PaymentDetails details )
-		{
-			return await Task.Factory.StartNew(
-				() => new PurchaseReceipt()
-				);
-		}
-
-		/// <summary>
-		/// Notifies the service about the payment or upsell event.
-		/// </summary>
-		/// <param name="product">The upsell product for this notification.</param>
-		/// <param name="accept">If true, the user accepted the offer. Otherwise, the user did not accept the offer.</param>
-		public async Task<PurchaseReceipt> SubmitUpsellDecision( UpsellProduct product, bool accept )
-		{
-			return await Task.Factory.StartNew(
-				() => new PurchaseReceipt()
-				);
-		}
-
-		/// <summary>
 		/// Queries service state by KeyValueMetadata.
 		/// </summary>
 		public KeyedValueMetadata[] QueryServiceState( Guid[] keys )
@@ -558,7 +496,7 @@ namespace Calnoren.Service.Application
 		{
 			get
 			{
-				return dv;
+				return _firstRunService;
 			}
 		}
 

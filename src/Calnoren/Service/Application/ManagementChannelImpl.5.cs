@@ -141,7 +141,7 @@ namespace Calnoren.Service.Application
                         _wasConnectedBeforeSuspend = _isTrafficDiverted.Value;
                         _wasConnected.Value = false;
 
-                        handlerTask = Task.Run(HandleSuspendEvent);
+                        handlerTask = Task.Run(InternalSuspend);
                         break;
                     case PowerBroadcastStatus.ResumeAutomatic:
                         handlerTask = Task.Run(HandleWakeupEvent);
@@ -389,23 +389,6 @@ namespace Calnoren.Service.Application
             {
                 _wasConnected.Value = true;
             }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public async ValueTask DisposeAsync()
-        {
-            await Task.Yield();
-
-            // Handlers are unhooked here only; Dispose does nothing, so callers must use
-            // DisposeAsync to stop further events reaching this instance.
-            _eventsBroadcaster.IsTrafficDivertedChanged -= HandleIsTrafficDivertedChanged;
-            _eventsBroadcaster.UpsellRequested -= HandleUpsellRequested;
-            _eventsBroadcaster.ClientChannelConnected -= HandleClientChannelConnected;
-            _eventsBroadcaster.TrialwareStatusChanged -= HandleTrialwareStatusChanged;
-            _eventsBroadcaster.DeviceHashChanged -= HandleDeviceHashChanged;
-            _eventsBroadcaster.SubscriptionStatusChanged -= HandleSubscriptionChanged;
-            _eventsBroadcaster.TrafficCountersChanged -= HandleTrafficCountersChanged;
-            _eventsBroadcaster.GdprPolicyAcceptedChanged -= HandleGdprPolicyAcceptedChanged;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -107,39 +107,6 @@ namespace Calnoren.Service.Application
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private async Task InternalConnectTo(string protocol, string location, string reason)
-        {
-            var isDisconnected = _vpnConnectionService.ConnectionState == ConnectionState.Disconnected;
-
-            _eventsBroadcaster.OnConnectionStateChanged(ConnectionState.Connecting);
-
-            await _vpnConnectionService.ConnectTo(protocol, location, reason);
-
-            if (IsPaidOnly() && isDisconnected && _upsellRequestsManager.TryRequestUpsell(UpsellRequest.Connect))
-            {
-                return;
-            }
-
-            TryRequestDisconnectedUpsellNotification();
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private async Task InternalReconnect()
-        {
-            _eventsBroadcaster.OnConnectionStateChanged(ConnectionState.Connecting);
-
-            await _vpnConnectionService.Reconnect();
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private async Task InternalDisconnect(ConnectionReason reason)
-        {
-            await _vpnConnectionService.Disconnect(reason);
-
-            TryRequestDisconnectedUpsellNotification();
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void HandleConnectionBroken(object sender, ValueEventArgs<(VpnSession, VpnConnection)> args)
         {
             HandleNetworkEvent(NetworkEvent.Broken);
@@ -195,7 +162,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void HandleNetworkEvent(NetworkEvent networkEvent, ConnectionFailedState failedState = ConnectionFailedState.None)
         {
-            _eventsBroadcaster.OnNetworkEvent(new NetworkEventDetails
+            _eventsBroadcaster.OnNetworkEvent(new NetworkEventArgs
             {
                 Event = networkEvent,
                 FailedState = failedState

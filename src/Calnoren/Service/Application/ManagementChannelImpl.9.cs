@@ -21,15 +21,13 @@ using TimeZoneConverter;
 // ReSharper disable once CheckNamespace
 namespace Calnoren.Service.Application
 {
-	[ErrorHandlerBehavior]
-	[ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
 	public partial class ManagementChannelImpl : IManagementChannel, IAsyncDisposable, IDisposable
 	{
 		public async Task<SubmitReviewResponse> SubmitReview(Review review)
 		{
 			return await SafeInvokeAsync(async () =>
 			{
-				var response = await _app.SubmitReview(review);
+				var response = await _reviewService.SubmitReview(review);
 				return new SubmitReviewResponse() { Id = response.Id };
 			});
 		}
@@ -42,7 +40,7 @@ namespace Calnoren.Service.Application
 		public async Task<Foundation.Common.Rpc.UserTrafficStatistics[]> GetUserTraffics()
 		{
 			// Device traffic is read synchronously and wrapped in a completed task.
-			return await SafeInvokeAsync(() => Task.FromResult(_bandwidthLimiter.GetAllUsersTraffic().Select(s => new Foundation.Common.Rpc.UserTrafficStatistics { DeviceKey = s.DeviceKey, Traffic = s.Traffic, TimeConsumed = s.ElapsedTime }).ToArray()));
+			return await SafeInvokeAsync(() => Task.FromResult(_bandwidthService.GetAllUsersTraffic().Select(s => new Foundation.Common.Rpc.UserTrafficStatistics { DeviceKey = s.DeviceKey, Traffic = s.Traffic, TimeConsumed = s.ElapsedTime }).ToArray()));
 		}
 
 		public async Task<Section[]> GetAllSections(string locale)
