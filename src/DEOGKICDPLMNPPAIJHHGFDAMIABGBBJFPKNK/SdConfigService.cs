@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK;
 using DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK.AFBLBCHKBJGHABJEFBACDGLJKKHPHACBBPAM.IKKOLHJCPLENDFMCKCIGOFANGMCBNKLOBGI;
+using Foundation.Common;
 using Foundation.Common.Events;
 using Foundation.Common.Threading;
 using Foundation.Vpn.ServiceDiscovery;

@@ -12,7 +12,7 @@ namespace ServiceState
     /// Tracks the persisted running flag; graceful status is fixed at construction and never
     /// changes afterwards.
     /// </summary>
-    internal sealed class ServiceRunState
+    internal sealed class ServiceRunState : Calnoren.Service.Common.IGracefulCloseChecker
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ServiceRunState(

@@ -1,3 +1,4 @@
+using Foundation.Common;
 using Foundation.Common.Data;
 using Foundation.Vpn;
 using Foundation.Vpn.Common;

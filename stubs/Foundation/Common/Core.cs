@@ -108,19 +108,6 @@ namespace Foundation.Common
             found = null;
             return false;
         }
-
-        public static string GetProductName(this Assembly assembly)
-            => assembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? assembly.GetName().Name;
-
-        public static Version GetProductVersion(this Assembly assembly)
-            => assembly.GetName().Version;
-
-        /// <summary>The release is the build part of the file version.</summary>
-        public static int GetProductRelease(this Assembly assembly)
-        {
-            var file = assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version;
-            return Version.TryParse(file, out var v) ? Math.Max(v.Build, 0) : 0;
-        }
     }
 
     public static class Chrono
@@ -143,5 +130,27 @@ namespace Foundation.Common.Serialization
         public static T FromJson<T>(string json) => new JavaScriptSerializer().Deserialize<T>(json);
 
         public static string ToJson(object value) => new JavaScriptSerializer().Serialize(value);
+    }
+}
+
+namespace Foundation.Extensions
+{
+    using System;
+    using System.Reflection;
+
+    public static class AssemblyExtensions
+    {
+        public static string GetProductName(this Assembly assembly)
+            => assembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? assembly.GetName().Name;
+
+        public static Version GetProductVersion(this Assembly assembly)
+            => assembly.GetName().Version;
+
+        /// <summary>The release is the build part of the file version.</summary>
+        public static int GetProductRelease(this Assembly assembly)
+        {
+            var file = assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version;
+            return Version.TryParse(file, out var v) ? Math.Max(v.Build, 0) : 0;
+        }
     }
 }

@@ -10,6 +10,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Xml;
 using Microsoft.Win32;
+using Foundation.Common.Rpc;
 
 namespace Foundation.Common.Data
 {
@@ -25,20 +26,6 @@ namespace Foundation.Common.Data
     public interface IValuable<T> : IValueProvider<T>
     {
         new T Value { get; set; }
-    }
-
-    [DataContract]
-    [KnownType(typeof(string[]))]
-    public class KeyedValueMetadata
-    {
-        [DataMember]
-        public Guid Key { get; set; }
-
-        [DataMember]
-        public object Value { get; set; }
-
-        public string[] ToCollectionList()
-            => Value is string[] list ? list : (Value as IEnumerable<string>)?.ToArray() ?? new string[0];
     }
 
     /// <summary>
@@ -370,6 +357,30 @@ namespace Foundation.Common.Data
 
     public static class DataContainerExtensions
     {
+        /// <summary>The observation written with a type argument (provider.TryObserveValueChanged&lt;T&gt;(...)).</summary>
+        public static bool TryObserveValueChanged<T>(this IValueProvider<T> provider, ValueEventHandler<T> handler, out IDisposable token)
+            => provider.TryObserveValueChanged(handler, out token);
+
         public static IValuable<T> CreateValuable<T>(this IDataContainer container, string key) => container.CreateValuable(key, default(T));
+    }
+}
+
+namespace Foundation.Common.Rpc
+{
+    using System.Linq;
+    using System.Runtime.Serialization;
+
+    [DataContract]
+    [KnownType(typeof(string[]))]
+    public class KeyedValueMetadata
+    {
+        [DataMember]
+        public Guid Key { get; set; }
+
+        [DataMember]
+        public object Value { get; set; }
+
+        public string[] ToCollectionList()
+            => Value is string[] list ? list : (Value as IEnumerable<string>)?.ToArray() ?? new string[0];
     }
 }

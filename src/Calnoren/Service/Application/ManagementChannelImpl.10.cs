@@ -31,7 +31,6 @@ using Foundation.Update;
 using Foundation.Vpn;
 using Foundation.Vpn.Sdk;
 
-using ServiceResult = Calnoren.Common.Rpc.ServiceResult;
 
 namespace Calnoren.Service.Application
 {

@@ -24,7 +24,6 @@ namespace Calnoren.Service.Application
   using Calnoren.Common.Support;
   using Calnoren.Common.Wcf;
   using Calnoren.Service.Logging;
-  using IExceptionHandler = Calnoren.Common.Wcf.IExceptionHandler;
   using BoolSession = Foundation.Common.Threading.NotifiableValueSession<Foundation.Common.Bool>;
   using Credentials = Foundation.Common.Rpc.Subscription.Credentials;
   using Event = Foundation.Analytics.Event;

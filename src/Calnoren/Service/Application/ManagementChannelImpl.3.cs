@@ -15,6 +15,7 @@ using Foundation.Common.Update;
 using Foundation.Common.Update.Channels;
 using Foundation.Common.Utils;
 using Foundation.Extensions;
+using VpnService.Components;
 using Foundation.NativeCrashReport;
 using Foundation.Update;
 using Foundation.Vpn;
@@ -70,7 +71,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Forms;
 using TimeZoneConverter;
-using IAsyncConnection = Foundation.Vpn.Client.Transport.IAsyncConnection;
 
 namespace Calnoren.Service.Application
 {

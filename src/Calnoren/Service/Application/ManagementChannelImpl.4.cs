@@ -44,7 +44,7 @@ namespace Calnoren.Service.Application
 		/// <returns>An object encapsulating details of the recorded vote.</returns>
 		public async Task<Calnoren.Common.Support.Zendesk.Vote> CreateVote( Calnoren.Common.Support.Zendesk.Vote vote )
 		{
-			return await Task.Factory.StartNew(
+			return await await Task.Factory.StartNew(
 				() =>
 				{
 					// StartNew is given a lambda that returns a Task, so the outer task yields a
@@ -63,7 +63,7 @@ namespace Calnoren.Service.Application
 			Calnoren.Common.Support.Review.Review review
 			)
 		{
-			return await Task.Factory.StartNew(
+			return await await Task.Factory.StartNew(
 				() =>
 				{
 					return _reviewService.SubmitReview( review );
@@ -80,7 +80,7 @@ namespace Calnoren.Service.Application
 			Calnoren.Common.Support.Zendesk.TicketRequest ticketRequest
 			)
 		{
-			return await Task.Factory.StartNew(
+			return await await Task.Factory.StartNew(
 				() =>
 				{
 					return _ticketService.CreateSupportTicketRequest( ticketRequest );

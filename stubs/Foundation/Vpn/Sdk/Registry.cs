@@ -88,25 +88,6 @@ namespace Foundation.Vpn.Sdk
 
         public IServiceRegistry Build() => _registry;
     }
-}
-
-namespace Foundation.Vpn.Sdk.IoC
-{
-    [AttributeUsage(AttributeTargets.Parameter)]
-    public sealed class KeyAttribute : Attribute
-    {
-        public KeyAttribute(string name) { Name = name; }
-
-        public string Name { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Parameter)]
-    public sealed class ContainerAttribute : Attribute
-    {
-        public ContainerAttribute(string path) { Path = path; }
-
-        public string Path { get; }
-    }
 
     public interface IServiceRegistry
     {
@@ -130,6 +111,25 @@ namespace Foundation.Vpn.Sdk.IoC
         void RegisterInstance<TService>(TService instance);
 
         void RegisterSingleton<TService>(Func<IServiceRegistry, TService> factory);
+    }
+}
+
+namespace Foundation.Vpn.Sdk.IoC
+{
+    [AttributeUsage(AttributeTargets.Parameter)]
+    public sealed class KeyAttribute : Attribute
+    {
+        public KeyAttribute(string name) { Name = name; }
+
+        public string Name { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Parameter)]
+    public sealed class ContainerAttribute : Attribute
+    {
+        public ContainerAttribute(string path) { Path = path; }
+
+        public string Path { get; }
     }
 
     internal sealed class ServiceRegistry : IServiceRegistry, IServiceRegistrar

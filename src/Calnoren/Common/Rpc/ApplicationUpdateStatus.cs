@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Calnoren.Common.Rpc
+{
+    [DataContract]
+    public class ApplicationUpdateStatus
+    {
+        [DataMember]
+        public bool IsAvailable { get; set; }
+    }
+}

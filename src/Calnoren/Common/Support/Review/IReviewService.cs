@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Calnoren.Common.Support.Review
+{
+    public interface IReviewService
+    {
+        Task<SubmitReviewResponse> SubmitReview(Review review);
+    }
+}
