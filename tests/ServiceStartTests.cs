@@ -2,6 +2,7 @@ using System;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using Calnoren.Common.Rpc;
+using Calnoren.Common.Support.Zendesk;
 using Calnoren.Service.Management;
 using Xunit;
 
@@ -17,6 +18,10 @@ namespace Tests
 
         [OperationContract]
         string GetVersion();
+
+        [OperationContract]
+        [FaultContract(typeof(GenericOperationFault))]
+        ArticleComment CreateComment(ArticleComment articleComment);
     }
 
     public interface IManagementEventsClient
@@ -26,7 +31,7 @@ namespace Tests
     public sealed class ServiceStartTests
     {
         [Fact]
-        public async Task StartedServiceAnswersHeartbeatAndVersionThenStops()
+        public async Task StartedServiceAnswersHeartbeatVersionAndFaultsThenStops()
         {
             var application = new ServiceCore.ServiceApp();
             application.Bootstrap();
@@ -38,6 +43,8 @@ namespace Tests
                 var client = factory.CreateChannel();
                 Assert.True(client.CheckHeartbeat(true));
                 Assert.Equal(typeof(ServiceCore.ServiceApp).Assembly.GetName().Version.ToString(), client.GetVersion());
+                var fault = Assert.Throws<FaultException<GenericOperationFault>>(() => client.CreateComment(new ArticleComment()));
+                Assert.Equal("CreateComment", fault.Detail.Operation);
                 factory.Abort();
             }
             finally

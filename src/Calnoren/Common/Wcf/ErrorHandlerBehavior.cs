@@ -21,7 +21,8 @@ namespace Calnoren.Common.Wcf
 
         public bool HandleError(Exception error)
         {
-            if (!(error is FaultException))
+            // Mono hands the handlers the TargetInvocationException that wraps the operation's error.
+            if (!((error.InnerException ?? error) is FaultException))
             {
                 Logger.Error(error, "Unhandled error in a channel operation.");
             }

@@ -22,6 +22,15 @@ namespace Calnoren.Service.Management
                 var host = new ServiceHost(serviceInstance);
                 try
                 {
+                    // Mono's host takes only ServiceBehaviorAttribute from the class; the class's
+                    // other service behaviors (its ErrorHandlerBehavior) are added here.
+                    foreach (IServiceBehavior behavior in serviceInstance.GetType().GetCustomAttributes(typeof(IServiceBehavior), true))
+                    {
+                        if (!host.Description.Behaviors.Contains(behavior.GetType()))
+                        {
+                            host.Description.Behaviors.Add(behavior);
+                        }
+                    }
                     var binding = new NetTcpBinding(SecurityMode.None)
                     {
                         MaxReceivedMessageSize = 16 * 1024 * 1024,
