@@ -72,6 +72,8 @@ namespace Foundation.Common.Data
                     var old = _read != null ? _read() : _value;
                     if (_comparer.Equals(old, value))
                     {
+                        // A stored value is still written: one equal to the default read back is then kept as set.
+                        _write?.Invoke(value);
                         return;
                     }
                     if (_write != null) _write(value); else _value = value;

@@ -10,7 +10,8 @@ namespace Calnoren.Common.Rpc
 {
     /// <summary>
     /// A snapshot of the service for the client. Its string form (ToString) is the serialized state, which the
-    /// string constructor reads back. Members whose values come from other services are kept as object.
+    /// string constructor reads back. AppOptimizationMode is the user setting's value as
+    /// the client wrote it.
     /// </summary>
     [DataContract]
     public class BundleState
@@ -30,14 +31,14 @@ namespace Calnoren.Common.Rpc
         }
 
         [DataMember] public string ProtocolState { get; set; }
-        [DataMember] public object AccountState { get; set; }
+        [DataMember] public SignInState AccountState { get; set; }
         [DataMember] public SubscriptionStatus SubscriptionStatus { get; set; }
-        [DataMember] public object VpnState { get; set; }
-        [DataMember] public object VpnError { get; set; }
-        [DataMember] public object ServerInfo { get; set; }
+        [DataMember] public ConnectionState VpnState { get; set; }
+        [DataMember] public string VpnError { get; set; }
+        [DataMember] public string ServerInfo { get; set; }
         [DataMember] public string VirtualLocation { get; set; }
         [DataMember] public object AppOptimizationMode { get; set; }
-        [DataMember] public object NetworkNames { get; set; }
+        [DataMember] public string[] NetworkNames { get; set; }
         [DataMember] public bool UseDomainFronting { get; set; }
         [DataMember] public bool UseDns64Compensation { get; set; }
         [DataMember] public bool UseLocalServerSwitching { get; set; }
@@ -54,7 +55,7 @@ namespace Calnoren.Common.Rpc
         [DataMember] public bool UseBwControl { get; set; }
         [DataMember] public bool IsMajorUpdateAvailable { get; set; }
         [DataMember] public string VpnLogPath { get; set; }
-        [DataMember] public object OriginalExternalIp { get; set; }
+        [DataMember] public string OriginalExternalIp { get; set; }
 
         public override string ToString() => DataContractCodec.Create<BundleState>().Encode(this);
     }

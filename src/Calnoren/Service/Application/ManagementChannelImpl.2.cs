@@ -242,6 +242,7 @@ namespace Calnoren.Service.Application
       // Through the proxy, HandleSubscriptionChanged fires only when the enablements comparer sees
       // a difference, not on every status update.
       _subscriptionProvider.CreateProxy(SubscriptionStatus.EnablementsComparer).ValueChanged += HandleSubscriptionChanged;
+      _subscriptionProvider.CreateProxy(SubscriptionStatus.EnablementsComparer).ValueChanged += OnSubscriptionChanged;
       _backendFactory = new BackendFactory(_serviceRegistry);
       // The tracker is initialized before the installer-event task starts and before the app-start
       // event is tracked.

@@ -48,8 +48,8 @@ namespace Calnoren.Service.Application
 				() =>
 				{
 					// StartNew is given a lambda that returns a Task, so the outer task yields a
-					// Task<Vote> and awaiting it once hands that inner task back as the result;
-					// the vote call itself runs on the thread pool.
+					// Task<Vote>; it is awaited twice, to the vote itself. The vote call starts on
+					// the thread pool.
 					return _helpService.VoteAsync( vote );
 				} );
 		}

@@ -35,6 +35,9 @@ namespace Calnoren.Service.Application
             return location == null ? InternalConnect(protocol, source) : InternalConnectTo(protocol, location, source);
         }
 
-        private Task ConnectTo() => InternalReconnect();
+        /// <summary>
+        /// The wake-up reconnect: the resume auto-connect, with the stored protocol and location.
+        /// </summary>
+        private Task ConnectTo() => StartServiceCore();
     }
 }

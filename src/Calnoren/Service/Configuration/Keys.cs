@@ -12,7 +12,7 @@ namespace Calnoren.Service.Configuration
         public const string GdprPolicyAccepted = "GdprPolicyAccepted";
         public const string VirtualLocation = "VirtualLocation";
         public const string Protocol = "Protocol";
-        public const string IsPaidOnly = "IsPaidOnly";
+        public const string IsPaidOnly = "Subscription.isPaidOnly";
         public const string BundleState = "BundleState";
         public const string ClientState = "ClientState";
         public const string LanguageCodeIso2 = "LanguageCodeIso2";

@@ -93,7 +93,11 @@ namespace Foundation.Vpn.BandwidthLimit
         {
             _configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
             _statistics = statistics ?? throw new ArgumentNullException(nameof(statistics));
+            Current = this;
         }
+
+        /// <summary>The service created last, for tests and tries (as VpnTunnel.Current).</summary>
+        public static BandwidthService Current { get; private set; }
 
         public event EventHandler<ValueEventArgs<BandwidthEvent>> BandwidthEvent;
 

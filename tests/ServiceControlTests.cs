@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading.Tasks;
+using Calnoren.Common.Rpc;
+using Calnoren.Service.Management;
+using Calnoren.Service.Configuration;
+using Foundation.Vpn;
+using Foundation.Vpn.Common;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    [ServiceContract(Name = nameof(IManagementChannel), CallbackContract = typeof(IControlEvents))]
+    public interface IControlClient
+    {
+        [OperationContract]
+        void SubscribeToEvents();
+
+        [OperationContract]
+        bool CheckHeartbeat(bool communicationLayerOnly);
+    }
+
+    public interface IControlEvents
+    {
+        [OperationContract(IsOneWay = true)]
+        void OnConnectionStateChanged(ConnectionState state);
+    }
+
+    public sealed class ControlEvents : IControlEvents
+    {
+        public readonly ConcurrentQueue<ConnectionState> States = new ConcurrentQueue<ConnectionState>();
+
+        public void OnConnectionStateChanged(ConnectionState state) => States.Enqueue(state);
+    }
+
+    public sealed class ServiceControlTests
+    {
+        private readonly string _launchLog = Path.GetTempFileName();
+
+        public ServiceControlTests()
+        {
+            // The client-app script (App.config's ClientAppPath) appends its arguments to this file.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            Environment.SetEnvironmentVariable("CLIENT_APP_LOG", _launchLog);
+        }
+
+        private string[] Launches() => File.ReadAllLines(_launchLog);
+
+        private async Task<bool> Eventually(Func<bool> condition, double seconds = 10)
+        {
+            for (var i = 0; i < seconds * 10 && !condition(); i++) await Task.Delay(100);
+            return condition();
+        }
+
+        /// <summary>Starts the application on a registry key where a channel has run before (so this version is
+        /// stored) with RunOnWindowsLaunch as given; for a first install, on an emptied key.</summary>
+        private static async Task<ServiceCore.ServiceApp> StartApp(bool firstInstall = false, bool runOnLaunch = true)
+        {
+            var channel = TestChannel.Create();
+            await channel.FirstRunService.WaitUntilFirstRunCheckCompleted();
+            var settings = channel.GetGeneralSettings();
+            settings.RunOnWindowsLaunch = runOnLaunch;
+            channel.SetGeneralSettings(settings);
+            await TestChannel.Close(channel);
+            if (firstInstall) Registry.LocalMachine.DeleteSubKeyTree(RegistryKeys.DirectorySubscriberFull, false);
+            var application = new ServiceCore.ServiceApp();
+            application.Bootstrap();
+            await application.Start();
+            return application;
+        }
+
+        private static (DuplexChannelFactory<IControlClient>, IControlClient) Connect(ControlEvents events)
+        {
+            var factory = new DuplexChannelFactory<IControlClient>(new InstanceContext(events),
+                new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromSeconds(15) }, new EndpointAddress(ServiceHostFactory.ManagementChannelAddress));
+            return (factory, factory.CreateChannel());
+        }
+
+        [Fact]
+        public async Task StopPastTimeoutFaultsExitedAndSecondStopClosesTheRest()
+        {
+            var application = await StartApp();
+            var timeout = await Assert.ThrowsAsync<TimeoutException>(() => application.Stop(TimeSpan.Zero));
+            Assert.Same(timeout, await Assert.ThrowsAsync<TimeoutException>(() => application.Exited));
+
+            await application.Stop(TimeSpan.FromSeconds(10));
+            Assert.ThrowsAny<Exception>(() => Connect(new ControlEvents()).Item2.CheckHeartbeat(true));
+        }
+
+        [Theory]
+        [InlineData(false, true, 2)]
+        [InlineData(false, false, 0)]
+        [InlineData(true, true, 1)]
+        public async Task ClientAppStartsAfterStartAndAtLogonOnlyWhenRunOnLaunchAndNotFirstInstall(bool firstInstall, bool runOnLaunch, int launches)
+        {
+            var application = await StartApp(firstInstall, runOnLaunch);
+            try
+            {
+                await Eventually(() => Launches().Length >= (firstInstall ? 0 : launches / 2), 3);
+                application.HandleSessionLogon();
+                await Eventually(() => Launches().Length >= launches, 3);
+                await Task.Delay(500);
+                Assert.Equal(Enumerable.Repeat("", launches), Launches());
+            }
+            finally
+            {
+                await application.Stop(TimeSpan.FromSeconds(10));
+            }
+        }
+
+        [Theory]
+        [InlineData(128, "#426")]
+        [InlineData(129, "#412")]
+        [InlineData(130, "#480 #522")]
+        [InlineData(131, null)]
+        public async Task CustomCommandStartsClientInUserSessionWithItsArguments(int command, string arguments)
+        {
+            new ServiceCore.ServiceApp().HandleExternalCommand(command);
+
+            await Eventually(() => Launches().Length > 0, arguments == null ? 1 : 5);
+            Assert.Equal(arguments == null ? new string[0] : new[] { arguments }, Launches());
+        }
+
+        [Fact]
+        public async Task SuspendDisconnectsAndWakeupWithoutDivertedTrafficDoesNotReconnect()
+        {
+            var application = await StartApp();
+            var (factory, client) = Connect(new ControlEvents());
+            try
+            {
+                client.SubscribeToEvents();
+                var tunnel = VpnTunnel.Current;
+                Assert.True(application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.PowerStatusChange));
+                Assert.Empty(tunnel.StopReasons);
+
+                application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.Suspend);
+                Assert.Equal(new[] { "Suspend" }, tunnel.StopReasons);
+
+                application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.ResumeAutomatic);
+                Assert.False(await Eventually(() => tunnel.StartedWith.Count > 0, 3));
+            }
+            finally
+            {
+                factory.Abort();
+                await application.Stop(TimeSpan.FromSeconds(10));
+            }
+        }
+
+        [Fact]
+        public async Task HeartbeatBeyondCommunicationLayerIsFalse()
+        {
+            var application = await StartApp();
+            var (factory, client) = Connect(new ControlEvents());
+            try
+            {
+                Assert.False(client.CheckHeartbeat(false));
+            }
+            finally
+            {
+                factory.Abort();
+                await application.Stop(TimeSpan.FromSeconds(10));
+            }
+        }
+    }
+}

@@ -1,0 +1,273 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.ServiceModel;
+using System.Threading.Tasks;
+using Calnoren.Common.Rpc;
+using Calnoren.Service.Application;
+using Calnoren.Service.Common;
+using Calnoren.Service.Configuration;
+using Foundation.Common;
+using Foundation.Common.Networking;
+using Foundation.Common.NotificationChannel;
+using Foundation.Common.Rpc;
+using Foundation.Common.Rpc.Subscription;
+using Foundation.Premium;
+using Foundation.Vpn;
+using Foundation.Vpn.BandwidthLimit;
+using Foundation.Vpn.Common;
+using Foundation.Vpn.Networking;
+using Foundation.Vpn.ServiceDiscovery;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>A UI client's callback as the channel sees it: keeps every event it is sent.</summary>
+    public sealed class EventRecorder : IManagementEvents
+    {
+        private readonly List<(string Name, object Value)> _events = new List<(string, object)>();
+
+        public object[] Of(string name) { lock (_events) return _events.Where(e => e.Name == name).Select(e => e.Value).ToArray(); }
+
+        public Task WaitFor(string name, Func<object, bool> match = null) => Until(() => Of(name).Any(match ?? (_ => true)));
+
+        public static async Task Until(Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+            Assert.True(condition());
+        }
+
+        private void Add(object value = null, [CallerMemberName] string name = null) { lock (_events) _events.Add((name, value)); }
+
+        public void OnBandwidthEvent(BandwidthEvent bandwidthEvent) => Add(bandwidthEvent);
+        public void OnBandwidthStatusChanged(BandwidthStatus status) => Add(status);
+        public void OnTrafficStatisticsChanged(UserTrafficStatistics[] statistics) => Add(statistics);
+        public void OnSpeedChanged(double speed) => Add(speed);
+        public void OnNotification(NotificationMetadata notification) => Add(notification);
+        public void OnMarketingMessage(MarketingMessage message) => Add(message);
+        public void OnBandwidthDataChanged(BandwidthData data) => Add(data);
+        public void OnSubscriptionStatusChanged(SubscriptionStatus status) => Add(status);
+        public void OnSubscriptionChanged(SubscriptionStatus status) => Add(status);
+        public void OnTrialwareStatusChanged(TrialwareStatus status) => Add(status);
+        public void OnDeviceHashChanged(string deviceHash) => Add(deviceHash);
+        public void OnUpsellRequested(UpsellRequest request) => Add(request);
+        public void OnGdprPolicyAcceptedChanged(Bool accepted) => Add(accepted);
+        public void OnVirtualLocationChanged(string location) => Add(location);
+        public void OnConnectionStateChanged(ConnectionState state) => Add(state);
+        public void OnNetworkChanged() => Add();
+        public void OnNetworkEvent(NetworkEventArgs args) => Add(args);
+        public void OnConfigurationUpdated(MonitoredSettings settings) => Add(settings);
+        public void OnConfigurationRestored(MonitoredSettings settings) => Add(settings);
+    }
+
+    public sealed class VpnTests : IAsyncLifetime
+    {
+        private ManagementChannelImpl _channel;
+        private readonly EventRecorder _client = new EventRecorder();
+
+        private VpnTunnel Tunnel => VpnTunnel.Current;
+
+        public Task InitializeAsync()
+        {
+            _channel = TestChannel.Create();
+            return Task.CompletedTask;
+        }
+
+        public async Task DisposeAsync()
+        {
+            BillingBackend.Instance.SetStatus(null, null);
+            InMemoryServiceDiscoverer.Clear();
+            await TestChannel.Close(_channel);
+        }
+
+        /// <summary>The client subscribes as Subscribe does over WCF: its callback joins the channel.</summary>
+        private void ConnectClient() => typeof(ManagementChannelImpl).GetMethod("AddCallbackChannel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_channel, new object[] { _client });
+
+        /// <summary>The client ends its onboarding.</summary>
+        private Task EndFirstRun() => _channel.SetClientState(new ClientState(false));
+
+        [Fact]
+        public async Task ConnectSkipsDuringFirstRunThenConnectsWithGeneralSettings()
+        {
+            ConnectClient();
+            await _channel.Connect(VpnProtocols.IpSec, ConnectionReason.User);
+            Assert.Empty(Tunnel.StartedWith);
+
+            await EndFirstRun();
+            _channel.SetGeneralSettings(new GeneralSettingsData { PreventIPLeak = true });
+            await _channel.Connect(VpnProtocols.OpenVpn, ConnectionReason.User);
+
+            var options = Tunnel.StartedWith.Single();
+            Assert.Equal((VpnProtocols.OpenVpn, VpnLocation.Default.Code, true), (options.Protocol, options.Location, options.PreventIPLeaks));
+            Assert.Equal(VpnInterfaceConfiguration.Default.LocalAddress, options.InterfaceConfiguration.LocalAddress);
+            Assert.Equal(ConnectionState.Connected, _channel.GetConnectionState());
+            await _client.WaitFor(nameof(IManagementEvents.OnConnectionStateChanged), s => (ConnectionState) s == ConnectionState.Connected);
+        }
+
+        [Theory]
+        [InlineData(NetworkAdapterStatus.AdapterNotFound, ConnectionFailedState.AdapterNotFound)]
+        [InlineData(NetworkAdapterStatus.Corrupted, ConnectionFailedState.DriverCorrupted)]
+        [InlineData(NetworkAdapterStatus.Ok, ConnectionFailedState.None)]
+        public async Task FailedConnectIsNetworkEventAndFault(NetworkAdapterStatus adapter, ConnectionFailedState expected)
+        {
+            ConnectClient();
+            await EndFirstRun();
+            Tunnel.AdapterStatus = adapter;
+            Tunnel.FailNextStart(new IOException("no route"));
+
+            await Assert.ThrowsAsync<FaultException<GenericOperationFault>>(() => _channel.ConnectTo(VpnProtocols.IpSec, "de", ConnectionReason.User));
+
+            await _client.WaitFor(nameof(IManagementEvents.OnNetworkEvent), e => ((NetworkEventArgs) e).Event == NetworkEvent.FailedToConnect && ((NetworkEventArgs) e).FailedState == expected);
+            Assert.Equal(ConnectionState.Disconnected, _channel.GetConnectionState());
+        }
+
+        [Theory]
+        [InlineData(ConnectionReason.HotKey, Constants.ConnectionSourceHotKey)]
+        [InlineData(ConnectionReason.OftenForgot, Constants.ConnectionSourceUser)]
+        public async Task DisconnectMapsReason(ConnectionReason reason, string source)
+        {
+            await EndFirstRun();
+            await _channel.ConnectTo(VpnProtocols.IpSec, "de", ConnectionReason.User);
+
+            await _channel.Disconnect(reason);
+
+            Assert.Equal(source, Tunnel.StopReasons.Last());
+            Assert.Equal(ConnectionState.Disconnected, _channel.GetConnectionState());
+        }
+
+        [Fact]
+        public async Task ProtocolsAndSuggestion()
+        {
+            Assert.Equal(VpnProtocols.All, _channel.GetSupportedVpnProtocols());
+            Assert.Equal(VpnProtocols.IpSec, await _channel.SuggestVpnProtocol());
+        }
+
+        [Theory]
+        [InlineData(nameof(VpnTunnel.RaiseConnectionBroken), NetworkEvent.Broken)]
+        [InlineData(nameof(VpnTunnel.RaiseUnexpectedDeceased), NetworkEvent.Broken)]
+        [InlineData(nameof(VpnTunnel.RaiseFailedToConnect), NetworkEvent.FailedToConnect)]
+        public async Task SessionEventsAreBroadcast(string raise, NetworkEvent expected)
+        {
+            ConnectClient();
+            await EndFirstRun();
+            await _channel.ConnectTo(VpnProtocols.IpSec, "de", ConnectionReason.User);
+
+            typeof(VpnTunnel).GetMethod(raise).Invoke(Tunnel, null);
+
+            await _client.WaitFor(nameof(IManagementEvents.OnNetworkEvent), e => ((NetworkEventArgs) e).Event == expected);
+            Assert.Equal(ConnectionState.Disconnected, _channel.GetConnectionState());
+        }
+
+        [Fact]
+        public async Task VirtualLocationsComeFromDiscovery()
+        {
+            Assert.Equal(new[] { VpnLocation.Default.Code }, await _channel.GetAvailableVirtualLocations());
+            InMemoryServiceDiscoverer.AddLocation("de", "Germany", 0.25);
+            InMemoryServiceDiscoverer.AddLocation("us", "United States", 0.5);
+
+            Assert.Equal(new[] { "de", "Germany", "us", "United States" }, await _channel.GetVirtualLocations());
+            Assert.Equal(new[] { "de", "us" }, await _channel.GetAvailableVirtualLocations());
+            await _channel.SetVirtualLocation("us");
+            Assert.Equal("us", await _channel.GetVirtualLocation());
+            Assert.Equal(0.5, await _channel.GetServerLoad());
+        }
+
+        [Fact]
+        public async Task SetVirtualLocationReconnectsWithStoredProtocol()
+        {
+            ConnectClient();
+            await EndFirstRun();
+            await _channel.ConnectTo(VpnProtocols.WireGuard, "us", ConnectionReason.User);
+
+            await _channel.SetVirtualLocation(VpnLocation.Default.Code.ToUpperInvariant());
+            Assert.Single(Tunnel.StartedWith);
+
+            await _channel.SetVirtualLocation("de");
+            var options = Tunnel.StartedWith.Last();
+            Assert.Equal((2, VpnProtocols.WireGuard, "de"), (Tunnel.StartedWith.Count, options.Protocol, options.Location));
+            await _client.WaitFor(nameof(IManagementEvents.OnVirtualLocationChanged), l => (string) l == "de");
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task SubscriptionChangeMovesLocationAndExpiryEndsPaidOnlyConnection(bool paidOnly)
+        {
+            ConnectClient();
+            await EndFirstRun();
+            await _channel.ConnectTo(VpnProtocols.IpSec, "us", ConnectionReason.User);
+            var premium = new Package { Id = PackageId.Premium, Status = PackageStatus.Enabled, Expires = DateTimeOffset.UtcNow.AddDays(1) };
+            BillingBackend.Instance.SetStatus(null, new SubscriptionStatus { Packages = new[] { premium } });
+            await _channel.PreselectVirtualLocation("de");
+            await _channel.QuerySubscription(true);
+            await EventRecorder.Until(() => Tunnel.StartedWith.Count == 2 && _channel.GetConnectionState() == ConnectionState.Connected);
+            Assert.Equal("de", Tunnel.StartedWith.Last().Location);
+
+            using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.DirectorySubscriberFull + "\\" + RegistryKeys.ManagementChannel))
+                key.SetValue("Subscription.isPaidOnly", paidOnly.ToString());
+            premium.Expires = DateTimeOffset.UtcNow.AddDays(-1);
+            BillingBackend.Instance.SetStatus(null, new SubscriptionStatus { Packages = new[] { premium } });
+            await _channel.QuerySubscription(true);
+
+            // Paid-only: the connection ends; otherwise it moves to the default location.
+            await EventRecorder.Until(() => paidOnly
+                ? Tunnel.StopReasons.Contains("reason_sub_expired") && _channel.GetConnectionState() == ConnectionState.Disconnected
+                : Tunnel.StartedWith.Count == 3 && Tunnel.StartedWith.Last().Location == VpnLocation.Default.Code);
+            Assert.Equal(VpnLocation.Default.Code, await _channel.GetVirtualLocation());
+        }
+
+        [Fact]
+        public async Task TrafficIsReportedAndBroadcast()
+        {
+            ConnectClient();
+            Tunnel.AddTraffic(100, 20);
+            var data = await _channel.GetBandwidthData();
+            Assert.Equal((100L, 20L), (data.RX, data.TX));
+            await _client.WaitFor(nameof(IManagementEvents.OnBandwidthDataChanged), d => ((BandwidthData) d).RX == 100);
+
+            BandwidthService.Current.ReportTraffic("laptop", 500, TimeSpan.FromSeconds(2));
+            var device = (await _channel.GetUserTraffics()).Single();
+            Assert.Equal(("laptop", 500L), (device.DeviceKey, device.Traffic));
+            await _client.WaitFor(nameof(IManagementEvents.OnSpeedChanged), s => (double) s == 250);
+            await _client.WaitFor(nameof(IManagementEvents.OnTrafficStatisticsChanged));
+            Assert.Single(await _channel.GetUserTrafficStatistics());
+            Assert.Null(await _channel.GetUserBandwidthUsage());
+        }
+
+        [Fact]
+        public async Task NetworkInformationFollowsFirstRunAndClient()
+        {
+            var provider = (INetworkChangePropertiesProvider) typeof(ManagementChannelImpl).GetField("_networkChangePropertiesProvider", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_channel);
+            var network = new NetworkDiscoveryManager();
+            Assert.Equal(string.Empty, await _channel.GetIPv4Address());
+            Assert.False(provider.IsEnabled);
+
+            await EndFirstRun();
+            ConnectClient();
+            Assert.Equal(network.IPv4Address, await _channel.GetIPv4Address());
+            Assert.Equal(network.IsConnectedToInternet, await _channel.GetIsInternetConnected());
+            Assert.True(provider.IsEnabled);
+        }
+
+        [Fact]
+        public async Task LatencyIsMeasuredOnLoopback()
+        {
+            Assert.Equal(TimeSpan.Zero, _channel.GetCurrentLatency());
+            await _channel.UpdateLatency();
+            Assert.True(_channel.GetCurrentLatency() > TimeSpan.Zero);
+        }
+
+        [Fact]
+        public async Task FixedAnswers()
+        {
+            Assert.Equal(new[] { string.Empty }, await _channel.GetQuickLocations());
+            Assert.True(await _channel.UpdateQuickLocations("de"));
+            Assert.Equal(string.Empty, await _channel.GetActiveAdapterSSID());
+            Assert.False(await _channel.StartQuickProtect("de"));
+        }
+    }
+}
