@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using Calnoren.Common.Rpc;
@@ -9,6 +10,9 @@ using Calnoren.Service.Management;
 using Calnoren.Service.Configuration;
 using Foundation.Vpn;
 using Foundation.Vpn.Common;
+using Foundation.Vpn.Sdk;
+using Foundation.Common;
+using Foundation.Common.Networking;
 using Microsoft.Win32;
 using Xunit;
 
@@ -22,6 +26,12 @@ namespace Tests
 
         [OperationContract]
         bool CheckHeartbeat(bool communicationLayerOnly);
+
+        [OperationContract]
+        void UnsubscribeFromEvents();
+
+        [OperationContract]
+        void Connect(string protocol, ConnectionReason reason);
     }
 
     public interface IControlEvents
@@ -125,8 +135,22 @@ namespace Tests
             Assert.Equal(arguments == null ? new string[0] : new[] { arguments }, Launches());
         }
 
-        [Fact]
-        public async Task SuspendDisconnectsAndWakeupWithoutDivertedTrafficDoesNotReconnect()
+        /// <summary>The network-state stand-in tells the channel that traffic goes through the tunnel, as a real
+        /// tunnel interface coming up would.</summary>
+        private static void RaiseTrafficDiverted(ServiceCore.ServiceApp application)
+        {
+            const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+            var channel = typeof(ServiceCore.ServiceApp).GetField("_channel", Private).GetValue(application);
+            var registry = (IServiceRegistry) channel.GetType().GetField("_serviceRegistry", Private).GetValue(channel);
+            var awareness = registry.GetInstance<INetworkStateAwareness>();
+            var handler = (Delegate) awareness.GetType().GetField(nameof(INetworkStateAwareness.IsTrafficDivertedChanged), Private).GetValue(awareness);
+            handler.DynamicInvoke(awareness, new ValueEventArgs<bool>(true));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task SuspendDisconnectsAndWakeupReconnectsOnlyWhenTrafficWasDiverted(bool diverted)
         {
             var application = await StartApp();
             var (factory, client) = Connect(new ControlEvents());
@@ -136,16 +160,46 @@ namespace Tests
                 var tunnel = VpnTunnel.Current;
                 Assert.True(application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.PowerStatusChange));
                 Assert.Empty(tunnel.StopReasons);
+                if (diverted) RaiseTrafficDiverted(application);
 
                 application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.Suspend);
-                Assert.Equal(new[] { "Suspend" }, tunnel.StopReasons);
+                Assert.True(await Eventually(() => tunnel.StopReasons.SequenceEqual(new[] { "Suspend" })));
 
                 application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.ResumeAutomatic);
-                Assert.False(await Eventually(() => tunnel.StartedWith.Count > 0, 3));
+                Assert.Equal(diverted, await Eventually(() => tunnel.StartedWith.Count > 0, diverted ? 15 : 3));
             }
             finally
             {
                 factory.Abort();
+                await application.Stop(TimeSpan.FromSeconds(10));
+            }
+        }
+
+        [Fact]
+        public async Task EventsReachSubscribedClientsUntilTheyUnsubscribeOrClose()
+        {
+            var application = await StartApp();
+            ControlEvents first = new ControlEvents(), second = new ControlEvents(), third = new ControlEvents();
+            var (firstFactory, firstClient) = Connect(first);
+            var (secondFactory, secondClient) = Connect(second);
+            var (thirdFactory, thirdClient) = Connect(third);
+            try
+            {
+                firstClient.SubscribeToEvents();
+                secondClient.SubscribeToEvents();
+                thirdClient.SubscribeToEvents();
+                secondClient.UnsubscribeFromEvents();
+                thirdFactory.Abort();
+
+                firstClient.Connect(VpnProtocols.IpSec, ConnectionReason.User);
+                Assert.True(await Eventually(() => first.States.Contains(ConnectionState.Connected)));
+                Assert.Empty(second.States);
+                Assert.Empty(third.States);
+            }
+            finally
+            {
+                firstFactory.Abort();
+                secondFactory.Abort();
                 await application.Stop(TimeSpan.FromSeconds(10));
             }
         }

@@ -38,7 +38,7 @@ namespace Calnoren.Service.Management
         {
             lock (_sync)
             {
-                if (_disposed || target == null || _targets.Contains(target))
+                if (_disposed || target == null || IndexOf(target) >= 0)
                 {
                     return false;
                 }
@@ -52,8 +52,21 @@ namespace Calnoren.Service.Management
         {
             lock (_sync)
             {
-                return _targets.Remove(target) && _targets.Count == 0;
+                var index = IndexOf(target);
+                if (index < 0)
+                {
+                    return false;
+                }
+                _targets.RemoveAt(index);
+                return _targets.Count == 0;
             }
+        }
+
+        /// <summary>Mono hands out a new callback proxy on every call, so a client is also known by its session.</summary>
+        private int IndexOf(IManagementEvents target)
+        {
+            var session = (target as IContextChannel)?.SessionId;
+            return _targets.FindIndex(t => Equals(t, target) || (session != null && (t as IContextChannel)?.SessionId == session));
         }
 
         public bool IsTargetCollectionEmpty()
