@@ -3,6 +3,7 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using Calnoren.Common.Rpc;
 using Calnoren.Common.Support.Zendesk;
+using Foundation.Common.Rpc.Subscription;
 using Calnoren.Service.Management;
 using Xunit;
 
@@ -22,6 +23,9 @@ namespace Tests
         [OperationContract]
         [FaultContract(typeof(GenericOperationFault))]
         ArticleComment CreateComment(ArticleComment articleComment);
+
+        [OperationContract]
+        SubscriptionStatus SignIn(SignInInfo info);
     }
 
     public interface IManagementEventsClient
@@ -45,6 +49,7 @@ namespace Tests
                 Assert.Equal(typeof(ServiceCore.ServiceApp).Assembly.GetName().Version.ToString(), client.GetVersion());
                 var fault = Assert.Throws<FaultException<GenericOperationFault>>(() => client.CreateComment(new ArticleComment()));
                 Assert.Equal("CreateComment", fault.Detail.Operation);
+                Assert.Throws<FaultException>(() => client.SignIn(new SignInInfo { UserName = "nobody", Password = "none" }));
                 factory.Abort();
             }
             finally

@@ -9,7 +9,7 @@ using NLog;
 namespace Calnoren.Common.Wcf
 {
     /// <summary>
-    /// Turns a FaultException thrown by an operation into a fault message the client can read.
+    /// Turns an error thrown by an operation into a fault message the client can read.
     /// Mono never sends a FaultException's reason or detail by itself, so the message is built here
     /// with the addressing fault namespace and the action of the incoming request.
     /// </summary>
@@ -31,9 +31,11 @@ namespace Calnoren.Common.Wcf
 
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
         {
-            var faultException = error as FaultException;
+            // Any other error reaches the client as the plain internal-error fault, without its details.
+            var faultException = error as FaultException ?? new FaultException(
+                new FaultReason("The server was unable to process the request due to an internal error."), new FaultCode("InternalServiceFault"));
             var action = OperationContext.Current?.IncomingMessageHeaders?.Action;
-            if (faultException == null || action == null)
+            if (action == null)
             {
                 return;
             }
