@@ -12,6 +12,10 @@ using Calnoren.Service.Common;
 using Calnoren.Service.Configuration;
 using Foundation.Common;
 using Foundation.Common.Networking;
+using Calnoren.Service.Management;
+using Foundation.Vpn.Sdk;
+using Foundation.Common.Events;
+using Foundation.Common.Data;
 using Foundation.Common.NotificationChannel;
 using Foundation.Common.Rpc;
 using Foundation.Common.Rpc.Subscription;
@@ -21,6 +25,7 @@ using Foundation.Vpn.BandwidthLimit;
 using Foundation.Vpn.Common;
 using Foundation.Vpn.Networking;
 using Foundation.Vpn.ServiceDiscovery;
+using Foundation.Vpn.ServiceDiscovery.Events;
 using Microsoft.Win32;
 using Xunit;
 
@@ -89,6 +94,31 @@ namespace Tests
 
         /// <summary>The client ends its onboarding.</summary>
         private Task EndFirstRun() => _channel.SetClientState(new ClientState(false));
+
+        [Fact]
+        public async Task AdapterCollisionTakesFirstFreeAddressAndConfigUpdateReplacesOnlyTheInterface()
+        {
+            var registry = (IServiceRegistry) typeof(ManagementChannelImpl).GetField("_serviceRegistry", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_channel);
+            var stored = new RegistryDataContainer(RegistryKeys.DirectorySubscriberFull).Open("Fx")
+                .CreateDataContractValuable(Calnoren.Service.StorageNames.CurrentConfiguration, VpnInterfaceConfiguration.Default);
+            await EndFirstRun();
+            await _channel.Connect(VpnProtocols.IpSec, ConnectionReason.User);
+            await _channel.Disconnect(ConnectionReason.User);
+
+            ((ManagementEventAsyncBroadcaster) registry.GetInstance<IManagementEventDispatcher>()).OnNetworkEvent(
+                new NetworkEventArgs { Event = NetworkEvent.FailedToConnect, FailedState = ConnectionFailedState.CannotCreateVirtualAdapter });
+            Assert.True(stored.Value.Collision);
+            await registry.GetInstance<IEventBus>().PublishAsync(new InterfaceConfigUpdatedEvent(new InterfaceConfig { Mtu = 1280 }));
+            Assert.Equal(1280, stored.Value.InterfaceConfig.Mtu);
+            Assert.True(stored.Value.Collision);
+            Assert.Equal(VpnInterfaceConfiguration.Default.LocalAddress, stored.Value.LocalAddress);
+
+            await _channel.Connect(VpnProtocols.IpSec, ConnectionReason.User);
+            var used = Tunnel.StartedWith.Last().InterfaceConfiguration;
+            Assert.False(used.Collision);
+            Assert.Equal(VpnInterfaceConfiguration.Default.LocalAddress, used.LocalAddress);
+            Assert.False(stored.Value.Collision);
+        }
 
         [Fact]
         public async Task ConnectSkipsDuringFirstRunThenConnectsWithGeneralSettings()
