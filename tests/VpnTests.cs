@@ -120,6 +120,28 @@ namespace Tests
             Assert.False(stored.Value.Collision);
         }
 
+        private sealed class ShutdownException : InvalidOperationException
+        {
+            public ShutdownException() { HResult = Constants.APPLICATION_SHUTDOWN_HR; }
+        }
+
+        [Fact]
+        public async Task FailedDisconnectRestoresTheFlagAndAShutdownFailureIsIgnored()
+        {
+            var wasConnected = new RegistryDataContainer(RegistryKeys.DirectorySubscriberFull).Open(RegistryKeys.ManagementChannel).CreateValuable(Keys.WasConnected, Bool.False);
+            await EndFirstRun();
+            await _channel.ConnectTo(VpnProtocols.IpSec, "de", ConnectionReason.User);
+            Assert.True(wasConnected.Value);
+
+            Tunnel.FailNextStop(new InvalidOperationException("busy"));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => _channel.Disconnect(ConnectionReason.User));
+            Assert.True(wasConnected.Value);
+
+            Tunnel.FailNextStop(new ShutdownException());
+            await _channel.Disconnect(ConnectionReason.User);
+            Assert.Equal(new[] { "user", "user" }, Tunnel.StopReasons);
+        }
+
         [Fact]
         public async Task ConnectSkipsDuringFirstRunThenConnectsWithGeneralSettings()
         {

@@ -42,6 +42,7 @@ namespace Foundation.Vpn
         private readonly List<VpnOptions> _started = new List<VpnOptions>();
         private readonly List<string> _stopReasons = new List<string>();
         private Exception _nextStartFailure;
+        private Exception _nextStopFailure;
         private VpnConnectionCounters _counters;
 
         public VpnTunnel()
@@ -116,11 +117,15 @@ namespace Foundation.Vpn
 
         public async Task StopAsync(string reason)
         {
+            Exception failure;
             lock (_sync)
             {
                 _stopReasons.Add(reason);
-                if (State == VpnTunnelState.Disconnected) return;
+                failure = _nextStopFailure;
+                _nextStopFailure = null;
+                if (failure == null && State == VpnTunnelState.Disconnected) return;
             }
+            if (failure != null) throw failure;
 
             MoveTo(VpnTunnelState.Disconnecting);
             await Task.Yield();
@@ -132,6 +137,12 @@ namespace Foundation.Vpn
         public void FailNextStart(Exception exception)
         {
             lock (_sync) _nextStartFailure = exception ?? throw new ArgumentNullException(nameof(exception));
+        }
+
+        /// <summary>Makes the next stop fail with the given exception.</summary>
+        public void FailNextStop(Exception exception)
+        {
+            lock (_sync) _nextStopFailure = exception ?? throw new ArgumentNullException(nameof(exception));
         }
 
         public void AddTraffic(long receivedBytes, long transmittedBytes)
