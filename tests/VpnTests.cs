@@ -21,6 +21,7 @@ using Foundation.Common.Rpc;
 using Foundation.Common.Rpc.Subscription;
 using Foundation.Premium;
 using Foundation.Vpn;
+using Foundation.Vpn.Authorization;
 using Foundation.Vpn.BandwidthLimit;
 using Foundation.Vpn.Common;
 using Foundation.Vpn.Networking;
@@ -140,6 +141,33 @@ namespace Tests
             Tunnel.FailNextStop(new ShutdownException());
             await _channel.Disconnect(ConnectionReason.User);
             Assert.Equal(new[] { "user", "user" }, Tunnel.StopReasons);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task NetworkEventRevertsTheNetFilterOnlyForAPaidSubscription(bool paid)
+        {
+            var root = new RegistryDataContainer(RegistryKeys.DirectorySubscriberFull);
+            root.TryWrite(Calnoren.Service.StorageNames.ManagementServiceUseNetFilterSdkKey, true);
+            if (paid)
+            {
+                SignInBackend.Instance.AddAccount("vpn-paid", "pw");
+                BillingBackend.Instance.SetStatus("vpn-paid", new SubscriptionStatus { Packages = new[] { new Package { Id = PackageId.Premium, Status = PackageStatus.Enabled } } });
+                await _channel.SignIn(new SignInInfo { UserName = "vpn-paid", Password = "pw" });
+            }
+            try
+            {
+                await EndFirstRun();
+                await _channel.ConnectTo(VpnProtocols.IpSec, "de", ConnectionReason.User);
+                Tunnel.RaiseConnectionBroken();
+                await Task.Delay(500);
+                Assert.Equal(!paid, root.Read(Calnoren.Service.StorageNames.ManagementServiceUseNetFilterSdkKey, false));
+            }
+            finally
+            {
+                Subscription.Version = SubscriptionVersion.Free;
+            }
         }
 
         [Fact]
@@ -303,6 +331,11 @@ namespace Tests
             Assert.Equal(network.IPv4Address, await _channel.GetIPv4Address());
             Assert.Equal(network.IsConnectedToInternet, await _channel.GetIsInternetConnected());
             Assert.True(provider.IsEnabled);
+
+            // The stand-in raises NetworkChanged when this machine's addresses change, as the real one does.
+            var changes = typeof(ManagementChannelImpl).GetField("_networkChangeManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_channel);
+            ((Delegate) changes.GetType().GetField(nameof(INetworkChangeManager.NetworkChanged), BindingFlags.NonPublic | BindingFlags.Instance).GetValue(changes)).DynamicInvoke(changes, EventArgs.Empty);
+            await _client.WaitFor(nameof(IManagementEvents.OnNetworkChanged));
         }
 
         [Fact]
