@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
+using System.Text;
 using System.Threading.Tasks;
 using Calnoren.Common.Rpc;
 using Calnoren.Service.Management;
@@ -88,6 +91,29 @@ namespace Tests
             var factory = new DuplexChannelFactory<IControlClient>(new InstanceContext(events),
                 new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromSeconds(15) }, new EndpointAddress(ServiceHostFactory.ManagementChannelAddress));
             return (factory, factory.CreateChannel());
+        }
+
+        [Fact]
+        public async Task ConsoleModeStopsOnCtrlCAndEndsOnAKey()
+        {
+            // The program in a terminal (script gives it one), as a user starts it from the README.
+            var exe = new Uri(typeof(ServiceCore.ServiceApp).Assembly.CodeBase).LocalPath;
+            var start = new ProcessStartInfo("script", $"-qec \"mono '{exe}' '#11962'\" /dev/null")
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var program = Process.Start(start))
+            {
+                var output = new StringBuilder();
+                program.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+                program.BeginOutputReadLine();
+                string Output() { lock (output) return output.ToString(); }
+
+                Assert.True(await Eventually(() => { try { new TcpClient("localhost", PublicPorts.DefaultManagementChannel).Close(); return true; } catch (SocketException) { return false; } }, 30), Output());
+                Process.Start("pkill", "-INT -f \"^mono .*Calnoren.Service.exe #11962\"").WaitForExit();
+                Assert.True(await Eventually(() => Output().Contains("#12192")), Output());
+                program.StandardInput.Write("x");
+                Assert.True(program.WaitForExit(10000));
+                Assert.Equal(0, program.ExitCode);
+            }
         }
 
         [Fact]
