@@ -63,6 +63,13 @@ namespace Tests
 
         private string[] Launches() => File.ReadAllLines(_launchLog);
 
+        /// <summary>Whether the program started by hand (its own configuration: the default port) listens.</summary>
+        private static bool ManagementChannelListens()
+        {
+            try { new TcpClient("localhost", PublicPorts.DefaultManagementChannel).Close(); return true; }
+            catch (SocketException) { return false; }
+        }
+
         private async Task<bool> Eventually(Func<bool> condition, double seconds = 10)
         {
             for (var i = 0; i < seconds * 10 && !condition(); i++) await Task.Delay(100);
@@ -107,13 +114,26 @@ namespace Tests
                 program.BeginOutputReadLine();
                 string Output() { lock (output) return output.ToString(); }
 
-                Assert.True(await Eventually(() => { try { new TcpClient("localhost", PublicPorts.DefaultManagementChannel).Close(); return true; } catch (SocketException) { return false; } }, 30), Output());
+                Assert.True(await Eventually(ManagementChannelListens, 30), Output());
                 Process.Start("pkill", "-INT -f \"^mono .*Calnoren.Service.exe #11962\"").WaitForExit();
                 Assert.True(await Eventually(() => Output().Contains("#12192")), Output());
                 program.StandardInput.Write("x");
                 Assert.True(program.WaitForExit(10000));
                 Assert.Equal(0, program.ExitCode);
             }
+        }
+
+        [Fact]
+        public async Task ServiceModeStartsUnderMonoServiceAndEndsOnSigterm()
+        {
+            var exe = new Uri(typeof(ServiceCore.ServiceApp).Assembly.CodeBase).LocalPath;
+            var lockFile = Path.Combine(Path.GetTempPath(), "calnoren-test.lock");
+            File.Delete(lockFile);
+            Process.Start("mono-service", $"-l:{lockFile} \"{exe}\"").WaitForExit();
+            Assert.True(await Eventually(ManagementChannelListens, 30));
+
+            Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+            Assert.True(await Eventually(() => !ManagementChannelListens()));
         }
 
         [Fact]
