@@ -250,6 +250,8 @@ namespace Tests
             InMemoryServiceDiscoverer.AddLocation("us", "United States", 0.5);
 
             Assert.Equal(new[] { "de", "Germany", "us", "United States" }, await _channel.GetVirtualLocations());
+            InMemoryServiceDiscoverer.FailNextQuery(new TimeoutException());
+            Assert.Equal(new[] { VpnLocation.Default.Code }, await _channel.GetVirtualLocations());
             Assert.Equal(new[] { "de", "us" }, await _channel.GetAvailableVirtualLocations());
             await _channel.SetVirtualLocation("us");
             Assert.Equal("us", await _channel.GetVirtualLocation());

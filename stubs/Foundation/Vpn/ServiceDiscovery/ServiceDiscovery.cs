@@ -45,6 +45,7 @@ namespace Foundation.Vpn.ServiceDiscovery
     {
         private static readonly object Sync = new object();
         private static readonly List<VirtualLocationInfo> Locations = new List<VirtualLocationInfo>();
+        private static Exception _nextQueryFailure;
 
         /// <summary>Adds a location, or replaces the one with the same code (codes compare case-insensitively).</summary>
         public static void AddLocation(string code, string displayName, double load)
@@ -72,9 +73,20 @@ namespace Foundation.Vpn.ServiceDiscovery
             lock (Sync) Locations.Clear();
         }
 
+        /// <summary>Makes the next query fail with the given exception, as an unreachable discovery server would.</summary>
+        public static void FailNextQuery(Exception exception)
+        {
+            lock (Sync) _nextQueryFailure = exception ?? throw new ArgumentNullException(nameof(exception));
+        }
+
         public Task<VirtualLocationInfo[]> QueryVirtualLocations()
         {
-            lock (Sync) return Task.FromResult(Locations.ToArray());
+            lock (Sync)
+            {
+                var failure = _nextQueryFailure;
+                _nextQueryFailure = null;
+                return failure != null ? Task.FromException<VirtualLocationInfo[]>(failure) : Task.FromResult(Locations.ToArray());
+            }
         }
     }
 
