@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading.Tasks;
@@ -22,27 +19,6 @@ using Xunit;
 
 namespace Tests
 {
-    // Stands for a client's callback or channel: records each call (name, first argument).
-    internal sealed class Recorder<T> : RealProxy
-    {
-        public readonly ConcurrentQueue<(string Name, object Value)> Calls = new ConcurrentQueue<(string, object)>();
-
-        public Recorder() : base(typeof(T)) { }
-
-        public T Target => (T) GetTransparentProxy();
-
-        public override IMessage Invoke(IMessage msg)
-        {
-            var call = (IMethodCallMessage) msg;
-            Calls.Enqueue((call.MethodName, call.InArgs.FirstOrDefault()));
-            var type = ((MethodInfo) call.MethodBase).ReturnType;
-            return new ReturnMessage(type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null, null, 0, call.LogicalCallContext, call);
-        }
-
-        public Task<bool> Got<TValue>(string name, Func<TValue, bool> match)
-            => AccountTests.Until(() => Calls.Any(c => c.Name == name && c.Value is TValue v && match(v)));
-    }
-
     public sealed class AccountTests
     {
         private static IDataContainer Stored => new RegistryDataContainer(RegistryKeys.DirectorySubscriberFull).Open(RegistryKeys.ManagementChannel);
@@ -58,11 +34,6 @@ namespace Tests
 
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-        internal static async Task<bool> Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
-            return condition();
-        }
 
         private static ManagementChannelImpl NewChannel(params string[] accounts)
         {
@@ -77,14 +48,6 @@ namespace Tests
             return new ManagementChannelImpl(events ?? new ChannelEventsBehavior());
         }
 
-        // A client subscribes to the events (what SubscribeToEvents does).
-        private static Recorder<IManagementEvents> Subscribe(ManagementChannelImpl channel)
-        {
-            var client = new Recorder<IManagementEvents>();
-            typeof(ManagementChannelImpl).GetMethod("AddCallbackChannel", Private).Invoke(channel, new object[] { client.Target });
-            return client;
-        }
-
         // A new client channel sends its first request.
         private static void ClientConnects(ChannelEventsBehavior events)
         {
@@ -96,7 +59,7 @@ namespace Tests
         public async Task SignInSignOutAndQueryStoreAndBroadcastTheStatus()
         {
             var channel = NewChannel("ann", "ben");
-            var client = Subscribe(channel);
+            var client = TestChannel.Subscribe(channel);
             BillingBackend.Instance.SetStatus("ben", Premium());
             Assert.False((await channel.SignIn(Account("ann"))).HasPremiumValidity);
             Assert.True((await channel.SignIn(Account("ben"))).HasPremiumValidity);
@@ -120,7 +83,7 @@ namespace Tests
             Stored.TryWrite(AutoLogon.RegistryKey, "cat");
             var events = new ChannelEventsBehavior();
             channel = await Restart(channel, events);
-            Assert.True(await Until(() => channel.QuerySubscription(false).Result.HasPremiumValidity));
+            Assert.True(await TestChannel.Until(() => channel.QuerySubscription(false).Result.HasPremiumValidity));
             Assert.Equal(string.Empty, Stored.Read(AutoLogon.RegistryKey, "x"));
 
             BillingBackend.Instance.SetStatus("cat", null);
@@ -131,7 +94,7 @@ namespace Tests
 
             Stored.TryWrite(AutoLogon.RegistryKey, "cat");
             ClientConnects(events);
-            Assert.True(await Until(() => !channel.QuerySubscription(false).Result.HasPremiumValidity));
+            Assert.True(await TestChannel.Until(() => !channel.QuerySubscription(false).Result.HasPremiumValidity));
             await TestChannel.Close(channel);
         }
 
@@ -156,7 +119,7 @@ namespace Tests
             var channel = await Restart(NewChannel(), events);
             BillingBackend.Instance.SetConfiguration(new SubscriptionConfiguration { Plans = new[] { "monthly" } });
             ClientConnects(events);
-            Assert.True(await Until(() => Stored.Read(Keys.SubscriptionConfiguration, SubscriptionConfiguration.Undefined).Plans.Length == 1));
+            Assert.True(await TestChannel.Until(() => Stored.Read(Keys.SubscriptionConfiguration, SubscriptionConfiguration.Undefined).Plans.Length == 1));
             BillingBackend.Instance.SetConfiguration(new SubscriptionConfiguration { Plans = new[] { "monthly", "yearly" } });
             Assert.Single((await channel.GetSubscriptionConfiguration(false)).Plans);
             Assert.Equal(2, (await channel.GetSubscriptionConfiguration(true)).Plans.Length);
@@ -196,7 +159,7 @@ namespace Tests
         public async Task EnablementChangesBroadcastStatusAndTrialware()
         {
             var channel = NewChannel("fay");
-            var client = Subscribe(channel);
+            var client = TestChannel.Subscribe(channel);
             await channel.SignIn(Account("fay"));
             BillingBackend.Instance.SetStatus("fay", Premium(DateTimeOffset.UtcNow.AddSeconds(2), trial: true));
             await channel.QuerySubscription(true);
@@ -226,7 +189,7 @@ namespace Tests
             BillingBackend.Instance.SetStatus("hal", Premium(DateTimeOffset.UtcNow.AddDays(-1)));
             BillingBackend.Instance.SetStatus("ida", Premium());
             channel = await Restart(channel);
-            Subscribe(channel);
+            TestChannel.Subscribe(channel);
             var networkChange = (INetworkChangePropertiesProvider) typeof(ManagementChannelImpl).GetField("_networkChangePropertiesProvider", Private).GetValue(channel);
             Assert.Equal(!paidOnly, networkChange.IsEnabled);
 
@@ -257,7 +220,7 @@ namespace Tests
             var channel = NewChannel();
             Stored.TryWrite(Keys.IsPaidOnly, paidOnly);
             channel = await Restart(channel);
-            var client = Subscribe(channel);
+            var client = TestChannel.Subscribe(channel);
             await channel.Connect(null, ConnectionReason.User);
             Assert.Equal(paidOnly ? UpsellRequest.Connect : UpsellRequest.AutomaticDisconnected, await channel.GetUpsellRequest());
             Assert.True(await client.Got<UpsellRequest>("OnUpsellRequested", r => r.Equals(paidOnly ? UpsellRequest.Connect : UpsellRequest.AutomaticDisconnected)));

@@ -160,8 +160,7 @@ namespace Tests
         [Fact]
         public Task GdprAcceptanceIsStoredWithdrawnAndBroadcast() => With(async channel =>
         {
-            var client = new Recorder<IManagementEvents>();
-            Private(channel, "AddCallbackChannel", client.Target);
+            var client = TestChannel.Subscribe(channel);
             Assert.False(await channel.GetGdprPolicyAccepted());
             await channel.AcceptGdprPolicy(true);
             Assert.True(await channel.GetGdprPolicyAccepted());

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Threading.Tasks;
 using Calnoren.Common.Rpc;
 using Calnoren.Service.Application;
@@ -51,30 +49,6 @@ namespace Tests
 
         private static RegistryDataContainer Root => new RegistryDataContainer(RegistryKeys.DirectorySubscriberFull);
 
-        /// <summary>A connected client as the broadcaster sees it: keeps each callback's name and argument.</summary>
-        private sealed class Client : RealProxy
-        {
-            private readonly List<Tuple<string, object>> _calls = new List<Tuple<string, object>>();
-
-            private Client() : base(typeof(IManagementEvents)) { }
-
-            public static Client Connect(ManagementChannelImpl channel)
-            {
-                var client = new Client();
-                Call(channel, "AddCallbackChannel", client.GetTransparentProxy());
-                return client;
-            }
-
-            public Task<object> Received(string name) => Eventually(() => { lock (_calls) return _calls.LastOrDefault(c => c.Item1 == name)?.Item2; });
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage) msg;
-                lock (_calls) _calls.Add(Tuple.Create(call.MethodName, call.InArgs.FirstOrDefault()));
-                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
-            }
-        }
-
         [Fact]
         public async Task ProductInformationComesFromAssemblyTagAndDeviceHash()
         {
@@ -88,10 +62,10 @@ namespace Tests
                 Root.TryWrite(UpdateConstants.ClientTagSetting, "Beta-2");
                 Assert.Equal("beta", channel.GetChannel());
                 Assert.Equal(original, channel.GetDeviceHash());
-                var client = Client.Connect(channel);
+                var client = TestChannel.Subscribe(channel);
                 hash.Value = "changed";
                 Assert.Equal("changed", channel.GetDeviceHash());
-                Assert.Equal("changed", await client.Received(nameof(IManagementEvents.OnDeviceHashChanged)));
+                Assert.True(await client.Got<string>(nameof(IManagementEvents.OnDeviceHashChanged), h => h == "changed"));
                 var zone = ((IValueProvider<string>) Field(channel, "_timeZone")).Value;
                 Assert.Equal(TZConvert.TryWindowsToIana(TimeZoneInfo.Local.Id, out var iana) ? iana : string.Empty, zone);
             }
@@ -269,13 +243,13 @@ namespace Tests
             var channel = TestChannel.Create();
             try
             {
-                var client = Client.Connect(channel);
+                var client = TestChannel.Subscribe(channel);
                 var message = new MarketingMessage { Id = "m1" };
                 var notification = new NotificationMetadata { Id = "n1" };
                 Get<INotificationChannelService<MarketingMessage>>(channel).Deliver(message);
                 Get<INotificationChannelService<NotificationMetadata>>(channel).Deliver(notification);
-                Assert.Same(message, await client.Received(nameof(IManagementEvents.OnMarketingMessage)));
-                Assert.Same(notification, await client.Received(nameof(IManagementEvents.OnNotification)));
+                Assert.True(await client.Got<MarketingMessage>(nameof(IManagementEvents.OnMarketingMessage), m => m == message));
+                Assert.True(await client.Got<NotificationMetadata>(nameof(IManagementEvents.OnNotification), n => n == notification));
             }
             finally
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using Calnoren.Common.Rpc;
@@ -32,48 +31,10 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>A UI client's callback as the channel sees it: keeps every event it is sent.</summary>
-    public sealed class EventRecorder : IManagementEvents
-    {
-        private readonly List<(string Name, object Value)> _events = new List<(string, object)>();
-
-        public object[] Of(string name) { lock (_events) return _events.Where(e => e.Name == name).Select(e => e.Value).ToArray(); }
-
-        public Task WaitFor(string name, Func<object, bool> match = null) => Until(() => Of(name).Any(match ?? (_ => true)));
-
-        public static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
-            Assert.True(condition());
-        }
-
-        private void Add(object value = null, [CallerMemberName] string name = null) { lock (_events) _events.Add((name, value)); }
-
-        public void OnBandwidthEvent(BandwidthEvent bandwidthEvent) => Add(bandwidthEvent);
-        public void OnBandwidthStatusChanged(BandwidthStatus status) => Add(status);
-        public void OnTrafficStatisticsChanged(UserTrafficStatistics[] statistics) => Add(statistics);
-        public void OnSpeedChanged(double speed) => Add(speed);
-        public void OnNotification(NotificationMetadata notification) => Add(notification);
-        public void OnMarketingMessage(MarketingMessage message) => Add(message);
-        public void OnBandwidthDataChanged(BandwidthData data) => Add(data);
-        public void OnSubscriptionStatusChanged(SubscriptionStatus status) => Add(status);
-        public void OnSubscriptionChanged(SubscriptionStatus status) => Add(status);
-        public void OnTrialwareStatusChanged(TrialwareStatus status) => Add(status);
-        public void OnDeviceHashChanged(string deviceHash) => Add(deviceHash);
-        public void OnUpsellRequested(UpsellRequest request) => Add(request);
-        public void OnGdprPolicyAcceptedChanged(Bool accepted) => Add(accepted);
-        public void OnVirtualLocationChanged(string location) => Add(location);
-        public void OnConnectionStateChanged(ConnectionState state) => Add(state);
-        public void OnNetworkChanged() => Add();
-        public void OnNetworkEvent(NetworkEventArgs args) => Add(args);
-        public void OnConfigurationUpdated(MonitoredSettings settings) => Add(settings);
-        public void OnConfigurationRestored(MonitoredSettings settings) => Add(settings);
-    }
-
     public sealed class VpnTests : IAsyncLifetime
     {
         private ManagementChannelImpl _channel;
-        private readonly EventRecorder _client = new EventRecorder();
+        private Recorder<IManagementEvents> _client;
 
         private VpnTunnel Tunnel => VpnTunnel.Current;
 
@@ -91,7 +52,7 @@ namespace Tests
         }
 
         /// <summary>The client subscribes as Subscribe does over WCF: its callback joins the channel.</summary>
-        private void ConnectClient() => typeof(ManagementChannelImpl).GetMethod("AddCallbackChannel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_channel, new object[] { _client });
+        private void ConnectClient() => _client = TestChannel.Subscribe(_channel);
 
         /// <summary>The client ends its onboarding.</summary>
         private Task EndFirstRun() => _channel.SetClientState(new ClientState(false));
@@ -185,7 +146,7 @@ namespace Tests
             Assert.Equal((VpnProtocols.OpenVpn, VpnLocation.Default.Code, true), (options.Protocol, options.Location, options.PreventIPLeaks));
             Assert.Equal(VpnInterfaceConfiguration.Default.LocalAddress, options.InterfaceConfiguration.LocalAddress);
             Assert.Equal(ConnectionState.Connected, _channel.GetConnectionState());
-            await _client.WaitFor(nameof(IManagementEvents.OnConnectionStateChanged), s => (ConnectionState) s == ConnectionState.Connected);
+            Assert.True(await _client.Got<ConnectionState>(nameof(IManagementEvents.OnConnectionStateChanged), s => s == ConnectionState.Connected));
         }
 
         [Theory]
@@ -201,7 +162,7 @@ namespace Tests
 
             await Assert.ThrowsAsync<FaultException<GenericOperationFault>>(() => _channel.ConnectTo(VpnProtocols.IpSec, "de", ConnectionReason.User));
 
-            await _client.WaitFor(nameof(IManagementEvents.OnNetworkEvent), e => ((NetworkEventArgs) e).Event == NetworkEvent.FailedToConnect && ((NetworkEventArgs) e).FailedState == expected);
+            Assert.True(await _client.Got<NetworkEventArgs>(nameof(IManagementEvents.OnNetworkEvent), e => e.Event == NetworkEvent.FailedToConnect && e.FailedState == expected));
             Assert.Equal(ConnectionState.Disconnected, _channel.GetConnectionState());
         }
 
@@ -238,7 +199,7 @@ namespace Tests
 
             typeof(VpnTunnel).GetMethod(raise).Invoke(Tunnel, null);
 
-            await _client.WaitFor(nameof(IManagementEvents.OnNetworkEvent), e => ((NetworkEventArgs) e).Event == expected);
+            Assert.True(await _client.Got<NetworkEventArgs>(nameof(IManagementEvents.OnNetworkEvent), e => e.Event == expected));
             Assert.Equal(ConnectionState.Disconnected, _channel.GetConnectionState());
         }
 
@@ -271,7 +232,7 @@ namespace Tests
             await _channel.SetVirtualLocation("de");
             var options = Tunnel.StartedWith.Last();
             Assert.Equal((2, VpnProtocols.WireGuard, "de"), (Tunnel.StartedWith.Count, options.Protocol, options.Location));
-            await _client.WaitFor(nameof(IManagementEvents.OnVirtualLocationChanged), l => (string) l == "de");
+            Assert.True(await _client.Got<string>(nameof(IManagementEvents.OnVirtualLocationChanged), l => l == "de"));
         }
 
         [Theory]
@@ -286,7 +247,7 @@ namespace Tests
             BillingBackend.Instance.SetStatus(null, new SubscriptionStatus { Packages = new[] { premium } });
             await _channel.PreselectVirtualLocation("de");
             await _channel.QuerySubscription(true);
-            await EventRecorder.Until(() => Tunnel.StartedWith.Count == 2 && _channel.GetConnectionState() == ConnectionState.Connected);
+            Assert.True(await TestChannel.Until(() => Tunnel.StartedWith.Count == 2 && _channel.GetConnectionState() == ConnectionState.Connected));
             Assert.Equal("de", Tunnel.StartedWith.Last().Location);
 
             using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.DirectorySubscriberFull + "\\" + RegistryKeys.ManagementChannel))
@@ -296,9 +257,9 @@ namespace Tests
             await _channel.QuerySubscription(true);
 
             // Paid-only: the connection ends; otherwise it moves to the default location.
-            await EventRecorder.Until(() => paidOnly
+            Assert.True(await TestChannel.Until(() => paidOnly
                 ? Tunnel.StopReasons.Contains("reason_sub_expired") && _channel.GetConnectionState() == ConnectionState.Disconnected
-                : Tunnel.StartedWith.Count == 3 && Tunnel.StartedWith.Last().Location == VpnLocation.Default.Code);
+                : Tunnel.StartedWith.Count == 3 && Tunnel.StartedWith.Last().Location == VpnLocation.Default.Code));
             Assert.Equal(VpnLocation.Default.Code, await _channel.GetVirtualLocation());
         }
 
@@ -309,13 +270,13 @@ namespace Tests
             Tunnel.AddTraffic(100, 20);
             var data = await _channel.GetBandwidthData();
             Assert.Equal((100L, 20L), (data.RX, data.TX));
-            await _client.WaitFor(nameof(IManagementEvents.OnBandwidthDataChanged), d => ((BandwidthData) d).RX == 100);
+            Assert.True(await _client.Got<BandwidthData>(nameof(IManagementEvents.OnBandwidthDataChanged), d => d.RX == 100));
 
             BandwidthService.Current.ReportTraffic("laptop", 500, TimeSpan.FromSeconds(2));
             var device = (await _channel.GetUserTraffics()).Single();
             Assert.Equal(("laptop", 500L), (device.DeviceKey, device.Traffic));
-            await _client.WaitFor(nameof(IManagementEvents.OnSpeedChanged), s => (double) s == 250);
-            await _client.WaitFor(nameof(IManagementEvents.OnTrafficStatisticsChanged));
+            Assert.True(await _client.Got<double>(nameof(IManagementEvents.OnSpeedChanged), s => s == 250));
+            Assert.True(await _client.Got(nameof(IManagementEvents.OnTrafficStatisticsChanged)));
             Assert.Single(await _channel.GetUserTrafficStatistics());
             Assert.Null(await _channel.GetUserBandwidthUsage());
         }
@@ -337,7 +298,7 @@ namespace Tests
             // The stand-in raises NetworkChanged when this machine's addresses change, as the real one does.
             var changes = typeof(ManagementChannelImpl).GetField("_networkChangeManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_channel);
             ((Delegate) changes.GetType().GetField(nameof(INetworkChangeManager.NetworkChanged), BindingFlags.NonPublic | BindingFlags.Instance).GetValue(changes)).DynamicInvoke(changes, EventArgs.Empty);
-            await _client.WaitFor(nameof(IManagementEvents.OnNetworkChanged));
+            Assert.True(await _client.Got(nameof(IManagementEvents.OnNetworkChanged)));
         }
 
         [Fact]

@@ -128,8 +128,6 @@ namespace Foundation.Common.Serialization
     public static class ObjectFormatter
     {
         public static T FromJson<T>(string json) => new JavaScriptSerializer().Deserialize<T>(json);
-
-        public static string ToJson(object value) => new JavaScriptSerializer().Serialize(value);
     }
 }
 

@@ -220,11 +220,6 @@ namespace Foundation.Common.Diagnostics
             read(events);
         }
 
-        public static IReadOnlyList<TrackMetadata> Peek()
-        {
-            lock (Stored) return Stored.ToArray();
-        }
-
         public void Append(TrackMetadata e)
         {
             if (_disposed) throw new ObjectDisposedException(nameof(TransientStorage));

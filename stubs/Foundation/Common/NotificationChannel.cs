@@ -21,9 +21,6 @@ namespace Foundation.Common.NotificationChannel
     {
         [DataMember]
         public string Id { get; set; }
-
-        [DataMember]
-        public string Payload { get; set; }
     }
 
     public interface INotificationChannelService<T>

@@ -125,8 +125,6 @@ namespace Foundation.Vpn.ServiceDiscovery
     public sealed class InterfaceConfig
     {
         [DataMember] public int Mtu { get; set; } = 1400;
-
-        [DataMember] public string[] DnsServers { get; set; } = new string[0];
     }
 
     public interface IInterfaceConfigDiscoverer

@@ -186,12 +186,6 @@ namespace Foundation.Common.Rpc.Subscription
         [DataMember]
         public string[] Plans { get; set; } = new string[0];
 
-        [DataMember]
-        public StringSettings Strings { get; set; } = new StringSettings();
-
-        [DataMember]
-        public ValueSettings Values { get; set; } = new ValueSettings();
-
         /// <summary>When the configuration was fetched; null when it never was.</summary>
         [DataMember]
         public DateTimeOffset? Updated { get; set; }
@@ -224,9 +218,6 @@ namespace Foundation.Common.Rpc.Subscription
 
         [DataMember]
         public bool IsPaid { get; set; }
-
-        [DataMember]
-        public string TransactionId { get; set; }
     }
 
     [DataContract]

@@ -60,14 +60,6 @@ namespace Foundation.Vpn.ServiceDiscovery
             }
         }
 
-        public static bool RemoveLocation(string code)
-        {
-            lock (Sync)
-            {
-                return Locations.RemoveAll(l => string.Equals(l.Code, code, StringComparison.OrdinalIgnoreCase)) > 0;
-            }
-        }
-
         public static void Clear()
         {
             lock (Sync) Locations.Clear();

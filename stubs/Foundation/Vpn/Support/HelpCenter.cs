@@ -51,7 +51,6 @@ namespace Foundation.Vpn.Support.HelpCenter
         public string RequesterName { get; set; }
         public string RequesterEmail { get; set; }
         public string Locale { get; set; }
-        public DateTime CreatedAt { get; set; }
     }
 
     public sealed class ReviewRecord
@@ -59,7 +58,6 @@ namespace Foundation.Vpn.Support.HelpCenter
         public long Id { get; set; }
         public int Rating { get; set; }
         public string Comment { get; set; }
-        public DateTime CreatedAt { get; set; }
     }
 
     public sealed class HelpCenterServer
@@ -154,7 +152,6 @@ namespace Foundation.Vpn.Support.HelpCenter
             lock (_sync)
             {
                 ticket.Id = ++_lastId;
-                ticket.CreatedAt = DateTime.UtcNow;
                 _tickets.Add(ticket);
                 return ticket;
             }
@@ -168,7 +165,6 @@ namespace Foundation.Vpn.Support.HelpCenter
             lock (_sync)
             {
                 review.Id = ++_lastId;
-                review.CreatedAt = DateTime.UtcNow;
                 _reviews.Add(review);
                 return review;
             }
