@@ -115,7 +115,9 @@ namespace Tests
                 string Output() { lock (output) return output.ToString(); }
 
                 Assert.True(await Eventually(ManagementChannelListens, 30), Output());
-                Process.Start("pkill", "-INT -f \"^mono .*Calnoren.Service.exe #11962\"").WaitForExit();
+                // Ctrl+C is routed to Stop once the handler is set, after Mono's terminal set-up (up to a second).
+                await Task.Delay(2500);
+                Process.Start("pkill", $"-INT -P {program.Id}").WaitForExit();
                 Assert.True(await Eventually(() => Output().Contains("#12192")), Output());
                 program.StandardInput.Write("x");
                 Assert.True(program.WaitForExit(10000));

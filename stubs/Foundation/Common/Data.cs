@@ -306,6 +306,8 @@ namespace Foundation.Common.Data
     /// <summary>Keeps values under a key of HKEY_LOCAL_MACHINE.</summary>
     public class RegistryDataContainer : DataContainer
     {
+        // Mono's registry loses values when threads read and write one key at once: one lock for the process.
+        private static readonly object Sync = new object();
         private readonly string _path;
 
         public RegistryDataContainer(string path)
@@ -317,6 +319,7 @@ namespace Foundation.Common.Data
 
         protected override bool TryReadText(string key, out string text)
         {
+            lock (Sync)
             using (var registryKey = Registry.LocalMachine.OpenSubKey(_path))
             {
                 text = registryKey?.GetValue(key) as string;
@@ -326,6 +329,7 @@ namespace Foundation.Common.Data
 
         protected override void WriteText(string key, string text)
         {
+            lock (Sync)
             using (var registryKey = Registry.LocalMachine.CreateSubKey(_path))
             {
                 if (text == null) registryKey.DeleteValue(key, false); else registryKey.SetValue(key, text);
