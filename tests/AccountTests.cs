@@ -123,7 +123,8 @@ namespace Tests
             BillingBackend.Instance.SetConfiguration(new SubscriptionConfiguration { Plans = new[] { "monthly", "yearly" } });
             Assert.Single((await channel.GetSubscriptionConfiguration(false)).Plans);
             Assert.Equal(2, (await channel.GetSubscriptionConfiguration(true)).Plans.Length);
-            Assert.Empty((await channel.QuerySubscriptionConfiguration(true)).Plans);
+            BillingBackend.Instance.SetConfiguration(new SubscriptionConfiguration { Plans = new[] { "yearly" } });
+            Assert.Equal("yearly", (await channel.QuerySubscriptionConfiguration(true)).Plans.Single());
             BillingBackend.Instance.SetConfiguration(null);
             await TestChannel.Close(channel);
         }
@@ -165,7 +166,7 @@ namespace Tests
             await channel.QuerySubscription(true);
             Assert.True(await client.Got<TrialwareStatus>("OnTrialwareStatusChanged", t => t.IsTrial && !t.IsExpired));
             Assert.DoesNotContain(client.Calls, c => c.Value is SubscriptionStatus s && !s.HasPremiumValidity);
-            Assert.False((await channel.GetTrialwareStatus()).IsTrial);
+            Assert.True((await channel.GetTrialwareStatus()).IsTrial);
             await channel.CloseSubscriptionNotification();
             Assert.DoesNotContain("subscriptionHasPremium", AnalyticsBackend.Sent.Last(e => e.Name == "subscription_notification_closed").Properties.Keys);
 
@@ -234,6 +235,27 @@ namespace Tests
 
             Stored.TryWrite("LastDisconnectedUpsellRequest", DateTimeOffset.UtcNow.AddDays(-3));
             await channel.Connect(null, ConnectionReason.User);
+            Assert.Equal(UpsellRequest.AutomaticDisconnected, await channel.GetUpsellRequest());
+            await TestChannel.Close(channel);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task ConnectToAndDisconnectTakeTheUpsellSteps(bool paidOnly)
+        {
+            var channel = NewChannel();
+            Stored.TryWrite(Keys.IsPaidOnly, paidOnly);
+            channel = await Restart(channel);
+            await channel.ConnectTo(null, "de", ConnectionReason.User);
+            Assert.Equal(paidOnly ? UpsellRequest.Connect : UpsellRequest.AutomaticDisconnected, await channel.GetUpsellRequest());
+            await channel.ConfirmUpsellRequest(await channel.GetUpsellRequest());
+
+            await channel.Disconnect(ConnectionReason.User);
+            Assert.Equal(paidOnly ? UpsellRequest.AutomaticDisconnected : null, await channel.GetUpsellRequest());
+            await channel.ConfirmUpsellRequest(UpsellRequest.AutomaticDisconnected);
+            Stored.TryWrite("LastDisconnectedUpsellRequest", DateTimeOffset.UtcNow.AddDays(-3));
+            await channel.Disconnect(ConnectionReason.User);
             Assert.Equal(UpsellRequest.AutomaticDisconnected, await channel.GetUpsellRequest());
             await TestChannel.Close(channel);
         }

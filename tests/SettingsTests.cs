@@ -142,10 +142,8 @@ namespace Tests
             });
             Assert.Equal(new object[] { true, true }, channel.QueryUserSettings(new[] { UserSettingKeys.PreventIpLeak, unknown, UserSettingKeys.BlockFilter }).Select(m => m.Value));
             Assert.True(channel.GetGeneralSettings().PreventIPLeak);
-            Assert.Empty(channel.QueryServiceState(new[] { ServiceStateKey.IsBlockFilterEnabled, unknown }));
             Root.TryWrite("VpnDiagnostics", true);
-            var states = (KeyedValueMetadata[]) Private(channel, "GetServiceStateMetadata",
-                (object) new[] { ServiceStateKey.IsBlockFilterEnabled, ServiceStateKey.IsFirewallEnabled, ServiceStateKey.IsPrimaryInterfaceValid, unknown });
+            var states = channel.QueryServiceState(new[] { ServiceStateKey.IsBlockFilterEnabled, ServiceStateKey.IsFirewallEnabled, ServiceStateKey.IsPrimaryInterfaceValid, unknown });
             Assert.Equal(new object[] { true, false, true, null }, states.Select(s => s.Value));
         });
 
@@ -218,7 +216,7 @@ namespace Tests
             await channel.SetClientState(new ClientState(true));
             Assert.True((await channel.GetClientState()).IsFirstRun);
             var categories = await ((IManagementChannel) channel).GetClientState();
-            Assert.Equal((premium, premium, true), (categories.IsExpanded, categories.IsPremiumCategoryAvailable, categories.IsAdvancedCategoryAvailable));
+            Assert.Equal((true, premium, premium, true), (categories.IsFirstRun, categories.IsExpanded, categories.IsPremiumCategoryAvailable, categories.IsAdvancedCategoryAvailable));
         });
 
         [Theory]
@@ -237,19 +235,30 @@ namespace Tests
         public async Task FirstRunFollowsTheInstallAndTheStoredFlag()
         {
             (bool, bool, bool) Flags(IFirstRunService f) => (f.IsFirstInstall, f.IsFirstUpdate, f.IsFirstRun);
+            async Task<(FirstRunFlag, bool)> State(ManagementChannelImpl c) { var state = await c.GetFirstRunState(); return (state.FirstRunFlag, state.IsCompleted); }
             var channel = TestChannel.Create();
             await channel.FirstRunService.WaitUntilFirstRunCheckCompleted();
             Assert.Equal((true, false, true), Flags(channel.FirstRunService));
+            Assert.Equal((FirstRunFlag.AppRunStateFirst, false), await State(channel));
+            await channel.CompleteFirstRun();
+            Assert.Equal((FirstRunFlag.AppRunStateFirst, true), await State(channel));
             channel = await Restart(channel);
             Assert.Equal((false, false, false), Flags(channel.FirstRunService));
+            Assert.Equal((FirstRunFlag.AppRunStateNormal, true), await State(channel));
             channel = await Restart(channel, () => Stored.TryWrite(FirstRunService.ProductVersionKey, "0.0.1"));
             await With(async c =>
             {
                 Assert.Equal((false, true, false), Flags(c.FirstRunService));
-                Assert.Equal(FirstRunFlag.AppRunStateFirst, (await c.GetFirstRunState()).FirstRunFlag);
-                await c.CompleteFirstRun();
+                Assert.Equal(FirstRunFlag.AppRunStateUpdate, (await c.GetFirstRunState()).FirstRunFlag);
             }, channel);
         }
+
+        [Fact]
+        public Task SurveyMonkeyCompletionIsStored() => With(async channel =>
+        {
+            Assert.True(await channel.UpdateSurveyMonkeyStatus());
+            Assert.True(Stored.Read(Keys.WasSurveyMonkeyCompleted, false));
+        });
 
         [Theory]
         [InlineData(true)]

@@ -165,8 +165,10 @@ namespace Tests
                 Assert.True(Get<INativeCrashMonitor>(channel).IsRunning);
                 Assert.True(await Eventually(() => Get<IUpdateService>(channel).IsUpdateAvailable.Value ? "" : null) != null);
                 Assert.True(Get<IUpdateService>(channel).IsMajorUpdateAvailable.Value);
-                Assert.False((await channel.GetUpdateStatus()).IsAvailable);
+                Assert.True((await channel.GetUpdateStatus()).IsAvailable);
+                UpdateServer.Clear();
                 Assert.False(await channel.Update());
+                Assert.False((await channel.GetUpdateStatus()).IsAvailable);
             }
             finally
             {

@@ -233,6 +233,10 @@ namespace Tests
             var options = Tunnel.StartedWith.Last();
             Assert.Equal((2, VpnProtocols.WireGuard, "de"), (Tunnel.StartedWith.Count, options.Protocol, options.Location));
             Assert.True(await _client.Got<string>(nameof(IManagementEvents.OnVirtualLocationChanged), l => l == "de"));
+
+            await _channel.PreselectVirtualLocation("us");
+            await _channel.SetVirtualLocation(null);
+            Assert.Equal(("us", "us"), (await _channel.GetVirtualLocation(), Tunnel.StartedWith.Last().Location));
         }
 
         [Theory]
@@ -277,8 +281,8 @@ namespace Tests
             Assert.Equal(("laptop", 500L), (device.DeviceKey, device.Traffic));
             Assert.True(await _client.Got<double>(nameof(IManagementEvents.OnSpeedChanged), s => s == 250));
             Assert.True(await _client.Got(nameof(IManagementEvents.OnTrafficStatisticsChanged)));
-            Assert.Single(await _channel.GetUserTrafficStatistics());
-            Assert.Null(await _channel.GetUserBandwidthUsage());
+            Assert.Equal("laptop", (await _channel.GetUserTrafficStatistics()).Single().DeviceKey);
+            Assert.Equal("laptop", (await _channel.GetUserBandwidthUsage()).Single().DeviceKey);
         }
 
         [Fact]
@@ -310,12 +314,18 @@ namespace Tests
         }
 
         [Fact]
-        public async Task FixedAnswers()
+        public async Task QuickProtectConnectsToTheStoredQuickLocation()
         {
             Assert.Equal(new[] { string.Empty }, await _channel.GetQuickLocations());
             Assert.True(await _channel.UpdateQuickLocations("de"));
+            Assert.Equal(new[] { "de" }, await _channel.GetQuickLocations());
+            await EndFirstRun();
+            await _channel.ConnectTo(VpnProtocols.WireGuard, "us", ConnectionReason.User);
+            Assert.True(await _channel.StartQuickProtect((await _channel.GetQuickLocations())[0]));
+            Assert.Equal((VpnProtocols.WireGuard, "de"), (Tunnel.StartedWith.Last().Protocol, Tunnel.StartedWith.Last().Location));
+            Tunnel.FailNextStart(new IOException("no route"));
+            await Assert.ThrowsAsync<FaultException<GenericOperationFault>>(() => _channel.StartQuickProtect("de"));
             Assert.Equal(string.Empty, await _channel.GetActiveAdapterSSID());
-            Assert.False(await _channel.StartQuickProtect("de"));
         }
     }
 }

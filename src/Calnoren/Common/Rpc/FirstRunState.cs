@@ -18,5 +18,8 @@ namespace Calnoren.Common.Rpc
 
         [DataMember]
         public string[] RequiredActions { get; set; }
+
+        [DataMember]
+        public bool IsCompleted { get; set; }
     }
 }

@@ -89,9 +89,8 @@ namespace Calnoren.Service.Application
         {
             try
             {
-                // Completes at once and has no effect. The catch keeps the fault contract the same
-                // as the other endpoints.
-                await TaskServices.CompletedTask;
+                // Ends the first run as SetClientState does for a client state without it.
+                await SetClientState(new ClientState(false));
             }
             catch (Exception error)
             {
@@ -159,9 +158,9 @@ namespace Calnoren.Service.Application
         {
             try
             {
-                // Always reports that quick protect was not started. quickLocation is used only in
-                // the failure log.
-                return await Task.FromResult(false);
+                // Connects to the quick location as ConnectTo does, with the stored protocol.
+                await ConnectTo(_protocol.Value, quickLocation, ConnectionReason.User);
+                return true;
             }
             catch (Exception error)
             {
@@ -176,8 +175,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         public async Task<UserTrafficStatistics[]> GetUserBandwidthUsage()
         {
-            // Callers always receive null here, not an empty array.
-            return await Task.FromResult<UserTrafficStatistics[]>(null);
+            return await GetUserTraffics();
         }
         
         #region Subscription

@@ -9,6 +9,7 @@ namespace Calnoren.Service.Application
   using System.Threading.Tasks;
   using Foundation.Analytics;
   using Foundation.Common;
+  using Foundation.Common.Networking;
   using Foundation.Common.NotificationChannel;
   using Foundation.Common.Rpc;
   using Foundation.Common.Rpc.Subscription;
@@ -166,6 +167,15 @@ namespace Calnoren.Service.Application
       }
 
       await ContextEx.SwitchToThreadPool(false);
+
+      // The handlers are unhooked first from the sources the constructor hooked them to, so no
+      // further events reach this instance.
+      _serviceRegistry.GetInstance<INetworkStateAwareness>().IsTrafficDivertedChanged -= HandleIsTrafficDivertedChanged;
+      _upsellRequestsManager.UpsellRequested -= HandleUpsellRequested;
+      _channelEvents.ChannelConnected -= HandleClientChannelConnected;
+      _appConfigService.TrialwareStatusChanged -= HandleTrialwareStatusChanged;
+      _vpnSessionStatistic.CountersChanged -= HandleTrafficCountersChanged;
+      _gdprPolicyAcceptedHolder.ValueChanged -= HandleGdprPolicyAcceptedChanged;
       Logger.Trace("Waiting for UI client connection lock...");
       // Acquiring the lock before disposing it waits out any holder of the UI connection lock, so
       // the lock is not disposed underneath an operation that still uses it.
@@ -254,13 +264,12 @@ namespace Calnoren.Service.Application
       var isPremium = await IsPremiumCategoryAvailable();
       var isAdvanced = await IsAdvancedCategoryAvailable();
 
-      var state = new ClientState
-      {
-        // For compatibility with the old client.
-        IsExpanded = isPremium,
-        IsPremiumCategoryAvailable = isPremium,
-        IsAdvancedCategoryAvailable = isAdvanced
-      };
+      // The first-run flag comes from the public GetClientState.
+      var state = await GetClientState();
+      // For compatibility with the old client.
+      state.IsExpanded = isPremium;
+      state.IsPremiumCategoryAvailable = isPremium;
+      state.IsAdvancedCategoryAvailable = isAdvanced;
       return state;
     }
 

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 
 using Foundation.Common;
 using Foundation.Common.Networking;
+using Foundation.Common.Rpc.Subscription;
 using Foundation.Common.Threading;
 using Foundation.Common.Tracking;
 using Foundation.Extensions.DataModel;
@@ -34,6 +35,12 @@ namespace Calnoren.Service.Application
     {
         private async Task InternalConnectTo(string protocol, string location, string reason)
         {
+            // The state is read before Connecting is broadcast and before the connect call,
+            // because both can change it; reading it afterwards would never see Disconnected.
+            var isDisconnected = _vpnConnectionService.ConnectionState == ConnectionState.Disconnected;
+
+            _eventsBroadcaster.OnConnectionStateChanged(ConnectionState.Connecting);
+
             bool wasConnected = false;
 
             try
@@ -60,10 +67,20 @@ namespace Calnoren.Service.Application
                 // not retry it.
                 _wasConnected.Value = wasConnected;
             }
+
+            // When the Connect upsell is accepted, the disconnected upsell check is skipped.
+            if (IsPaidOnly() && isDisconnected && _upsellRequestsManager.TryRequestUpsell(UpsellRequest.Connect))
+            {
+                return;
+            }
+
+            TryRequestDisconnectedUpsellNotification();
         }
 
         private async Task InternalReconnect()
         {
+            _eventsBroadcaster.OnConnectionStateChanged(ConnectionState.Connecting);
+
             try
             {
                 await _vpnConnectionService.Reconnect();
@@ -93,6 +110,8 @@ namespace Calnoren.Service.Application
                 _wasConnected.Value = before;
                 throw;
             }
+
+            TryRequestDisconnectedUpsellNotification();
         }
 
         /// <summary>

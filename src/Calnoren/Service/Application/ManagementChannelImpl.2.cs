@@ -298,6 +298,7 @@ namespace Calnoren.Service.Application
 
       // Clients can connect only after the settings and states above are registered, so this
       // subscription comes after them.
+      _channelEvents = channelEvents;
       channelEvents.ChannelConnected += HandleClientChannelConnected;
 
       var vpnSessionEvents = _serviceRegistry.GetInstance<IVpnSessionEvents>();

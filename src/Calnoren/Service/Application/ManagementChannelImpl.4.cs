@@ -232,7 +232,7 @@ namespace Calnoren.Service.Application
 				return Task.FromResult(
 					new ApplicationUpdateStatus
 					{
-						IsAvailable = false,
+						IsAvailable = _updateService.IsUpdateAvailable.Value,
 					}
 				);
 			}
@@ -253,15 +253,15 @@ namespace Calnoren.Service.Application
 		/// </summary>
 		public async Task<UserTrafficStatistics[]> GetUserTrafficStatistics()
 		{
-			return await Task.Factory.StartNew( () => new[] { new UserTrafficStatistics() } );
+			return await GetUserTraffics();
 		}
 
 		/// <summary>
-		/// Not Implemented
+		/// Stores the quick location.
 		/// </summary>
 		public async Task<bool> UpdateQuickLocations( string quickLocation )
 		{
-			return await Task.Factory.StartNew( () => true );
+			return await Task.Factory.StartNew( () => { _quickLocations.Value = quickLocation; return true; } );
 		}
 
 		/// <summary>
@@ -280,13 +280,14 @@ namespace Calnoren.Service.Application
 			return await Task.Factory.StartNew(
 				() =>
 				{
-					// Every call holds a thread-pool thread for one second before answering, and
-					// the reply always reports a first run with no required actions.
-					Thread.Sleep( 1000 );
+					// A first install, else the first run after an update, else a normal run; the
+					// reply lists no required actions.
 					return new FirstRunState
 					{
-						FirstRunFlag = FirstRunFlag.AppRunStateFirst,
+						FirstRunFlag = FirstRunService.IsFirstInstall ? FirstRunFlag.AppRunStateFirst
+							: FirstRunService.IsFirstUpdate ? FirstRunFlag.AppRunStateUpdate : FirstRunFlag.AppRunStateNormal,
 						RequiredActions = null,
+						IsCompleted = !FirstRunService.IsFirstRun,
 					};
 				} );
 		}
@@ -299,9 +300,8 @@ namespace Calnoren.Service.Application
 			return await Task.Factory.StartNew(
 				() =>
 				{
-					// The array is not empty: it holds one empty string, so callers that count
-					// entries see one location.
-					var location = new[] { String.Empty };
+					// One entry, the stored quick location (an empty string before any update).
+					var location = new[] { _quickLocations.Value };
 					return location;
 				}
 			);
@@ -312,7 +312,8 @@ namespace Calnoren.Service.Application
 		/// </summary>
 		public async Task<bool> Update()
 		{
-			return await Task.Factory.StartNew( () => false );
+			await _updateService.CheckForUpdatesAsync();
+			return _updateService.IsUpdateAvailable.Value;
 		}
 
 		/// <summary>
@@ -345,7 +346,7 @@ namespace Calnoren.Service.Application
 		public async Task<TrialwareStatus> GetTrialwareStatus()
 		{
 			return await Task.Factory.StartNew(
-				() => new TrialwareStatus()
+				() => _subscriptionProvider.Value?.TrialwareStatus ?? new TrialwareStatus()
 				);
 		}
 
@@ -354,7 +355,7 @@ namespace Calnoren.Service.Application
 		/// </summary>
 		public async Task<bool> UpdateSurveyMonkeyStatus()
 		{
-			return await Task.Factory.StartNew( () => false );
+			return await Task.Factory.StartNew( () => { _wasSurveyMonkeyCompleted.Value = true; return true; } );
 		}
 
 		/// <summary>
@@ -449,9 +450,7 @@ namespace Calnoren.Service.Application
 		/// </summary>
 		public async Task<SubscriptionConfiguration> QuerySubscriptionConfiguration( bool invalidate )
 		{
-			return await Task.Factory.StartNew(
-				() => new SubscriptionConfiguration()
-				);
+			return await GetSubscriptionConfiguration( invalidate );
 		}
 
 		/// <summary>
@@ -459,8 +458,8 @@ namespace Calnoren.Service.Application
 		/// </summary>
 		public KeyedValueMetadata[] QueryServiceState( Guid[] keys )
 		{
-			// Keys without metadata are dropped instead of being returned as null, so the result
-			// can be shorter than the keys array and its positions may not line up with the keys.
+			// Keys without virtual-location metadata get the registered service state, so the result
+			// lines up with the keys.
 			return SafeInvoke(
 				() => keys
 							.Select(
@@ -470,9 +469,9 @@ namespace Calnoren.Service.Application
 
 									return _virtualLocation.TryGetMetadata( key, out metadata )
 													? metadata
-													: null;
+													: GetServiceStateMetadata( new[] { key } )[0];
 								}
-							).Where( m => m != null )
+							)
 							.ToArray(),
 				"JFECBALGGKKHBJNKDAJLCCJEOOCE"
 			);

@@ -99,6 +99,9 @@ namespace Calnoren.Service.Application
 		{
 			await SafeInvokeAsync(async () =>
 			{
+				// A null location takes the preselected one, else keeps the current one.
+				location = location ?? _preselectedVirtualLocation ?? _virtualLocation.Value;
+
 				// The case-insensitive match on the stored value makes a repeated request a no-op,
 				// so no reconnect happens when the location is unchanged.
 				if (string.Equals(_virtualLocation.Value, location, StringComparison.OrdinalIgnoreCase))

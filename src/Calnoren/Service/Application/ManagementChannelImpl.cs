@@ -68,6 +68,7 @@ namespace Calnoren.Service.Application
     private readonly IServiceStateAggregatorInternal _serviceStateAggregator;
     private readonly PurchaseFacade _purchaseFacade;
     private readonly IUpsellRequestsManager _upsellRequestsManager;
+    private readonly IChannelEvents _channelEvents;
     private readonly Valuable<Bool> _gdprPolicyAcceptedHolder;
     private readonly Valuable<string> _languageCodeIso2;
     private readonly Valuable<SubscriptionConfiguration> _configProvider;
