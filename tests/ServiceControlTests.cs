@@ -7,15 +7,14 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Calnoren.Common.Rpc;
+using Calnoren.Common.Wcf;
 using Calnoren.Service.Management;
 using Calnoren.Service.Configuration;
 using Foundation.Vpn;
 using Foundation.Vpn.Common;
-using Foundation.Vpn.Sdk;
-using Foundation.Common;
-using Foundation.Common.Networking;
 using Microsoft.Win32;
 using Xunit;
 
@@ -100,6 +99,8 @@ namespace Tests
             return (factory, factory.CreateChannel());
         }
 
+        private static object Private(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
         [Fact]
         public async Task ConsoleModeStopsOnCtrlCAndEndsOnAKey()
         {
@@ -126,16 +127,24 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ServiceModeStartsUnderMonoServiceAndEndsOnSigterm()
+        public async Task ServiceModeStartsUnderMonoServiceAndStopsGracefullyOnSigterm()
         {
             var exe = new Uri(typeof(ServiceCore.ServiceApp).Assembly.CodeBase).LocalPath;
             var lockFile = Path.Combine(Path.GetTempPath(), "calnoren-test.lock");
             File.Delete(lockFile);
+            // The run flag under the program's own registry key: set while it runs, cleared when the channel is disposed.
+            string RunFlag()
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Calnoren\Service\Fx"))
+                    return key?.GetValue(global::ServiceState.EncryptedStrings.Decoder.Get(1414)) as string;
+            }
             Process.Start("mono-service", $"-l:{lockFile} \"{exe}\"").WaitForExit();
             Assert.True(await Eventually(ManagementChannelListens, 30));
+            Assert.True(await Eventually(() => RunFlag() == "True"));
 
             Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             Assert.True(await Eventually(() => !ManagementChannelListens()));
+            Assert.True(await Eventually(() => RunFlag() == "False"));
         }
 
         [Fact]
@@ -147,6 +156,24 @@ namespace Tests
 
             await application.Stop(TimeSpan.FromSeconds(10));
             Assert.ThrowsAny<Exception>(() => Connect(new ControlEvents()).Item2.CheckHeartbeat(true));
+        }
+
+        [Fact]
+        public async Task StopClosesTheHostsListenerRatherThanAbortingIt()
+        {
+            var application = await StartApp();
+            var events = new ConcurrentQueue<string>();
+            var listener = ((ServiceHost) Private(application, "_host")).ChannelDispatchers.Single().Listener;
+            listener.Closing += (sender, e) => events.Enqueue("Closing");
+            listener.Closed += (sender, e) => events.Enqueue("Closed");
+            // A call served shows that the host's listening loop runs; the client then leaves.
+            var (factory, client) = Connect(new ControlEvents());
+            client.CheckHeartbeat(true);
+            factory.Close();
+
+            await application.Stop(TimeSpan.FromSeconds(10));
+            // Mono's host aborts the listener (Closed without Closing) when its close timeout runs out first.
+            Assert.Equal(new[] { "Closing", "Closed" }, events);
         }
 
         [Theory]
@@ -183,18 +210,6 @@ namespace Tests
             Assert.Equal(arguments == null ? new string[0] : new[] { arguments }, Launches());
         }
 
-        /// <summary>The network-state stand-in tells the channel that traffic goes through the tunnel, as a real
-        /// tunnel interface coming up would.</summary>
-        private static void RaiseTrafficDiverted(ServiceCore.ServiceApp application)
-        {
-            const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-            var channel = typeof(ServiceCore.ServiceApp).GetField("_channel", Private).GetValue(application);
-            var registry = (IServiceRegistry) channel.GetType().GetField("_serviceRegistry", Private).GetValue(channel);
-            var awareness = registry.GetInstance<INetworkStateAwareness>();
-            var handler = (Delegate) awareness.GetType().GetField(nameof(INetworkStateAwareness.IsTrafficDivertedChanged), Private).GetValue(awareness);
-            handler.DynamicInvoke(awareness, new ValueEventArgs<bool>(true));
-        }
-
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -208,13 +223,13 @@ namespace Tests
                 var tunnel = VpnTunnel.Current;
                 Assert.True(application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.PowerStatusChange));
                 Assert.Empty(tunnel.StopReasons);
-                if (diverted) RaiseTrafficDiverted(application);
+                if (diverted) client.Connect(VpnProtocols.IpSec, ConnectionReason.User);
 
                 application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.Suspend);
                 Assert.True(await Eventually(() => tunnel.StopReasons.SequenceEqual(new[] { "Suspend" })));
 
                 application.HandlePowerEvent(System.ServiceProcess.PowerBroadcastStatus.ResumeAutomatic);
-                Assert.Equal(diverted, await Eventually(() => tunnel.StartedWith.Count > 0, diverted ? 15 : 3));
+                Assert.Equal(diverted, await Eventually(() => tunnel.StartedWith.Count > (diverted ? 1 : 0), diverted ? 15 : 3));
             }
             finally
             {
@@ -243,6 +258,36 @@ namespace Tests
                 Assert.True(await Eventually(() => first.States.Contains(ConnectionState.Connected)));
                 Assert.Empty(second.States);
                 Assert.Empty(third.States);
+                // Once the aborted client's channel is gone, the next event drops it: with the first one gone too, none is left.
+                firstClient.UnsubscribeFromEvents();
+                var broadcaster = (ManagementEventAsyncBroadcaster) Private(Private(application, "_channel"), "_eventsBroadcaster");
+                Assert.True(await Eventually(() => { VpnTunnel.Current.AddTraffic(1, 1); return broadcaster.IsTargetCollectionEmpty(); }));
+            }
+            finally
+            {
+                firstFactory.Abort();
+                secondFactory.Abort();
+                await application.Stop(TimeSpan.FromSeconds(10));
+            }
+        }
+
+        [Fact]
+        public async Task ClientsMakingSeveralCallsAreConnectedOnceEach()
+        {
+            var application = await StartApp();
+            var connected = 0;
+            ((ServiceHost) Private(application, "_host")).Description.Endpoints.Single().Behaviors.Find<ChannelEventsBehavior>()
+                .ChannelConnected += (sender, e) => Interlocked.Increment(ref connected);
+            var (firstFactory, firstClient) = Connect(new ControlEvents());
+            var (secondFactory, secondClient) = Connect(new ControlEvents());
+            try
+            {
+                for (var i = 0; i < 3; i++)
+                {
+                    firstClient.CheckHeartbeat(true);
+                    secondClient.CheckHeartbeat(true);
+                }
+                Assert.Equal(2, connected);
             }
             finally
             {

@@ -208,18 +208,18 @@ namespace Tests
         }
 
         [Fact]
-        public async Task SdConfigConvertsGprAndTrackingSettingsAndRepublishesUntilClosed()
+        public async Task SdConfigStartsWithTheChannelConvertsAndRepublishesUntilClosed()
         {
             var channel = TestChannel.Create();
-            var service = Get<ISdConfigService>(channel);
             var discoverer = Get<InMemorySdSettingsDiscoverer>(channel);
             var republished = new List<GprSettingsData>();
             Get<IEventBus>(channel).Subscribe<GprSettingsDataUpdatedEvent>(e => republished.Add(e.Settings));
             var settings = new GprSettings { Endpoints = { Direct = new[] { "https://direct" }, Bypass = new[] { "https://bypass1", "https://bypass2" } } };
             try
             {
-                Assert.Empty(service.GetDefaultGprSettings().PrimaryUrls);
                 await discoverer.Update(settings);
+                var service = Get<ISdConfigService>(channel);
+                Assert.Empty(service.GetDefaultGprSettings().PrimaryUrls);
                 var queried = await service.QueryGprSettings();
                 Assert.Equal(new[] { "https://direct" }, queried.PrimaryUrls);
                 Assert.Equal(new[] { "https://bypass1", "https://bypass2" }, queried.BackupUrls);

@@ -13,7 +13,6 @@ using Foundation.Common;
 using Foundation.Common.Networking;
 using Calnoren.Service.Management;
 using Foundation.Vpn.Sdk;
-using Foundation.Common.Events;
 using Foundation.Common.Data;
 using Foundation.Common.NotificationChannel;
 using Foundation.Common.Rpc;
@@ -25,7 +24,6 @@ using Foundation.Vpn.BandwidthLimit;
 using Foundation.Vpn.Common;
 using Foundation.Vpn.Networking;
 using Foundation.Vpn.ServiceDiscovery;
-using Foundation.Vpn.ServiceDiscovery.Events;
 using Microsoft.Win32;
 using Xunit;
 
@@ -70,7 +68,7 @@ namespace Tests
             ((ManagementEventAsyncBroadcaster) registry.GetInstance<IManagementEventDispatcher>()).OnNetworkEvent(
                 new NetworkEventArgs { Event = NetworkEvent.FailedToConnect, FailedState = ConnectionFailedState.CannotCreateVirtualAdapter });
             Assert.True(stored.Value.Collision);
-            await registry.GetInstance<IEventBus>().PublishAsync(new InterfaceConfigUpdatedEvent(new InterfaceConfig { Mtu = 1280 }));
+            await ((InterfaceConfigDiscoverer) registry.GetInstance<IInterfaceConfigDiscoverer>()).Update(new InterfaceConfig { Mtu = 1280 });
             Assert.Equal(1280, stored.Value.InterfaceConfig.Mtu);
             Assert.True(stored.Value.Collision);
             Assert.Equal(VpnInterfaceConfiguration.Default.LocalAddress, stored.Value.LocalAddress);
@@ -217,6 +215,16 @@ namespace Tests
             await _channel.SetVirtualLocation("us");
             Assert.Equal("us", await _channel.GetVirtualLocation());
             Assert.Equal(0.5, await _channel.GetServerLoad());
+        }
+
+        [Fact]
+        public async Task DefaultLocationLoadIsTheLowestDiscovered()
+        {
+            await Assert.ThrowsAsync<KeyNotFoundException>(() => _channel.GetServerLoad());
+            InMemoryServiceDiscoverer.AddLocation("us", "United States", 0.5);
+            InMemoryServiceDiscoverer.AddLocation("de", "Germany", 0.25);
+
+            Assert.Equal(0.25, await _channel.GetServerLoad());
         }
 
         [Fact]

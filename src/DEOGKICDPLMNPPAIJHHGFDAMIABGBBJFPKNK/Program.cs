@@ -181,8 +181,13 @@ namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK {
                 Logger.Trace(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(11716), OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(11758));
                 // Asks the service control manager for as long as the stop timeout (10 seconds, so
                 // 10000 ms) before the stop call below starts waiting, so the wait is not cut
-                // short as a hung service.
-                RequestAdditionalTime((int) StopTimeout.TotalMilliseconds);
+                // short as a hung service. Mono's service host does not implement it; the stop
+                // goes on there without the extra time.
+                try {
+                    RequestAdditionalTime((int) StopTimeout.TotalMilliseconds);
+                } catch (NotImplementedException ex) {
+                    Logger.Warn(ex, "The service host cannot grant additional time for the stop.");
+                }
                 // Blocks the stop until the application has stopped or the timeout ran out;
                 // timeouts and other failures are logged and not rethrown.
                 StopApplicationAsync().GetAwaiter().GetResult();

@@ -38,7 +38,7 @@ namespace ServiceCore
 		/// <summary>
 		/// Bound passed to CloseAsync. On timeout the host is aborted rather than waited on.
 		/// </summary>
-		private static readonly TimeSpan CloseTimeout = TimeSpan.FromMilliseconds(5d);
+		private static readonly TimeSpan CloseTimeout = TimeSpan.FromSeconds(5d);
 
 		public Task Exited
 		{

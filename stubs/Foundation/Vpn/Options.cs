@@ -1,12 +1,14 @@
 // Stand-in for the maker's VPN SDK connection options (Foundation.Vpn): the options builder and the configurator
 // chain that fills it, platform options, the virtual interface configuration, and the in-memory interface
-// configuration discovery (Foundation.Vpn.ServiceDiscovery).
+// configuration discovery (Foundation.Vpn.ServiceDiscovery), which announces its updates on the event bus.
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using Foundation.Common.Events;
 using Foundation.Vpn.ServiceDiscovery;
+using Foundation.Vpn.ServiceDiscovery.Events;
 
 namespace Foundation.Vpn
 {
@@ -132,12 +134,23 @@ namespace Foundation.Vpn.ServiceDiscovery
         Task<InterfaceConfig> QueryInterfaceConfig(CancellationToken token);
     }
 
-    /// <summary>In-memory discovery: answers with the configuration it was last given.</summary>
+    /// <summary>In-memory discovery: answers with the configuration it was last given, and announces each change on the event bus.</summary>
     public sealed class InterfaceConfigDiscoverer : IInterfaceConfigDiscoverer
     {
+        private readonly IEventBus _eventBus;
         private volatile InterfaceConfig _config = new InterfaceConfig();
 
-        public void Update(InterfaceConfig config) => _config = config ?? throw new ArgumentNullException(nameof(config));
+        public InterfaceConfigDiscoverer(IEventBus eventBus)
+        {
+            _eventBus = eventBus ?? throw new ArgumentNullException(nameof(eventBus));
+        }
+
+        /// <summary>Keeps the configuration and announces it with InterfaceConfigUpdatedEvent.</summary>
+        public Task Update(InterfaceConfig config)
+        {
+            _config = config ?? throw new ArgumentNullException(nameof(config));
+            return _eventBus.PublishAsync(new InterfaceConfigUpdatedEvent(config));
+        }
 
         public Task<InterfaceConfig> QueryInterfaceConfig(CancellationToken token)
         {

@@ -10,17 +10,18 @@ namespace Calnoren.Common.Wcf
     /// <summary>Events of the client channels a host accepts.</summary>
     public interface IChannelEvents
     {
-        /// <summary>Raised once for each client channel, when its first request arrives.</summary>
+        /// <summary>Raised once for each client (session), when its first request arrives.</summary>
         event EventHandler ChannelConnected;
     }
 
     /// <summary>
     /// Endpoint behavior that watches the requests of the endpoint and raises
-    /// <see cref="ChannelConnected"/> the first time a client channel is seen.
+    /// <see cref="ChannelConnected"/> the first time a client is seen. A client is known by its session: Mono hands
+    /// over a new channel with every request.
     /// </summary>
     public sealed class ChannelEventsBehavior : IEndpointBehavior, IChannelEvents, IDispatchMessageInspector
     {
-        private readonly HashSet<IClientChannel> _channels = new HashSet<IClientChannel>();
+        private readonly HashSet<object> _channels = new HashSet<object>();
 
         public event EventHandler ChannelConnected;
 
@@ -50,7 +51,7 @@ namespace Calnoren.Common.Wcf
 
             lock (_channels)
             {
-                if (!_channels.Add(channel))
+                if (!_channels.Add(channel.SessionId ?? (object) channel))
                 {
                     return null;
                 }
@@ -73,7 +74,7 @@ namespace Calnoren.Common.Wcf
             channel.Faulted -= HandleChannelEnded;
             lock (_channels)
             {
-                _channels.Remove(channel);
+                _channels.Remove(channel.SessionId ?? (object) channel);
             }
         }
     }

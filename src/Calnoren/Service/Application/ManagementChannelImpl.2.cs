@@ -234,8 +234,9 @@ namespace Calnoren.Service.Application
       InitializeNotificationChannel(_serviceRegistry);
       _userSettingsManager = new Calnoren.Service.Configuration.UserSettingsManager();
       _serviceStateAggregator = _serviceRegistry.GetInstance<IServiceStateAggregatorInternal>();
-      // Resolved only for its side effects; the returned instance is discarded.
+      // Resolved only for their side effects (the SD config service subscribes to GPR updates); the registry disposes them.
       _serviceRegistry.GetInstance<ILoggerConfiguration>();
+      _serviceRegistry.GetInstance<ISdConfigService>();
 
       _gdprPolicyAcceptedHolder.ValueChanged += HandleGdprPolicyAcceptedChanged;
 

@@ -14,11 +14,10 @@ namespace Calnoren.Service.Application
 
         private Features Features => _features ?? (_features = new Features(_serviceRegistry));
 
-        /// <summary>The channel's own services: the run state as graceful checker, the broadcaster as event dispatcher.</summary>
+        /// <summary>The channel's own services: the run state as graceful checker.</summary>
         private void RegisterServices(IServiceRegistrar registrar)
         {
             registrar.RegisterSingleton<IGracefulCloseChecker, global::ServiceState.ServiceRunState>();
-            registrar.RegisterInstance<IManagementEventDispatcher>(_eventsBroadcaster);
         }
 
         /// <summary>A new client language: later replies and faults are formatted in it.</summary>

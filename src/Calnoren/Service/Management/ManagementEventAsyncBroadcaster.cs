@@ -170,7 +170,9 @@ namespace Calnoren.Service.Management
                 }
                 catch (Exception ex)
                 {
-                    DispatchException?.Invoke(this, new DispatchExceptionEventArgs(ex, target));
+                    // Mono throws ObjectDisposedException for a client whose channel is gone: reported as an aborted one.
+                    var reported = ex is ObjectDisposedException ? new CommunicationObjectAbortedException(ex.Message, ex) : ex;
+                    DispatchException?.Invoke(this, new DispatchExceptionEventArgs(reported, target));
                 }
             }
         }

@@ -1,5 +1,6 @@
 // Stand-in for the maker's network awareness (Foundation.Common.Networking): reads this machine's network interfaces
-// through System.Net.NetworkInformation and follows its address and availability changes.
+// through System.Net.NetworkInformation and follows its address and availability changes; traffic counts as diverted
+// while the tunnel stand-in (Foundation.Vpn.VpnTunnel) is connected.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,6 +10,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Foundation.Common;
+using Foundation.Vpn;
 
 namespace Foundation.Common.Networking
 {
@@ -62,11 +64,6 @@ namespace Foundation.Common.Networking
         public static bool HasGateway(NetworkInterface networkInterface)
             => networkInterface.GetIPProperties().GatewayAddresses
                 .Any(g => g.Address != null && !g.Address.Equals(IPAddress.Any) && !g.Address.Equals(IPAddress.IPv6Any));
-
-        public static bool IsTunnel(NetworkInterface networkInterface)
-            => networkInterface.NetworkInterfaceType == NetworkInterfaceType.Tunnel
-               || networkInterface.NetworkInterfaceType == NetworkInterfaceType.Ppp
-               || new[] { "tun", "tap", "wg", "ppp", "ipsec" }.Any(p => networkInterface.Name.StartsWith(p, StringComparison.OrdinalIgnoreCase));
     }
 
     public sealed class NetworkChangeManager : INetworkChangeManager, IDisposable
@@ -124,25 +121,25 @@ namespace Foundation.Common.Networking
         }
     }
 
-    /// <summary>Traffic counts as diverted while a tunnel interface is active; checked again on each network change.</summary>
+    /// <summary>Traffic counts as diverted while the tunnel stand-in is connected; checked again on each of its state changes.</summary>
     public sealed class NetworkStateAwareness : INetworkStateAwareness, IDisposable
     {
         private readonly object _sync = new object();
-        private readonly INetworkChangeManager _networkChangeManager;
+        private readonly VpnTunnel _tunnel;
         private bool _isTrafficDiverted;
 
-        public NetworkStateAwareness(INetworkChangeManager networkChangeManager)
+        public NetworkStateAwareness(VpnTunnel tunnel)
         {
-            _networkChangeManager = networkChangeManager ?? throw new ArgumentNullException(nameof(networkChangeManager));
-            _isTrafficDiverted = Interfaces.Active().Any(Interfaces.IsTunnel);
-            _networkChangeManager.NetworkChanged += HandleNetworkChanged;
+            _tunnel = tunnel ?? throw new ArgumentNullException(nameof(tunnel));
+            _isTrafficDiverted = _tunnel.State == VpnTunnelState.Connected;
+            _tunnel.StateChanged += HandleTunnelStateChanged;
         }
 
         public event EventHandler<ValueEventArgs<bool>> IsTrafficDivertedChanged;
 
-        private void HandleNetworkChanged(object sender, EventArgs args)
+        private void HandleTunnelStateChanged(object sender, ValueEventArgs<VpnTunnelState> args)
         {
-            var diverted = Interfaces.Active().Any(Interfaces.IsTunnel);
+            var diverted = args.Value == VpnTunnelState.Connected;
             lock (_sync)
             {
                 if (diverted == _isTrafficDiverted) return;
@@ -151,6 +148,6 @@ namespace Foundation.Common.Networking
             IsTrafficDivertedChanged?.Invoke(this, new ValueEventArgs<bool>(diverted));
         }
 
-        public void Dispose() => _networkChangeManager.NetworkChanged -= HandleNetworkChanged;
+        public void Dispose() => _tunnel.StateChanged -= HandleTunnelStateChanged;
     }
 }

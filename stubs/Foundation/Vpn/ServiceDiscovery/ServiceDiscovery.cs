@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
+using Foundation.Vpn.Common;
 
 namespace Foundation.Vpn.ServiceDiscovery
 {
@@ -82,7 +83,7 @@ namespace Foundation.Vpn.ServiceDiscovery
         }
     }
 
-    /// <summary>Server load as discovery reports it for a location.</summary>
+    /// <summary>Server load as discovery reports it for a location; the default location stands for the least loaded one.</summary>
     public sealed class ServerLoadService : IServerLoadService
     {
         private readonly IServiceDiscoverer _discoverer;
@@ -94,8 +95,10 @@ namespace Foundation.Vpn.ServiceDiscovery
 
         public double GetServerLoad(string location)
         {
-            var found = _discoverer.QueryVirtualLocations().GetAwaiter().GetResult()
-                .FirstOrDefault(l => string.Equals(l.Code, location, StringComparison.OrdinalIgnoreCase));
+            var locations = _discoverer.QueryVirtualLocations().GetAwaiter().GetResult();
+            var found = string.Equals(location, VpnLocation.Default.Code, StringComparison.OrdinalIgnoreCase)
+                ? locations.OrderBy(l => l.Load).FirstOrDefault()
+                : locations.FirstOrDefault(l => string.Equals(l.Code, location, StringComparison.OrdinalIgnoreCase));
             if (found == null) throw new KeyNotFoundException("No server load is known for location '" + location + "'.");
             return found.Load;
         }
