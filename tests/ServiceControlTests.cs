@@ -141,6 +141,8 @@ namespace Tests
             Process.Start("mono-service", $"-l:{lockFile} \"{exe}\"").WaitForExit();
             Assert.True(await Eventually(ManagementChannelListens, 30));
             Assert.True(await Eventually(() => RunFlag() == "True"));
+            // mono-service takes SIGTERM only once OnStart has returned, a moment after the port listens.
+            await Task.Delay(2000);
 
             Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             Assert.True(await Eventually(() => !ManagementChannelListens()));
