@@ -104,9 +104,10 @@ namespace Tests
         [Fact]
         public async Task ConsoleModeStopsOnCtrlCAndEndsOnAKey()
         {
-            // The program in a terminal (script gives it one), as a user starts it from the README.
+            // The program in a terminal (script gives it one), as a user starts it from the README;
+            // exec makes it script's own child whatever shell script runs (dash forks otherwise).
             var exe = new Uri(typeof(ServiceCore.ServiceApp).Assembly.CodeBase).LocalPath;
-            var start = new ProcessStartInfo("script", $"-qec \"mono '{exe}' '#11962'\" /dev/null")
+            var start = new ProcessStartInfo("script", $"-qec \"exec mono '{exe}' '#11962'\" /dev/null")
                 { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             using (var program = Process.Start(start))
             {
