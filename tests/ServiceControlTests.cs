@@ -5,12 +5,16 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Calnoren.Common.Rpc;
 using Calnoren.Common.Wcf;
+using Calnoren.Service.Application;
 using Calnoren.Service.Management;
 using Calnoren.Service.Configuration;
 using Foundation.Vpn;
@@ -275,6 +279,19 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ASecondClientWhoseChannelFaultsIsRemoved()
+        {
+            var channel = TestChannel.Create();
+            var first = TestChannel.Subscribe(channel);
+            var second = new FaultingChannel();
+            typeof(ManagementChannelImpl).GetMethod("AddCallbackChannel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(channel, new[] { second.GetTransparentProxy() });
+            second.Faulted(second.GetTransparentProxy(), EventArgs.Empty);
+            typeof(ManagementChannelImpl).GetMethod("RemoveCallbackChannel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(channel, new object[] { first.Target });
+            Assert.True(((ManagementEventAsyncBroadcaster) Private(channel, "_eventsBroadcaster")).IsTargetCollectionEmpty());
+            await TestChannel.Close(channel);
+        }
+
+        [Fact]
         public async Task ClientsMakingSeveralCallsAreConnectedOnceEach()
         {
             var application = await StartApp();
@@ -314,6 +331,26 @@ namespace Tests
                 factory.Abort();
                 await application.Stop(TimeSpan.FromSeconds(10));
             }
+        }
+    }
+
+    /// <summary>Stands for a client's callback channel: keeps the handlers hooked to its Faulted event.</summary>
+    internal sealed class FaultingChannel : RealProxy, IRemotingTypeInfo
+    {
+        public EventHandler Faulted;
+
+        public FaultingChannel() : base(typeof(IManagementEvents)) { }
+
+        public string TypeName { get; set; }
+
+        public bool CanCastTo(Type fromType, object o) => fromType == typeof(IManagementEvents) || fromType == typeof(ICommunicationObject);
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            var call = (IMethodCallMessage) msg;
+            if (call.MethodName == "add_Faulted") Faulted += (EventHandler) call.InArgs[0];
+            if (call.MethodName == "remove_Faulted") Faulted -= (EventHandler) call.InArgs[0];
+            return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
         }
     }
 }

@@ -268,16 +268,18 @@ namespace Tests
             var config = Path.Combine(Path.GetTempPath(), "TrackingTests.exe.config");
             File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("<appSettings>",
                 "<appSettings><add key=\"Quirk.#5594\" value=\"True\" /><add key=\"Quirk.Update.Channel\" value=\"nightly\" />"));
+            var product = typeof(ManagementChannelImpl).Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
+            var storage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), product, "vpn");
+            if (Directory.Exists(storage)) Directory.Delete(storage, true);
             var domain = AppDomain.CreateDomain("exe", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = config });
             try
             {
                 domain.ExecuteAssembly(Path.Combine(folder, "Calnoren.Service.exe"));
                 domain.DoCallBack(InExecutable);
-                var product = typeof(ManagementChannelImpl).Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
-                var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 Assert.Equal(new[] { product, "", product, "True", "nightly",
-                        Path.Combine(folder, "Tools32"), Path.Combine(folder, "Tools64"), Path.Combine(common, product, "vpn") },
+                        Path.Combine(folder, "Tools32"), Path.Combine(folder, "Tools64"), storage },
                     (string[]) domain.GetData("result"));
+                Assert.True(Directory.Exists(storage));
             }
             finally
             {

@@ -132,15 +132,17 @@ namespace Calnoren.Service.Application
                     var items = p.StandardOutput
                         .ReadToEnd()
                         .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-                    // Takes the first line whose text contains the management channel port number
-                    // anywhere in it.
-                    var line = items.FirstOrDefault(t => t.Contains(PublicPorts.ManagementChannel.ToString()));
+                    // Takes the first line (Proto, Local Address, Foreign Address, ...) whose local
+                    // or foreign address ends in the management channel port.
+                    var channelPort = ":" + PublicPorts.ManagementChannel;
+                    var line = items.Select(t => t.Split((char[]) null, StringSplitOptions.RemoveEmptyEntries))
+                        .FirstOrDefault(t => t.Length > 2 && (t[1].EndsWith(channelPort) || t[2].EndsWith(channelPort)));
 
                     if (line != null)
                     {
-                        // Keeps the text between the first and second colon of that line, with
-                        // leading spaces removed.
-                        port = line.Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].TrimStart();
+                        // Keeps the port of the local address, the text after its last colon, so
+                        // an IPv6 address in brackets is passed over.
+                        port = line[1].Substring(line[1].LastIndexOf(':') + 1);
                     }
                 }
             }

@@ -230,8 +230,10 @@ namespace Calnoren.Service.Application
             Logger.Trace("Environment.GetFolderPath {0}", currentUserProfileFolder);
 
             // The result is CommonApplicationData\DisplayName\key. This path is shared by all
-            // users, and the folder is not created here.
-            return Path.Combine(currentUserProfileFolder, Product.DisplayName, key);
+            // users, and the folder is created when it is missing.
+            var path = Path.Combine(currentUserProfileFolder, Product.DisplayName, key);
+            Directory.CreateDirectory(path);
+            return path;
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -172,17 +172,19 @@ namespace Calnoren.Service.Application
         private void AddCallbackChannel(IManagementEvents callback)
         {
             // AddTarget reports whether the collection was empty before this add. Faulted and
-            // Closing are hooked, and OnClientConnected runs, only on that empty-to-non-empty
-            // transition.
+            // Closing are hooked once on every client; OnClientConnected runs only on that
+            // empty-to-non-empty transition.
             var wasEmpty = _eventsBroadcaster.AddTarget(callback);
+            if (callback is ICommunicationObject channel)
+            {
+                channel.Faulted -= HandleFaulted;
+                channel.Closing -= HandleClosing;
+                channel.Faulted += HandleFaulted;
+                channel.Closing += HandleClosing;
+            }
+
             if (wasEmpty)
             {
-                if (callback is ICommunicationObject channel)
-                {
-                    channel.Faulted += HandleFaulted;
-                    channel.Closing += HandleClosing;
-                }
-
                 OnClientConnected();
             }
         }
@@ -190,17 +192,17 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void RemoveCallbackChannel(IManagementEvents callback)
         {
-            // Mirrors AddCallbackChannel: handlers are unhooked, and OnClientDisconnected runs,
-            // only when this removal leaves the collection empty.
+            // Mirrors AddCallbackChannel: handlers are unhooked from every client, and
+            // OnClientDisconnected runs only when this removal leaves the collection empty.
             var becameEmpty = _eventsBroadcaster.RemoveTarget(callback);
+            if (callback is ICommunicationObject channel)
+            {
+                channel.Faulted -= HandleFaulted;
+                channel.Closing -= HandleClosing;
+            }
+
             if (becameEmpty)
             {
-                if (callback is ICommunicationObject channel)
-                {
-                    channel.Faulted -= HandleFaulted;
-                    channel.Closing -= HandleClosing;
-                }
-
                 OnClientDisconnected();
             }
         }
