@@ -349,7 +349,6 @@ namespace Tests
         {
             var call = (IMethodCallMessage) msg;
             if (call.MethodName == "add_Faulted") Faulted += (EventHandler) call.InArgs[0];
-            if (call.MethodName == "remove_Faulted") Faulted -= (EventHandler) call.InArgs[0];
             return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
         }
     }
