@@ -141,7 +141,7 @@ namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK {
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            protected override void OnStart(string[] e) {
+            protected override void OnStart(string[] args) {
                 Application.Bootstrap();
                 // OnStart has to return synchronously, so the start is waited on here;
                 // StartApplicationAsync logs and swallows start failures, so the service still
@@ -150,8 +150,8 @@ namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK {
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            protected override bool OnPowerEvent(PowerBroadcastStatus e) {
-                return Application.HandlePowerEvent(e);
+            protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus) {
+                return Application.HandlePowerEvent(powerStatus);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]

@@ -83,15 +83,15 @@ namespace ServiceCore
 		{
 			Logger.Trace(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6712), OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6740), OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6778), firstRun);
 			// Defaults to launching if reading the settings throws.
-			bool flag = true;
+			bool runOnWindowsLaunch = true;
 			await _lock.WaitAsync();
 			try
 			{
-				flag = _channel.GetGeneralSettings().RunOnWindowsLaunch;
+				runOnWindowsLaunch = _channel.GetGeneralSettings().RunOnWindowsLaunch;
 			}
-			catch (Exception arg)
+			catch (Exception ex)
 			{
-				Logger.Error(arg, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6798));
+				Logger.Error(ex, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(6798));
 			}
 			finally
 			{
@@ -99,7 +99,7 @@ namespace ServiceCore
 			}
 			// On a first install or first update the client is never launched here, whatever the
 			// setting says.
-			if (!firstRun && flag)
+			if (!firstRun && runOnWindowsLaunch)
 			{
 				await LaunchClientApp();
 			}
@@ -145,13 +145,13 @@ namespace ServiceCore
 				// aborts and disposes in every case anyway.
 				await _host.CloseAsync(CloseTimeout).ConfigureAwait(false);
 			}
-			catch (ObjectDisposedException exception)
+			catch (ObjectDisposedException ex)
 			{
-				Logger.Error(exception, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7108));
+				Logger.Error(ex, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7108));
 			}
-			catch (CommunicationException exception2)
+			catch (CommunicationException ex)
 			{
-				Logger.Error(exception2, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7162));
+				Logger.Error(ex, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7162));
 				_host.Abort();
 			}
 			catch (System.TimeoutException ex)
@@ -159,9 +159,9 @@ namespace ServiceCore
 				Logger.Warn(ex, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7240), CloseTimeout);
 				_host.Abort();
 			}
-			catch (Exception exception3)
+			catch (Exception ex)
 			{
-				Logger.Error(exception3, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7162));
+				Logger.Error(ex, OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7162));
 				_host.Abort();
 			}
 			finally
@@ -179,11 +179,11 @@ namespace ServiceCore
 		public async Task Stop(TimeSpan timeout)
 		{
 			Logger.Trace(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7390));
-			ValueStopwatch w = ValueStopwatch.StartNew();
-			Task task = Task.Run(new Func<Task>(ShutdownAll));
+			ValueStopwatch stopwatch = ValueStopwatch.StartNew();
+			Task shutdownTask = Task.Run(new Func<Task>(ShutdownAll));
 			// The timeout only stops the wait. ShutdownAll keeps running in the background after
 			// the throw.
-			if ((object)(await Task.WhenAny(task, Task.Delay(timeout))) != task)
+			if ((object)(await Task.WhenAny(shutdownTask, Task.Delay(timeout))) != shutdownTask)
 			{
 				System.TimeoutException ex = new System.TimeoutException(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7402));
 				// Faults Exited so a caller awaiting it sees the same TimeoutException that Stop
@@ -191,7 +191,7 @@ namespace ServiceCore
 				_exited.SafeSetException(ex);
 				throw ex;
 			}
-			Logger.Trace(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7456), OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7390), w.Elapsed);
+			Logger.Trace(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7456), OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7390), stopwatch.Elapsed);
 			_exited.TrySetResult(null);
 		}
 

@@ -28,7 +28,7 @@ namespace Calnoren.Service
         private readonly ReaderWriterLockSlim _lockSlim;
         private readonly IValuable<VpnInterfaceConfiguration> _vpnInterfaceConfigurationValuable;
         private readonly IDisposable _subscription;
-        private readonly IDisposable _networkEventTubscription;
+        private readonly IDisposable _networkEventSubscription;
         private IInterfaceConfigDiscoverer InterfaceConfigDiscoverer { get; }
 
         /// <exception cref="OperationCanceledException">
@@ -107,15 +107,15 @@ namespace Calnoren.Service
         /// </summary>
         public DefaultVpnInterfaceConfigurationProvider(
             [Container("Fx")] IDataContainer dataContainer,
-            IEventBus e,
-            IManagementEventDispatcher l,
-            IInterfaceConfigDiscoverer o)
+            IEventBus eventBus,
+            IManagementEventDispatcher eventDispatcher,
+            IInterfaceConfigDiscoverer interfaceConfigDiscoverer)
         {
             _lockSlim = new ReaderWriterLockSlim();
             Guard.NotNull<IDataContainer>(dataContainer, "Fx");
-            Guard.NotNull<IEventBus>(e, "Fx");
-            Guard.NotNull<IManagementEventDispatcher>(l, "Fx");
-            InterfaceConfigDiscoverer = Guard.NotNull<IInterfaceConfigDiscoverer>(o, "Fx");
+            Guard.NotNull<IEventBus>(eventBus, "Fx");
+            Guard.NotNull<IManagementEventDispatcher>(eventDispatcher, "Fx");
+            InterfaceConfigDiscoverer = Guard.NotNull<IInterfaceConfigDiscoverer>(interfaceConfigDiscoverer, "Fx");
 
             // The codec is registered before the valuable is created so the stored configuration
             // can be read back. VpnInterfaceConfiguration.Default is used when nothing has been
@@ -125,13 +125,13 @@ namespace Calnoren.Service
                 StorageNames.CurrentConfiguration,
                 VpnInterfaceConfiguration.Default);
 
-            _subscription = e.Subscribe<InterfaceConfigUpdatedEvent>(args => OnInterfaceConfigChanged(args));
+            _subscription = eventBus.Subscribe<InterfaceConfigUpdatedEvent>(args => OnInterfaceConfigChanged(args));
 
             // The handler is held in a variable so that the same delegate instance can be removed
             // again when the subscription is disposed.
             void onNetworkEvent(object sender, ValueEventArgs<Calnoren.Common.Rpc.NetworkEventArgs> args) => HandleNetworkEvent(sender, args);
-            l.NetworkEvent += onNetworkEvent;
-            _networkEventTubscription = Disposable.Create(() => l.NetworkEvent -= onNetworkEvent);
+            eventDispatcher.NetworkEvent += onNetworkEvent;
+            _networkEventSubscription = Disposable.Create(() => eventDispatcher.NetworkEvent -= onNetworkEvent);
         }
 
         private void HandleNetworkEvent(object sender, ValueEventArgs<Calnoren.Common.Rpc.NetworkEventArgs> args)
@@ -145,14 +145,14 @@ namespace Calnoren.Service
                 {
                     // Every existing field is copied. Only the collision flag changes, so the
                     // addresses are replaced on the next GetVpnInterfaceConfiguration call.
-                    var address = VpnInterfaceConfiguration.CreateBuilder(_vpnInterfaceConfigurationValuable.Value)
+                    var updatedConfiguration = VpnInterfaceConfiguration.CreateBuilder(_vpnInterfaceConfigurationValuable.Value)
                         .WithCollision(true)
                         .Build();
 
                     _lockSlim.EnterWriteLock();
                     try
                     {
-                        _vpnInterfaceConfigurationValuable.Value = address;
+                        _vpnInterfaceConfigurationValuable.Value = updatedConfiguration;
                     }
                     finally
                     {
@@ -177,14 +177,14 @@ namespace Calnoren.Service
             {
                 // Addresses and the collision flag are kept, and only the interface configuration
                 // is replaced.
-                var address = VpnInterfaceConfiguration.CreateBuilder(_vpnInterfaceConfigurationValuable.Value)
+                var updatedConfiguration = VpnInterfaceConfiguration.CreateBuilder(_vpnInterfaceConfigurationValuable.Value)
                     .WithInterfaceConfig(e.Config)
                     .Build();
 
                 _lockSlim.EnterWriteLock();
                 try
                 {
-                    _vpnInterfaceConfigurationValuable.Value = address;
+                    _vpnInterfaceConfigurationValuable.Value = updatedConfiguration;
                 }
                 finally
                 {
@@ -201,7 +201,7 @@ namespace Calnoren.Service
         {
             // Both event sources are unsubscribed before the lock is disposed.
             _subscription.Dispose();
-            _networkEventTubscription.Dispose();
+            _networkEventSubscription.Dispose();
             _lockSlim.Dispose();
         }
     }

@@ -22,13 +22,13 @@ namespace VpnService.Components
 		#region Creation
 		#region Construction
 		public SettingsNetworkChangePropertiesProvider(
-			INetworkChangePropertiesProvider e,
+			INetworkChangePropertiesProvider nextProvider,
 			[Key("VirtualLocation")] IValueProvider<string> virtualLocation,
 			[Key("NetworkSettingsData")] IValueProvider<NetworkSettingsData> networkSettings)
 		{
 			// Fails at construction when no next provider is given; every property on this class
 			// forwards to it, so there is no fallback.
-			nextProvider = Guard.NotNull<INetworkChangePropertiesProvider>(e, StringTable.Get(556));
+			this.nextProvider = Guard.NotNull<INetworkChangePropertiesProvider>(nextProvider, StringTable.Get(556));
 			Guard.NotNull<IValueProvider<string>>(virtualLocation, StringTable.Get(5526));
 			Guard.NotNull<IValueProvider<NetworkSettingsData>>(networkSettings, StringTable.Get(5560));
 			// Seeds the next provider from the current settings before subscribing, so it holds
@@ -83,9 +83,9 @@ namespace VpnService.Components
 		/// Writes through this class's own setters, which forward to the next provider. IsEnabled
 		/// is left untouched, so a settings change never switches the feature on or off.
 		/// </summary>
-		private void OnNetworkSettingsDataChanged(object e, ValueEventArgs<NetworkSettingsData> l)
+		private void OnNetworkSettingsDataChanged(object sender, ValueEventArgs<NetworkSettingsData> e)
 		{
-			var autoOn = l.Value.AutoOn;
+			var autoOn = e.Value.AutoOn;
 			TurnOnForOtherNetworks = autoOn.Other;
 			TurnOnForSafeHotspots = autoOn.SafeWifiHotspots;
 			TurnOnForUnsafeHotspots = autoOn.UnsafeWifiHotspots;

@@ -27,7 +27,7 @@ namespace Calnoren.Service.Application
         /// <summary>The stored subscription configuration, which the purchase facade refreshes.</summary>
         private void RegisterPurchaseServices(IServiceRegistrar registrar)
         {
-            registrar.RegisterInstance<IValuable<SubscriptionConfiguration>>(_configProvider);
+            registrar.RegisterInstance<IValuable<SubscriptionConfiguration>>(_subscriptionConfiguration);
         }
 
         private void TryPerformAutoLogin() => TryPerformAutoLogin(_registryDataContainer);

@@ -107,13 +107,13 @@ namespace Calnoren.Service.Application
 				() =>
 				{
 
-					KeyedValueMetadata md;
+					KeyedValueMetadata metadata;
 
 					// When the selector carries a list under VirtualLocationListMetadataKey that
 					// list is returned; otherwise the result is a one-element array holding the
 					// current location, so callers never receive an empty array from this branch.
-					string[] locations = _virtualLocation.TryGetMetadata( VirtualLocationSelector.VirtualLocationListMetadataKey, out md )
-												? md.ToCollectionList()
+					string[] locations = _virtualLocation.TryGetMetadata( VirtualLocationSelector.VirtualLocationListMetadataKey, out metadata )
+												? metadata.ToCollectionList()
 												: new[] { _virtualLocation.Value };
 
 					return locations;

@@ -52,14 +52,14 @@ namespace Calnoren.Service.Application
         {
             try
             {
-                var rv = new BandwidthData();
+                var bandwidthData = new BandwidthData();
 
                 // Takes the counters once so that RX and TX come from the same snapshot.
                 var counters = _vpnSessionStatistic.Counters;
-                rv.RX = counters.ReceivedBytes;
-                rv.TX = counters.TransmittedBytes;
+                bandwidthData.RX = counters.ReceivedBytes;
+                bandwidthData.TX = counters.TransmittedBytes;
 
-                return Task.FromResult(rv);
+                return Task.FromResult(bandwidthData);
             }
             catch (Exception ex)
             {
@@ -405,8 +405,8 @@ namespace Calnoren.Service.Application
             {
                 // The bundle state is stored under a registry value named after the type, with an
                 // empty string as its default.
-                var hasAcceptedGdprPolicyData = _registryDataContainer.Create(nameof(BundleState), string.Empty);
-                return new BundleState(hasAcceptedGdprPolicyData.Value);
+                var bundleStateData = _registryDataContainer.Create(nameof(BundleState), string.Empty);
+                return new BundleState(bundleStateData.Value);
             }
             catch (Exception ex)
             {
@@ -421,10 +421,10 @@ namespace Calnoren.Service.Application
         {
             try
             {
-                var hasAcceptedGdprPolicyData = _registryDataContainer.Create(nameof(BundleState), string.Empty);
+                var bundleStateData = _registryDataContainer.Create(nameof(BundleState), string.Empty);
                 // Stored as the state's string form; GetBundleState passes that string back to the
                 // BundleState constructor.
-                hasAcceptedGdprPolicyData.Value = state.ToString();
+                bundleStateData.Value = state.ToString();
                 return true;
             }
             catch (Exception ex)

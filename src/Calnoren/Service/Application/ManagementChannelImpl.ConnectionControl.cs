@@ -348,13 +348,13 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void HandleSubscriptionStatusChanged(
             object sender,
-            ValueEventArgs<SubscriptionStatus> subscriptionStatus)
+            ValueEventArgs<SubscriptionStatus> args)
         {
-            Logger.Trace(CultureInfo.InvariantCulture, "A subscription status is --> {0}", subscriptionStatus.Value);
+            Logger.Trace(CultureInfo.InvariantCulture, "A subscription status is --> {0}", args.Value);
 
             UpdateNetworkChangeManagerEnabledState();
 
-            var status = subscriptionStatus.Value;
+            var status = args.Value;
 
             // Anonymous users get the premium offer and skip the package check.
             if (status.IsAnonymous)

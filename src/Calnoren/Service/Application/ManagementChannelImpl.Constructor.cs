@@ -115,7 +115,7 @@ namespace Calnoren.Service.Application
 
       _wasSurveyMonkeyCompleted = _registryDataContainer.CreateValuable(Keys.WasSurveyMonkeyCompleted, Bool.False);
 
-      _configProvider = _registryDataContainer.CreateValuable(Keys.SubscriptionConfiguration, SubscriptionConfiguration.Undefined);
+      _subscriptionConfiguration = _registryDataContainer.CreateValuable(Keys.SubscriptionConfiguration, SubscriptionConfiguration.Undefined);
       // Traffic statistics and the general and network settings use the secure variant; the other
       // values use the plain one.
       _trafficStatisticsProvider = _registryDataContainer.CreateSecureValuable(Keys.TrafficStatistics, TrafficStatisticsData.Empty);
@@ -147,7 +147,7 @@ namespace Calnoren.Service.Application
         .RegisterValueProvider(Keys.BundleState, _bundleState)
         .RegisterValueProvider(Keys.ClientState, _clientState)
         .RegisterValueProvider(Keys.IsTrafficDiverted, _isTrafficDiverted)
-        .RegisterValueProvider(Keys.SubscriptionConfiguration, _configProvider)
+        .RegisterValueProvider(Keys.SubscriptionConfiguration, _subscriptionConfiguration)
         .RegisterValueProvider(Keys.SubscriptionStatus, _subscriptionProvider)
         .RegisterValueProvider(Keys.TrafficStatistics, _trafficStatisticsProvider)
         .RegisterValueProvider(Keys.VirtualLocation, _virtualLocation)
@@ -264,7 +264,7 @@ namespace Calnoren.Service.Application
 
       _bandwidthSettingsProvider = _serviceRegistry.GetInstance<IBandwidthInfoConfigurationProvider>();
       _bandwidthService = InitializeBandwidthService(_serviceRegistry);
-      _networkInformationService = _serviceRegistry.GetInstance<IIPAddressService>();
+      _ipAddressService = _serviceRegistry.GetInstance<IIPAddressService>();
 
       // Auto-login needs the authentication service and purchase facade resolved above.
       TryPerformAutoLogin(_registryDataContainer);

@@ -159,12 +159,12 @@ namespace Calnoren.Service.Application
             // state.
             using (await _uiConnectedLock.LockAsync())
             {
-                var isConnected = _vpnConnectionService.IsDisconnected();
+                var isDisconnected = _vpnConnectionService.IsDisconnected();
                 // The tunnel is reconnected only when the service reports it down and a connection
                 // existed before, either now or before suspend.
                 var wasConnected = _wasConnected.Value || _wasConnectedBeforeSuspend;
 
-                if (isConnected && wasConnected)
+                if (isDisconnected && wasConnected)
                 {
                     // Reconnecting waits for the client so that it sees the resulting network
                     // events; on timeout, no reconnect is attempted.
@@ -190,18 +190,18 @@ namespace Calnoren.Service.Application
         static readonly string ApplicationBase;
         static readonly string ToolsBase;
 
-        private readonly IProductInstance mx;
+        private readonly IProductInstance _product;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ExtProcConfiguration(IProductInstance product)
         {
-            mx = Guard.NotNull<IProductInstance>(product, "product");
+            _product = Guard.NotNull<IProductInstance>(product, "product");
         }
 
         private IProductInstance Product
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return mx; }
+            get { return _product; }
         }
 
         public string Tools32Directory
@@ -225,13 +225,13 @@ namespace Calnoren.Service.Application
             // Product is checked again because it is the field set in the constructor.
             Logger.Trace(CultureInfo.InvariantCulture, "ExtProcConfiguration.GetOrCreateUniquePath(product: {0}, key: {1}). Product.DisplayName: {2}", Product, key, Product.DisplayName);
 
-            var currentUserProfileFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            var commonAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
-            Logger.Trace("Environment.GetFolderPath {0}", currentUserProfileFolder);
+            Logger.Trace("Environment.GetFolderPath {0}", commonAppDataFolder);
 
             // The result is CommonApplicationData\DisplayName\key. This path is shared by all
             // users, and the folder is created when it is missing.
-            var path = Path.Combine(currentUserProfileFolder, Product.DisplayName, key);
+            var path = Path.Combine(commonAppDataFolder, Product.DisplayName, key);
             Directory.CreateDirectory(path);
             return path;
         }

@@ -129,20 +129,20 @@ namespace Calnoren.Service.Application
 
                     // All of stdout is read before the process is disposed, so a full output pipe
                     // cannot stall netstat.
-                    var items = p.StandardOutput
+                    var lines = p.StandardOutput
                         .ReadToEnd()
                         .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                     // Takes the first line (Proto, Local Address, Foreign Address, ...) whose local
                     // or foreign address ends in the management channel port.
                     var channelPort = ":" + PublicPorts.ManagementChannel;
-                    var line = items.Select(t => t.Split((char[]) null, StringSplitOptions.RemoveEmptyEntries))
+                    var columns = lines.Select(t => t.Split((char[]) null, StringSplitOptions.RemoveEmptyEntries))
                         .FirstOrDefault(t => t.Length > 2 && (t[1].EndsWith(channelPort) || t[2].EndsWith(channelPort)));
 
-                    if (line != null)
+                    if (columns != null)
                     {
                         // Keeps the port of the local address, the text after its last colon, so
                         // an IPv6 address in brackets is passed over.
-                        port = line[1].Substring(line[1].LastIndexOf(':') + 1);
+                        port = columns[1].Substring(columns[1].LastIndexOf(':') + 1);
                     }
                 }
             }

@@ -71,7 +71,7 @@ namespace Calnoren.Service.Application
     private readonly IChannelEvents _channelEvents;
     private readonly Valuable<Bool> _gdprPolicyAcceptedHolder;
     private readonly Valuable<string> _languageCodeIso2;
-    private readonly Valuable<SubscriptionConfiguration> _configProvider;
+    private readonly Valuable<SubscriptionConfiguration> _subscriptionConfiguration;
     private readonly Valuable<TrafficStatisticsData> _trafficStatisticsProvider;
     private readonly Valuable<SubscriptionStatus> _subscriptionProvider;
     private readonly IValueProvider<string> _timeZone;
@@ -79,7 +79,7 @@ namespace Calnoren.Service.Application
     private readonly IValueProvider<BundleState> _bundleState;
     private readonly IValueProvider<ClientState> _clientState;
     private readonly IProductInstance _productInstance;
-    private readonly IIPAddressService _networkInformationService;
+    private readonly IIPAddressService _ipAddressService;
     private readonly IAppConfigService _appConfigService;
     private readonly IVpnSessionStatistic _vpnSessionStatistic;
     private readonly INetworkChangePropertiesProvider _networkChangePropertiesProvider;
@@ -159,31 +159,31 @@ namespace Calnoren.Service.Application
     private void TrackInstallerEvent(string jsonString)
     {
         // If the JSON cannot be parsed, this call fails and nothing is tracked.
-        Dictionary<string, object> dictionary = ObjectFormatter.FromJson<Dictionary<string, object>>(jsonString);
-        object obj;
-        string text;
-        if (!dictionary.TryGetValue(ProtectedStrings.StringTable.Get(1494),
-                out obj))
+        Dictionary<string, object> installerEvent = ObjectFormatter.FromJson<Dictionary<string, object>>(jsonString);
+        object nameValue;
+        string eventName;
+        if (!installerEvent.TryGetValue(ProtectedStrings.StringTable.Get(1494),
+                out nameValue))
         {
             Logger.Warn(ProtectedStrings.StringTable.Get(1508), jsonString);
             return;
         }
-        text = (obj as string);
-        if (string.IsNullOrEmpty(text))
+        eventName = (nameValue as string);
+        if (string.IsNullOrEmpty(eventName))
         {
             Logger.Warn(ProtectedStrings.StringTable.Get(1594), jsonString);
             return;
         }
-        object obj2;
-        Dictionary<string, object> dictionary2;
-        if (dictionary.TryGetValue(ProtectedStrings.StringTable.Get(1686), out obj2)
-            && (dictionary2 = obj2 as Dictionary<string, object>) != null)
+        object propertiesValue;
+        Dictionary<string, object> eventProperties;
+        if (installerEvent.TryGetValue(ProtectedStrings.StringTable.Get(1686), out propertiesValue)
+            && (eventProperties = propertiesValue as Dictionary<string, object>) != null)
         {
-            _eventTracker.Track(text, dictionary2);
+            _eventTracker.Track(eventName, eventProperties);
         }
         else
         {
-            TrackingExtensions.Track(_eventTracker, text);
+            TrackingExtensions.Track(_eventTracker, eventName);
         }
         Logger.Trace(ProtectedStrings.StringTable.Get(1710), jsonString);
     }

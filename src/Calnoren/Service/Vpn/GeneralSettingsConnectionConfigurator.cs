@@ -23,7 +23,7 @@ namespace Calnoren.Service.Vpn
     sealed class GeneralSettingsConnectionConfigurator : IVpnConnectionConfigurator, IDisposable
     {
         static readonly ILogger Logger = LogManager.GetCurrentClassLogger();
-        readonly IDisposable _GeneralChangedToken;
+        readonly IDisposable _generalChangedToken;
 
         public GeneralSettingsConnectionConfigurator(
             [Key("GeneralSettingsData")] IValueProvider<GeneralSettingsData> generalSettings,
@@ -35,7 +35,7 @@ namespace Calnoren.Service.Vpn
             Firewall = firewall.EnsureNotNull(nameof (firewall));
             // If observing fails, the firewall is only updated when options are built, and the
             // token stays null, so Dispose would throw.
-            if (!GeneralSettings.TryObserveValueChanged(OnChangedSetting, out _GeneralChangedToken))
+            if (!GeneralSettings.TryObserveValueChanged(OnChangedSetting, out _generalChangedToken))
             {
                 // Should not be happened.
                 Logger.Error("Failed to observe setting value.");
@@ -48,7 +48,7 @@ namespace Calnoren.Service.Vpn
 
         public void Dispose()
         {
-            _GeneralChangedToken.Dispose();
+            _generalChangedToken.Dispose();
         }
 
         public async ValueTask ConfigureOptions(VpnOptionsBuilder builder, CancellationToken token)
@@ -62,7 +62,7 @@ namespace Calnoren.Service.Vpn
                 Firewall.PreventIpLeak = settings.PreventIPLeak;
                 // The firewall gets the active bypass processes only when BypassDomains is on,
                 // while the builder below always gets the active apps list.
-                Firewall.BypassProcesses = HandleBypassProcess(settings);
+                Firewall.BypassProcesses = GetBypassProcesses(settings);
                 builder.PreventIPLeaks(settings.PreventIPLeak)
                     .BypassDomains(settings.BypassDomains)
                     .BypassDomainsList(settings.BypassDomainsList?.Where(x => x.IsActive).Select(x => x.Domain).ToArray() ?? new string[0])
@@ -78,17 +78,17 @@ namespace Calnoren.Service.Vpn
         void OnChangedSetting(object sender, ValueEventArgs<GeneralSettingsData> eventArgs)
         {
             Firewall.PreventIpLeak = eventArgs.Value.PreventIPLeak;
-            Firewall.BypassProcesses = HandleBypassProcess(eventArgs.Value);
+            Firewall.BypassProcesses = GetBypassProcesses(eventArgs.Value);
         }
 
-        static IReadOnlyCollection<string> HandleBypassProcess([NotNull] GeneralSettingsData settings)
+        static IReadOnlyCollection<string> GetBypassProcesses([NotNull] GeneralSettingsData settings)
         {
-            var blacklist = new string[0];
+            var bypassProcesses = new string[0];
             // A null process list or BypassDomains being off both give an empty collection, which
             // clears any earlier bypass processes.
             if (settings.BypassDomains && (settings.BypassProcessesList != null))
-                blacklist = settings.BypassProcessesList.Where(x => x.IsActive).Select(x => x.Process).ToArray();
-            return blacklist;
+                bypassProcesses = settings.BypassProcessesList.Where(x => x.IsActive).Select(x => x.Process).ToArray();
+            return bypassProcesses;
         }
     }
 }
