@@ -28,7 +28,7 @@ namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK {
 
         private static bool ForceDebug {
             [MethodImpl(MethodImplOptions.NoInlining)] get {
-                return ((QuirkContainer) Quirks.Instance).Get<bool>(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(5594)).Value;
+                return Quirks.Instance.Get<bool>(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(5594)).Value;
             }
         }
 

@@ -102,8 +102,7 @@ namespace DEOGKICDPLMNPPAIJHHGFDAMIABGBBJFPKNK
         {
             // Each incoming update is converted and republished as GprSettingsDataUpdatedEvent,
             // the form other parts of the app listen for.
-            var settings = ToGprSettingsData(evt.Settings);
-            await EventBus.PublishAsync(new GprSettingsDataUpdatedEvent(settings));
+            await EventBus.PublishAsync(new GprSettingsDataUpdatedEvent(ToGprSettingsData(evt.Settings)));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

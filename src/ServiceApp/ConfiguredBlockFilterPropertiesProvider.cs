@@ -44,8 +44,7 @@ namespace ServiceApp
 
             // The return value is ignored, so the token can be null when the provider cannot be
             // observed; Dispose allows for that.
-            wasConnectedProvider.TryObserveValueChanged<Bool>(OnWasConnectedChanged, out var observerToken);
-            _wasConnectedSubscription = observerToken;
+            wasConnectedProvider.TryObserveValueChanged<Bool>(OnWasConnectedChanged, out _wasConnectedSubscription);
         }
 
         IBlockFilterPropertiesProvider NextProvider => _nextProvider;

@@ -89,7 +89,7 @@ namespace ServiceApp
         {
             try
             {
-                EventTracker.Track(e.EventName, (IDictionary<string, object>)e.Properties);
+                EventTracker.Track(e.EventName, e.Properties);
             }
             catch (Exception ex)
             {
@@ -127,8 +127,7 @@ namespace ServiceApp
             {
                 // If tracking fails, the error is logged and passed to the exception policy so it
                 // is still reported.
-                var appError = e.CreateAppError();
-                MetaEventTracker.Track(appError);
+                MetaEventTracker.Track(e.CreateAppError());
             }
             catch(Exception ex)
             {

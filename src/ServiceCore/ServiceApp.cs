@@ -183,7 +183,7 @@ namespace ServiceCore
 			Task shutdownTask = Task.Run(new Func<Task>(ShutdownAll));
 			// The timeout only stops the wait. ShutdownAll keeps running in the background after
 			// the throw.
-			if ((object)(await Task.WhenAny(shutdownTask, Task.Delay(timeout))) != shutdownTask)
+			if (await Task.WhenAny(shutdownTask, Task.Delay(timeout)) != shutdownTask)
 			{
 				System.TimeoutException ex = new System.TimeoutException(OHLEINBPKGCFADMBGLHJGFFNGDHHPEEBLGLP.AGBEFAFKIBGIOHAHKCEDONLPOHEBDJGCNECG.FPOELELEPKHACOHJADHKFJFBGNGHBHFMJIFK(7402));
 				// Faults Exited so a caller awaiting it sees the same TimeoutException that Stop

@@ -112,11 +112,9 @@ namespace Calnoren.Service.Application
 					// When the selector carries a list under VirtualLocationListMetadataKey that
 					// list is returned; otherwise the result is a one-element array holding the
 					// current location, so callers never receive an empty array from this branch.
-					string[] locations = _virtualLocation.TryGetMetadata( VirtualLocationSelector.VirtualLocationListMetadataKey, out metadata )
+					return _virtualLocation.TryGetMetadata( VirtualLocationSelector.VirtualLocationListMetadataKey, out metadata )
 												? metadata.ToCollectionList()
 												: new[] { _virtualLocation.Value };
-
-					return locations;
 				}
 				);
 		}
@@ -301,8 +299,7 @@ namespace Calnoren.Service.Application
 				() =>
 				{
 					// One entry, the stored quick location (an empty string before any update).
-					var location = new[] { _quickLocations.Value };
-					return location;
+					return new[] { _quickLocations.Value };
 				}
 			);
 		}

@@ -79,8 +79,7 @@ namespace Calnoren.Service.Application
             try
             {
                 // During first run the UI gets an empty address instead of the discovered one.
-                var result = FirstRunService.IsFirstRun ? string.Empty : _networkDiscoveryManager.IPv4Address;
-                return result;
+                return FirstRunService.IsFirstRun ? string.Empty : _networkDiscoveryManager.IPv4Address;
             }
             catch (Exception ex)
             {
@@ -263,8 +262,7 @@ namespace Calnoren.Service.Application
         private bool IsPaidOnly()
         {
             // A missing or unreadable registry value counts as not paid-only.
-            var isPaidOnly = _registryDataContainer.TryRead("Subscription.isPaidOnly", out bool b) && b;
-            return isPaidOnly;
+            return _registryDataContainer.TryRead("Subscription.isPaidOnly", out bool isPaidOnly) && isPaidOnly;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -292,15 +290,13 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool AreUiClientConnected()
         {
-            var result = !_eventsBroadcaster.IsTargetCollectionEmpty();
-            return result;
+            return !_eventsBroadcaster.IsTargetCollectionEmpty();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private Task<bool> WaitForUiClientConnected(TimeSpan timeout)
         {
-            var result = TaskServices.WaitUntil(AreUiClientConnected, timeout);
-            return result;
+            return TaskServices.WaitUntil(AreUiClientConnected, timeout);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -481,8 +477,7 @@ namespace Calnoren.Service.Application
                 // A missing registry value is turned into an empty string before translation, so
                 // the translator never receives null.
                 var value = _registryDataContainer.Read("Experiments", string.Empty) ?? string.Empty;
-                var experiments = ClientExperimentsTranslator.TranslateAsExperiments(value);
-                return experiments;
+                return ClientExperimentsTranslator.TranslateAsExperiments(value);
             }
             catch (Exception ex)
             {
@@ -510,8 +505,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TimeSpan GetCurrentLatency()
         {
-            var currentLatency = _latencyService.Latency;
-            return currentLatency;
+            return _latencyService.Latency;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

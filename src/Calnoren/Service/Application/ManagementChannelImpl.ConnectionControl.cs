@@ -243,7 +243,7 @@ namespace Calnoren.Service.Application
             // warning and the next disconnect may offer it again.
             _upsellRequestsManager.RequestUpsell(UpsellRequest.AutomaticDisconnected);
 
-            if (!_registryDataContainer.TryWrite(lastRequestDateKey, (object)DateTimeOffset.UtcNow))
+            if (!_registryDataContainer.TryWrite(lastRequestDateKey, DateTimeOffset.UtcNow))
             {
                 Logger.Warn("Can't save the date of the last disconnected upsell request.");
             }
@@ -254,9 +254,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         private Task TrackEventFromBody(string @event, string body)
         {
-            var properties = body.GetProperties();
-
-            TrackEvent(@event, properties);
+            TrackEvent(@event, body.GetProperties());
 
             return Foundation.Common.Threading.TaskServices.CompletedTask;
         }
@@ -324,9 +322,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async Task HandleBackendConfigurationUpdated()
         {
-            var data = new MonitoredSettings();
-
-            await _eventsBroadcaster.OnConfigurationUpdated(data);
+            await _eventsBroadcaster.OnConfigurationUpdated(new MonitoredSettings());
         }
 
         /// <summary>
@@ -336,9 +332,7 @@ namespace Calnoren.Service.Application
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async Task HandleBackendConfigurationRestored()
         {
-            var data = new MonitoredSettings();
-
-            await _eventsBroadcaster.OnConfigurationRestored(data);
+            await _eventsBroadcaster.OnConfigurationRestored(new MonitoredSettings());
 
             await HandleBackendConfigurationUpdated();
         }

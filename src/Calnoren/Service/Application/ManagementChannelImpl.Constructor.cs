@@ -216,10 +216,9 @@ namespace Calnoren.Service.Application
       // Everything from here on resolves from the built registry.
       _diagnostics = _serviceRegistry.GetInstance<IDiagnosticsService>();
 
-      IDisposable disposable;
       // The subscription handle returned here is not kept, so the observation is never disposed by
       // this constructor.
-      _productInstance.DeviceHash.TryObserveValueChanged(HandleDeviceHashChanged, out disposable);
+      _productInstance.DeviceHash.TryObserveValueChanged(HandleDeviceHashChanged, out _);
 
       _configurationManager = _serviceRegistry.GetInstance<Calnoren.Service.Common.IConfigurationManager>();
       _vpnConnectionService = InitializeConnectionService(_serviceRegistry);

@@ -58,9 +58,7 @@ namespace Calnoren.Service.Application
 					// The result is fetched before the vote is mapped, so the request built from
 					// it carries the result.
 					vote.Result = await this._helpService.GetVoteResult(vote.ArticleId, vote.Locale);
-					var voteRequest = MapTo(vote);
-
-					await _helpService.GetVote(voteRequest);
+					await _helpService.GetVote(MapTo(vote));
 
 					return vote;
 				}

@@ -223,7 +223,7 @@ namespace Calnoren.Service.Application
       // not taken atomically, so they can reflect slightly different moments.
       return await Task.Factory.StartNew(() =>
       {
-        var state = new BundleState
+        return new BundleState
         {
           ProtocolState = _protocol.Value,
           AccountState = _signInInfo.Value.SignInState,
@@ -254,7 +254,6 @@ namespace Calnoren.Service.Application
           VpnLogPath = Path.Combine(Resources.LogsPath, Configuration.VpnLogFileName),
           OriginalExternalIp = _vpnConnectionService.OriginalExternalIp.Value
         };
-        return state;
       });
     }
 
@@ -276,11 +275,10 @@ namespace Calnoren.Service.Application
     async Task<ClientExperiments> IManagementChannel.GetClientExperiments()
     {
       var experiments = await _experimentsDiscoverer.QueryExperiments();
-      var clientExperiments = new ClientExperiments
+      return new ClientExperiments
       {
         Win5593NewOnBoarding = experiments.Win5593NewOnBoarding,
       };
-      return clientExperiments;
     }
   }
 }

@@ -87,9 +87,7 @@ namespace Calnoren.Service.Application
             string? ret = default;
 
             TimeZoneInfo localZone = TimeZoneInfo.Local;
-            bool isSuccess = TZConvert.TryWindowsToIana(localZone.Id, out string? ianaTimeZoneName);
-
-            if (isSuccess)
+            if (TZConvert.TryWindowsToIana(localZone.Id, out string? ianaTimeZoneName))
             {
                 ret = ianaTimeZoneName;
             }
@@ -146,8 +144,7 @@ namespace Calnoren.Service.Application
             // once, so a later tag change is reflected.
             var updateChannelProvider = clientTagProvider.Project(RecoveryHelpers.DetermineUpdateChannel);
             var quirkUpdateChannelProvider = Quirks.Instance.Get<string>("Update.Channel");
-            var channelProvider = ValueProvider.Coalesce(quirkUpdateChannelProvider, updateChannelProvider);
-            return channelProvider;
+            return ValueProvider.Coalesce(quirkUpdateChannelProvider, updateChannelProvider);
         }
 
         /// <summary>

@@ -51,13 +51,10 @@ namespace Calnoren.Service.Application
             for (var i = 0; i < keys.Length; i++)
             {
                 var key = keys[i];
-                var item = GetServiceState(key);
-                var value = new KeyedValueMetadata
+                metadata[i] = new KeyedValueMetadata
                 {
-                    Key = key, Value = item
+                    Key = key, Value = GetServiceState(key)
                 };
-                
-                metadata[i] = value;
             }
             
             return metadata;

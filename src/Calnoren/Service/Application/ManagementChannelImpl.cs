@@ -183,7 +183,7 @@ namespace Calnoren.Service.Application
         }
         else
         {
-            TrackingExtensions.Track(_eventTracker, eventName);
+            _eventTracker.Track(eventName);
         }
         Logger.Trace(ProtectedStrings.StringTable.Get(1710), jsonString);
     }
@@ -212,8 +212,7 @@ namespace Calnoren.Service.Application
     {
         try
         {
-            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(typeof(object).Assembly.Location);
-            return versionInfo.ProductVersion;
+            return FileVersionInfo.GetVersionInfo(typeof(object).Assembly.Location).ProductVersion;
         }
         catch
         {
